@@ -1,0 +1,26 @@
+using FluentValidation;
+using FluentValidation.Validators;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Localization;
+
+namespace NorsaTia.Infrastructure.Identity.Requests;
+
+public class ForgotPasswordRequest
+{
+    public string? Email { get; set; }
+}
+
+public class ForgotPasswordRequestValidator : AbstractValidator<ForgotPasswordRequest>
+{
+    public ForgotPasswordRequestValidator(IStringLocalizer localizer, UserManager<ApplicationUser> userManager)
+    {
+        RuleLevelCascadeMode = CascadeMode.Stop;
+
+        RuleFor(x => x.Email)
+            .NotEmpty().WithMessage(localizer["{0} is required", "email"])
+            .EmailAddress(EmailValidationMode.AspNetCoreCompatible)
+                .WithMessage(x => localizer["email {0} is invalid", x.Email])
+            .MustAsync(async (email, _) => await userManager.FindByEmailAsync(email!) is not null)
+                .WithMessage(x => localizer["The email {0} has not been registered.", x.Email]);
+    }
+}

@@ -1,0 +1,3 @@
+namespace NorsaTia.Infrastructure.Identity.Requests;
+
+public record TokenRequest(string Email, string Password);

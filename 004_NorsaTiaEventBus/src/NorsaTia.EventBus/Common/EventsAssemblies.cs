@@ -1,0 +1,5 @@
+using System.Reflection;
+
+namespace NorsaTia;
+
+public record EventsAssemblies(params Assembly[] Assemblies);

@@ -1,0 +1,114 @@
+using System.Reflection;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using NorsaTia.Actors;
+using NorsaTia.Data;
+using NorsaTia.Infrastructure.Attributes;
+using NorsaTia.Jobs;
+using NorsaTia.Services;
+using NorsaTia.Validation;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Binders;
+using Microsoft.AspNetCore.Mvc.Routing;
+using Microsoft.AspNetCore.ResponseCompression;
+using Microsoft.Extensions.WebEncoders;
+using Npgsql;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
+using FluentValidation;
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Configuration;
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Enums;
+using MediatR;
+using MediatR.Pipeline;
+using FluentScheduler;
+using Dawn;
+using Proto;
+using Microsoft.EntityFrameworkCore;
+using ModelContextProtocol.Server;
+
+namespace NorsaTia.Extensions;
+
+public static class ServicesExtensions
+{
+    private static IServiceCollection AddMediatorServices(
+        this IServiceCollection services)
+    {
+        Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies()
+            .Where(em => em.FullName != null 
+                         && (em.FullName.StartsWith("NorsaTia") || em == Assembly.GetExecutingAssembly()))
+            .ToArray();
+        
+        services.AddMediatR(cfg =>
+        {
+            cfg.RegisterServicesFromAssemblies(assemblies);
+            
+            cfg.RegisterMediatorOpenPipelines(assemblies);
+        });
+
+        return services;
+    }
+    
+    private static MediatRServiceConfiguration RegisterMediatorOpenPipelines(this MediatRServiceConfiguration cfg, params Assembly[] assemblies)
+    {
+        // Ensure pipelines are only registered for non-abstract classes
+        var types = assemblies.SelectMany(em => em.GetTypes()).Where(t => t.IsClass && !t.IsAbstract);
+
+        IEnumerable<Type> GetOrderedTypes(Type type) => types
+            .Where(em => em.GetInterfaces().Any(im => im.IsGenericType && im.GetGenericTypeDefinition() == type))
+            .Select(ty => new {Type = ty, Order = ty.GetCustomAttribute<ServiceOrderAttribute>()?.Order ?? default})
+            .OrderBy(em => em.Order)
+            .ThenBy(em => em.Type.FullName)
+            .Select(em => em.Type);
+        
+        foreach (var type in GetOrderedTypes(typeof(IRequestPreProcessor<>)))
+        {
+            if (type.IsGenericType)
+            {
+                cfg.AddOpenRequestPreProcessor(type);
+            }
+            else
+            {
+                cfg.AddRequestPreProcessor(type);
+            }
+        }
+
+        foreach (var type in GetOrderedTypes(typeof(IRequestPostProcessor<,>)))
+        {
+            if (type.IsGenericType)
+            {
+                cfg.AddOpenRequestPostProcessor(type);
+            }
+            else
+            {
+                cfg.AddRequestPostProcessor(type);
+            }
+        }
+
+        foreach (var type in GetOrderedTypes(typeof(IPipelineBehavior<,>)))
+        {
+            if (type.IsGenericType)
+            {
+                cfg.AddOpenBehavior(type);
+            }
+            else
+            {
+                cfg.AddBehavior(type);
+            }
+        }
+
+        foreach (var type in GetOrderedTypes(typeof(IStreamPipelineBehavior<,>)))
+        {
+            if (type.IsGenericType)
+            {
+                cfg.AddOpenStreamBehavior(type);
+            }
+            else
+            {
+                cfg.AddStreamBehavior(type);
+            }
+        }
+
+        return cfg;
+    }
+}

@@ -1,0 +1,20 @@
+using NorsaTia.Entities;
+using NorsaTia.Infrastructure.Exceptions;
+using FluentValidation;
+using MediatR;
+using Microsoft.Extensions.Localization;
+
+namespace NorsaTia.Application.Workspaces.Commands;
+
+public class CreateWorkspaceRoleCommand : RequestCurrentUser, IRequest<WorkspaceRole>
+{
+    public string WorkspaceId { get; set; } = null!;
+
+    public string Key { get; set; } = null!;
+
+    public string Name { get; set; } = null!;
+
+    public string? Description { get; set; }
+
+    public string[] Permissions { get; set; } = [];
+}

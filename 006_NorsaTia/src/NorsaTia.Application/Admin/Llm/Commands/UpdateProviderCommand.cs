@@ -1,0 +1,24 @@
+using NorsaTia.Application.Admin.Llm;
+using NorsaTia.Application.Admin.Llm.Commands.Validators;
+using NorsaTia.Application.Admin.Llm.Getters;
+using NorsaTia.Application.Admin.Llm.Validator;
+using NorsaTia.Services;
+using FluentValidation;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Localization;
+
+namespace NorsaTia.Application.Admin.Llm.Commands.Validators;
+
+public class UpdateLlmProviderCommandValidator
+    : FluentValidation.AbstractValidator<UpdateLlmProviderCommand>
+{
+    public UpdateLlmProviderCommandValidator(IStringLocalizer localizer)
+    {
+        var options = LlmModelOptions.GetDefault(localizer);
+
+        RuleFor(x => x.Id).NotEmpty().WithMessage(localizer["llm:id_required"]);
+        RuleFor(x => x.Endpoint).NotEmpty().WithMessage(localizer["llm:endpoint_required"]);
+        RuleFor(x => x.Type).NotEmpty().WithMessage(localizer["llm:type_required"]);
+        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer["llm:name_required"]);
+    }
+}

@@ -1,0 +1,23 @@
+using NorsaTia.Application.Storage;
+using NorsaTia.Application.Workspaces;
+using NorsaTia.Data;
+using NorsaTia.Data.ServiceCollection;
+using NorsaTia.Entities;
+using NorsaTia.Exceptions;
+using NorsaTia.Extensions;
+using NorsaTia.Infrastructure.Services;
+using NorsaTia.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+
+namespace NorsaTia.Application.Storage;
+
+public enum FileStorageBizType
+{
+    UserAvatar = 1,
+    WorkspaceLogo = 2,
+    AppIcon = 3,
+    ChatFile = 4,
+    KbDocument = 5,
+    KbContentImage = 6
+}

@@ -1,0 +1,286 @@
+using NorsaTia.Entities;
+using NorsaTia.Infrastructure.Exceptions;
+using NorsaTia.Templates.Chat;
+using MediatR;
+using Microsoft.AspNetCore.Mvc;
+using ModelContextProtocol.AspNetCore;
+using ModelContextProtocol.Server;
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Encodings.Web;
+
+using NorsaTia.Data;
+using NorsaTia.Infrastructure;
+using NorsaTia.Infrastructure.Settings;
+using NorsaTia.SemanticKernel;
+using Jint;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using Microsoft.SemanticKernel;
+using Microsoft.SemanticKernel.Plugins.OpenApi;
+
+namespace NorsaTia.Templates.McpServer {
+    public class McpServerTemplate : IAppTemplate {
+        public string Key => "mcp-server";
+
+        public string Name => "MCP Server";
+
+        public string Description => "MCP Server";
+
+        public string[] ModelAbilities => ["chat"];
+
+        public void AddRoutes(IEndpointRouteBuilder app) {
+            app.MapGet("/", GetStream).WithName(nameof(GetStream))
+                .WithSummary("MCP Streamable HTTP Endpoint to initialize the mcp server")
+                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(200, null, ["text/event-stream"]));
+
+            app.MapPost("/", CreateStream).WithName(nameof(CreateStream))
+                .WithSummary("Communicate with the mcp server for client")
+                .WithMetadata(new Microsoft.AspNetCore.Http.Metadata.AcceptsMetadata(["application/json"]))
+                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(200, null, ["text/event-stream"]))
+                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(202, null, null));
+
+            app.MapDelete("/", DeleteStream).WithName(nameof(DeleteStream))
+                .WithSummary("Disconnect from the mcp server for client");
+        }
+
+        private async Task GetStream(
+            HttpContext context,
+            [FromServices] ISender sender,
+            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
+
+            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
+
+            await handler.HandleGetRequestAsync(context);
+        }
+
+        private async Task CreateStream(
+            HttpContext context,
+            [FromServices] ISender sender,
+            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
+
+            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
+
+            await handler.HandlePostRequestAsync(context);
+        }
+
+        private async Task DeleteStream(HttpContext context,
+            [FromServices] ISender sender,
+            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
+
+            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
+
+            await handler.HandleDeleteRequestAsync(context);
+        }
+
+        public Dictionary<string, ResourceLink> ResourceLinks => new();
+
+        public static IServiceCollection ConfigureServices(IServiceCollection services, IConfiguration config) {
+            var streamableSessions = new ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>>(StringComparer.Ordinal);
+
+            services.AddSingleton(streamableSessions);
+
+            return services;
+        }
+
+        private static async Task<IServiceProvider> McpHandlerAsync(HttpContext context, string appId, ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions = null) {
+
+            var db = context.RequestServices.GetRequiredService<ApplicationDbContext>();
+            var currentUserId = context.User.GetUserId();
+
+            var app = new {
+                appData = await db.Apps.FirstOrDefaultAsync(a => a.Id == appId && a.Status == (int)ItemStatus.Published && a.IsDeleted == false && a.IsDisabled == false),
+            };
+
+            if (app?.appData?.Settings == null)
+                throw new PreconditionException("App not found.");
+
+            var workspace = await db.Workspaces.FirstOrDefaultAsync(w => w.Id == app.appData.WorkspaceId && w.IsDeleted == false && w.IsDisabled == false);
+
+            if (workspace == null)
+                throw new PreconditionException("Workspace not found.");
+
+            var mbr = await db.WorkspaceUsers.FirstOrDefaultAsync(u => u.WorkspaceId == workspace.Id && u.UserId == currentUserId && u.Status == (int)MemberStatus.Approved);
+
+            if (mbr == null)
+                throw new PreconditionException("User not in workspace.");
+
+            var appPlugs = app.appData.PluginSettings;
+            if (appPlugs == null || appPlugs.Plugins == null || appPlugs.Plugins.Length == 0 || !appPlugs.Plugins.Any(w => w.IsEnabled)) {
+                throw new PreconditionException("Plugin not found.");
+            }
+
+            var pluginIds = appPlugs.Plugins.Where(w => w.IsEnabled).Select(x => x.Id).ToArray();
+
+            var plugins = await db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id)
+                && x.Status == (int)ItemStatus.Published).ToArrayAsync();
+
+            if (plugins.Length == 0) {
+                throw new PreconditionException("Plugin not found.");
+            }
+
+            var llmSetting = context.RequestServices.GetRequiredService<IOptions<LlmProviderSettings>>();
+
+            var modelOption = new AIModelOptions {
+                Model = app.appData.Settings.Model,
+                Key = llmSetting.Value.Key,
+                Endpoint = llmSetting.Value.Endpoint
+            };
+
+            var workspaceSecrets = workspace.Secrets ?? [];
+            var memberSecrets = mbr.Secrets ?? [];
+
+            var allSecrets = new[] { workspaceSecrets, memberSecrets }
+                .SelectMany(dict => dict)
+                .GroupBy(pair => pair.Key)
+                .ToDictionary(group => group.Key, group => group.Last().Value)
+                .AsReadOnly();
+
+            var chat = new AIChat(app.appData.Settings.Provider, modelOption, context.RequestServices,
+                plugins: null, skills: null, variables: allSecrets);
+            var loggerFactory = context.RequestServices.GetRequiredService<ILoggerFactory>();
+
+            var tools = new ServiceCollection();
+
+            tools.AddMcpServer().WithHttpTransport();
+
+            var hostLifetime = context.RequestServices.GetRequiredService<IHostApplicationLifetime>();
+            tools.AddSingleton(hostLifetime);
+            tools.AddSingleton(loggerFactory);
+
+            if (streamableSessions is not null) {
+                tools.AddSingleton(streamableSessions);
+            }
+
+            foreach (var plugin in plugins) {
+                if (string.IsNullOrEmpty(plugin.Body)) {
+                    continue;
+                }
+
+                var envData = app.appData.PluginSettings
+                    ?.Plugins?.FirstOrDefault(w => w.Id == plugin.Id)
+                    ?.EnvData ?? [];
+                AIChat.FillEnvDataDefaultValues(plugin, envData);
+
+                switch (plugin.Type) {
+                    case AgentPluginType.OpenApi: {
+                        var openApiDocumentParser = new OpenApiDocumentParser();
+
+                        using Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(plugin.Body));
+
+                        var restApiSpec = await openApiDocumentParser.ParseAsync(stream);
+
+                        var authHeaders = context.Request.Headers
+                        .Where(h => h.Key.StartsWith("x-auth-", StringComparison.InvariantCultureIgnoreCase))
+                        .ToDictionary(
+                                header => header.Key.ToLowerInvariant().Replace("x-auth-", ""),
+                                header => header.Value.ToString()
+                            );
+
+                        var serverUrl = context.Request.Headers.TryGetValue("x-server-url", out var customurl)
+                            ? customurl.ToString()
+                            : envData.TryGetValue("server_url", out var serverUrlObj)
+                                ? serverUrlObj.ToString()
+                                : null;
+
+                        var operationsToExclude = context.Request.Headers
+                            .Where(h => h.Key.ToLower().StartsWith("x-exclude-operation"))
+                            .Select(h => h.Value.ToString())
+                            .ToList();
+
+                        async Task AuthCallback(HttpRequestMessage request, CancellationToken cancellationToken = default) {
+                            if (authHeaders.TryGetValue("bearer", out var bearer)) {
+                                request.Headers.Authorization = new("Bearer", bearer);
+                            }
+
+                            foreach (var h in authHeaders.Where(h => h.Key.ToLowerInvariant() != "bearer")) {
+                                request.Headers.Add(h.Key, h.Value);
+                            }
+
+                            await Task.CompletedTask;
+                        }
+
+                        var executionParameters = new OpenApiFunctionExecutionParameters {
+                            AuthCallback = AuthCallback
+                        };
+
+                        if (operationsToExclude.Count > 0) {
+                            executionParameters.OperationSelectionPredicate = context => !operationsToExclude.Contains(context.Id);
+                        }
+
+                        if (Uri.TryCreate(serverUrl, UriKind.Absolute, out var validServerUrl)) {
+                            executionParameters.ServerUrlOverride = validServerUrl;
+                        }
+
+                        var apiFunctions = chat.Kernel.ImportPluginFromOpenApi(plugin.CodeName, restApiSpec, executionParameters);
+
+                        foreach (var fn in apiFunctions) {
+                            var f = fn.Clone();
+
+                            var tool = McpServerTool.Create(
+                                f, new() {
+                                    Name = fn.Name,
+                                    Description = fn.Description,
+                                    Title = fn.Name,
+                                });
+
+                            tools.AddSingleton(tool);
+                        }
+
+                        break;
+                    }
+
+                    case AgentPluginType.JavaScript: {
+                        foreach (var header in context.Request.Headers) {
+                            if (!header.Key.StartsWith("x-env-", StringComparison.InvariantCultureIgnoreCase)) {
+                                continue;
+                            }
+
+                            var key = header.Key.ToLowerInvariant().Replace("x-env-", "");
+                            var value = header.Value;
+                            if (!string.IsNullOrEmpty(value.ToString())) {
+                                envData[key] = value.ToString();
+                            }
+                        }
+
+                        var kernelFunctions = plugin.Body.Parse(chat.Kernel, loggerFactory, envData: envData,
+                           jintOptions: (jintOps) => {
+                               jintOps.LimitMemory(10_485_760); // 10mb memory
+                               jintOps.TimeoutInterval(TimeSpan.FromSeconds(120));
+                           },
+                           engineSetup: engine => {
+                               engine.SetValue("ai", new {
+                                   prompt = (Action<string>)(_ => { }),
+                                   chat = (Action<string>)(_ => { })
+                               });
+                           },
+                           variables: allSecrets);
+
+                        chat.Kernel.Plugins.AddFromFunctions(plugin.CodeName, kernelFunctions);
+
+                        break;
+                    }
+                }
+            }
+
+            foreach (var plugin in chat.Kernel.Plugins) {
+                foreach (var fn in plugin) {
+                    if (!fn.Metadata.AdditionalProperties.TryGetValue("_mcp", out var value) || value is not true) {
+                        continue;
+                    }
+
+                    var tool = McpServerTool.Create(
+                        fn.Clone() as AIFunction, new() {
+                            Name = $"{plugin.Name}-{fn.Name}",
+                            Description = fn.Description,
+                            Title = fn.Name,
+                        });
+
+                    tools.AddSingleton(tool);
+                }
+            }
+
+            return tools.BuildServiceProvider();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace NorsaTia.Entities;
+
+public enum AgentPluginLevel
+{
+    Global = 0,
+    Workspace = 1,
+    App = 2
+}

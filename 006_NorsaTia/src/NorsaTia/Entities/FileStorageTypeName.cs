@@ -1,0 +1,11 @@
+using NorsaTia.Data.Interceptors;
+using NorsaTia.Data.Interceptors.FileStorages;
+using Microsoft.EntityFrameworkCore;
+
+namespace NorsaTia.Entities;
+
+public enum ContactType
+{
+    EmailVerification = 0,
+    EmailResetPassword = 2
+}

@@ -1,0 +1,8 @@
+namespace NorsaTia.Templates.Chat.Models;
+
+public enum StreamMessageType
+{
+    Error = -1,
+    Message = 0,
+    Action = 1
+}

@@ -1,0 +1,5 @@
+namespace NorsaTia.Application.Storage.Models;
+
+public class FileUploadResult {
+    public string? Url { get; set; }
+}

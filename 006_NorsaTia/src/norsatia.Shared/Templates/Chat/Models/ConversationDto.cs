@@ -1,0 +1,21 @@
+using NorsaTia.Infrastructure.Entities;
+using NorsaTia.Templates.Chat.Entities;
+using EzGrid.Mapster;
+using Microsoft.AspNetCore.Http;
+
+namespace NorsaTia.Templates.Chat.Models;
+
+public sealed class ConversationDto
+{
+    public required string Id { get; set; }
+    public string? Title { get; set; }
+    public string? Description { get; set; }
+    public bool EnableUploadImage { get; set; }
+    public DateTime CreatedOn { get; set; }
+    
+    public static ConversationDto FromDomain(ChatConversation conversation, HttpContext context)
+    {
+        var model = conversation.Adapt<ConversationDto>();
+        return model;
+    }
+}

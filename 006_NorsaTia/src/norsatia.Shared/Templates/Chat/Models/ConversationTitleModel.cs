@@ -1,0 +1,6 @@
+namespace NorsaTia.Templates.Chat.Models;
+
+public class ConversationTitleModel
+{
+    public string? Title { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace NorsaTia.Files;
+
+public record FileModel(string Id, string Name, string UrlPath, string Group = "");

@@ -1,0 +1,6 @@
+namespace NorsaTia.Files.Services;
+
+public interface IWeight
+{
+    int Weight { get; }
+}

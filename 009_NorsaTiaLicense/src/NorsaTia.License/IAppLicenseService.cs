@@ -1,0 +1,9 @@
+using EzGrid.License;
+
+namespace NorsaTia.License
+{
+    public interface IAppLicenseService
+    {
+        LicenseCheckResult ValidateLicense(string key, string content);
+    }
+}
