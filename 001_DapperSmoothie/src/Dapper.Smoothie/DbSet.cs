@@ -6,7 +6,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using System.Threading.Tasks;
-using Dapper.Smoothie.Extensions;
 
 namespace Dapper.Smoothie
 {
@@ -268,7 +267,7 @@ namespace Dapper.Smoothie
                 else {
                     if (!string.IsNullOrWhiteSpace(_sqlWhereExists)) {
                         if (_overrideWhereToWhereExists) {
-                            sqlcmd = "WHERE " + _sqlWhereExists;
+                            sqlcmd = " WHERE " + _sqlWhereExists;
                         }
                         else {
                             sqlcmd += " AND " + _sqlWhereExists;

@@ -90,6 +90,7 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
 
     public void ResolveExpression(Expression<Func<T, bool>> expression)
     {
+        callNot = false;
         Visit(expression.Body);
         if (expression.Body.Type != typeof(bool)) return;
         if (expression.Body.NodeType == ExpressionType.MemberAccess)

@@ -1,4 +1,4 @@
-using GenderType = NorsaTia.Core.Identity.GenderType;
+using GenderType = NorsaTia.Infrastructure.GenderType;
 
 namespace NorsaTia.Infrastructure.Identity;
 

@@ -11,7 +11,7 @@ using System.Text.Json.Serialization;
 
 namespace NorsaTia;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static void AddSSE(this IServiceCollection services, IConfiguration config)
     {

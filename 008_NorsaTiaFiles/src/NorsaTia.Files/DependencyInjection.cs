@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace NorsaTia;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection AddFileServer(this IServiceCollection services, IConfiguration config)
     {

@@ -1,7 +1,7 @@
 using FluentValidation;
 using FluentValidation.Validators;
 using Microsoft.Extensions.Localization;
-using GenderType = NorsaTia.Core.Identity.GenderType;
+using GenderType = NorsaTia.Infrastructure.GenderType;
 
 namespace NorsaTia.Infrastructure.Identity.Requests;
 

@@ -1,6 +1,7 @@
 using NorsaTia.EventBus;
 using NorsaTia.HostServices;
 using EasyNetQ;
+using IEventBus = NorsaTia.EventBus.IEventBus;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
@@ -9,7 +10,7 @@ using System.Reflection;
 
 namespace NorsaTia;
 
-public static class DependencyInjection
+public static partial class DependencyInjection
 {
     public static IServiceCollection AddEventConsumers(this IServiceCollection services, IConfiguration config)
     {
@@ -43,7 +44,7 @@ public static class DependencyInjection
         if (!string.IsNullOrWhiteSpace(rabbitConnStr))
         {
             services.AddSingleton<IEventBus, RabbitMQEventBus>();
-            services.RegisterEasyNetQ(rabbitConnStr);
+            services.AddEasyNetQ(rabbitConnStr);
             services.AddHostedService<RabbitWorkerService>();
         }
         else if (!string.IsNullOrWhiteSpace(redisConnStr))

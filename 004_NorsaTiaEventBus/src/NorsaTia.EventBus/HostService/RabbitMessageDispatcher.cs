@@ -2,6 +2,7 @@ using NorsaTia.EventBus;
 using NorsaTia.Events;
 using EasyNetQ;
 using EasyNetQ.AutoSubscribe;
+using IEventBus = NorsaTia.EventBus.IEventBus;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -30,7 +30,7 @@ public class RabbitWorkerService : IHostedService
 
     private void RegisterEventConsumers(CancellationToken cancellationToken)
     {
-        var subscriber = new AutoSubscriber(_bus, AppDomain.CurrentDomain.FriendlyName)
+        var subscriber = new AutoSubscriber(_bus, _provider, AppDomain.CurrentDomain.FriendlyName)
         {
             GenerateSubscriptionId = c =>
             {

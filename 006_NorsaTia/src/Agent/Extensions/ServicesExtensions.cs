@@ -8,6 +8,11 @@ using NorsaTia.Infrastructure.Attributes;
 using NorsaTia.Jobs;
 using NorsaTia.Services;
 using NorsaTia.Validation;
+using NorsaTia.Filters;
+using NorsaTia.Infrastructure;
+using NorsaTia.Swagger;
+using Dapper;
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Extensions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Binders;
@@ -22,7 +27,6 @@ using SharpGrip.FluentValidation.AutoValidation.Mvc.Enums;
 using MediatR;
 using MediatR.Pipeline;
 using FluentScheduler;
-using Dawn;
 using Proto;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol.Server;
@@ -31,6 +35,35 @@ namespace NorsaTia.Extensions;
 
 public static class ServicesExtensions
 {
+    public static IServiceCollection AddServices(this IServiceCollection services, IConfiguration config)
+    {
+        DefaultTypeMap.MatchNamesWithUnderscores = true;
+
+        services.AddHttpContextAccessor();
+        services.AddSingleton<IStringLocalizer, JsonStringLocalizer>();
+        services.AddSingleton<IdGenerator>();
+        services.AddDbContext<ApplicationDbContext>(options => options
+            .UseNpgsql(config.GetConnectionString("Default"), x => x.MigrationsHistoryTable("__ef_migrations_history"))
+            .UseSnakeCaseNamingConvention());
+
+        services.AddControllers(options => options.Filters.Add<RequestCurrentUserResolver>())
+            .AddJsonOptions(options =>
+            {
+                options.JsonSerializerOptions.PropertyNamingPolicy = SnakeCaseJsonOptions.Instance.PropertyNamingPolicy;
+                options.JsonSerializerOptions.Encoder = SnakeCaseJsonOptions.Instance.Encoder;
+                options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
+            });
+        services.AddFluentValidationAutoValidation(c =>
+            c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
+        services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());
+        services.AddMediatorServices();
+
+        services.AddEndpointsApiExplorer();
+        services.AddSwaggerGen(c => c.SchemaFilter<SwaggerExcludeSchemaFilter>());
+
+        return services;
+    }
+
     private static IServiceCollection AddMediatorServices(
         this IServiceCollection services)
     {

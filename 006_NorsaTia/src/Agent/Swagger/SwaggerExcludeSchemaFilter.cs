@@ -1,14 +1,14 @@
 using System.Linq;
 using System.Reflection;
 using NorsaTia.Infrastructure.Extensions;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace NorsaTia.Swagger;
 
 public class SwaggerExcludeSchemaFilter : ISchemaFilter
 {
-    public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+    public void Apply(IOpenApiSchema schema, SchemaFilterContext context)
     {
         if (schema?.Properties == null)
         {

@@ -9,6 +9,12 @@ public class LocalSSEService : ServerSentEventsService, ISSEService
 {
     private ILogger<LocalSSEService> _logger;
 
+    public LocalSSEService(IOptions<ServerSentEventsServiceOptions<ServerSentEventsService>> options,
+        ILogger<LocalSSEService> logger) : base(options)
+    {
+        _logger = logger;
+    }
+
     public async Task SendAsync(string type, params string[] data)
     {
         _logger.LogInformation("Sending SSE message to all clients: {type} / {@data}", type, data);

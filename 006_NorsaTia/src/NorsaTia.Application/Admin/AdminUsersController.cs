@@ -1,6 +1,5 @@
 using NorsaTia.Application.Identity.Commands;
 using NorsaTia.Application.Identity.Queries;
-using NorsaTia.Infrastructure.Constants;
 using NorsaTia.Infrastructure.Identity;
 using Microsoft.AspNetCore.Mvc;
 

@@ -39,4 +39,9 @@ public record AIModelOptions
     public string? Provider { get; set; }
 
     public int MaxInputTokens { get; set; }
+
+    /// <summary>
+    /// The OpenAI connector posts to its HttpClient's base address, so a custom endpoint (with its /v1) becomes it.
+    /// </summary>
+    public HttpClient GetCustomOpenAIHttpClient() => new() { BaseAddress = new Uri(Endpoint!.TrimEnd('/') + "/") };
 }

@@ -1,5 +1,7 @@
 using System.Text.Json;
 
+using NorsaTia.Models;
+
 namespace NorsaTia.Entities;
 
 [Table("apps")]

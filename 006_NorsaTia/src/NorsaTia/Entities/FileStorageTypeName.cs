@@ -1,5 +1,3 @@
-using NorsaTia.Data.Interceptors;
-using NorsaTia.Data.Interceptors.FileStorages;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorsaTia.Entities;

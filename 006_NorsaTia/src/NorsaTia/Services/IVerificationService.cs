@@ -1,10 +1,10 @@
+using IResult = NorsaTia.Infrastructure.Wrapper.IResult;
 using NorsaTia.Actors.Messages;
 using NorsaTia.Entities;
 using NorsaTia.ServerSentEvents;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Services;
 using NorsaTia.Infrastructure.Wrapper;
-using NorsaTia.Services.Contracts;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,13 +1,11 @@
 using NorsaTia.Extensions;
 using NorsaTia.Filters;
-using NorsaTia.Templates.Agent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.OpenApi.Models;
 using System.Reflection;
 
 namespace NorsaTia.Templates;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.Extensions.DependencyInjection;
 using SharpGrip.FluentValidation.AutoValidation.Mvc.Configuration;
 using SharpGrip.FluentValidation.AutoValidation.Mvc.Enums;
-using SharpGrip.FluentValidation.AutoValidation.Mvc.Models;
 using SharpGrip.FluentValidation.AutoValidation.Mvc.Results;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

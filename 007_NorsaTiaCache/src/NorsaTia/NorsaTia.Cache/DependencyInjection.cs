@@ -6,7 +6,7 @@ using StackExchange.Redis;
 
 namespace NorsaTia
 {
-    public static class DependencyInjection
+    public static partial class DependencyInjection
     {
         public static IServiceCollection AddRedisCache(this IServiceCollection services, IConfiguration config)
         {

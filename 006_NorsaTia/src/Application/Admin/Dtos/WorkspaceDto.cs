@@ -1,4 +1,3 @@
-using NorsaTia.Dtos;
 
 namespace NorsaTia.Application.Admin;
 

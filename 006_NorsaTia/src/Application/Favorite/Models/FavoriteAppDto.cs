@@ -1,5 +1,5 @@
 using NorsaTia.Entities;
-using NorvoRix.Mapster;
+using Mapster;
 
 namespace NorsaTia.Application.Favorite.Models;
 

@@ -19,6 +19,6 @@ public class CreateAppCommandValidator : AbstractValidator<CreateAppCommand>
         RuleFor(x => x.Status).IsInEnum();
         RuleFor(x => x.Template).NotEmpty();
         RuleFor(x => x.UiData).NotNull();
-        Include(new LicenseCheckValidator(sender, agents: 1));
+        Include(new LicenseCheckValidator(sender, addAppCount: 1));
     }
 }

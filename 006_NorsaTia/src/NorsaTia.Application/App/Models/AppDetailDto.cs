@@ -5,7 +5,7 @@ using NorsaTia.Templates;
 
 namespace NorsaTia.Application.App.Models;
 
-using EzGrid.Mapster;
+using Mapster;
 
 public class AppDetailDto : Resource
 {

@@ -2,7 +2,7 @@ using NorsaTia.Entities;
 
 namespace NorsaTia.Application.App.Models;
 
-using EzGrid.Mapster;
+using Mapster;
 
 public class AppDto
 {

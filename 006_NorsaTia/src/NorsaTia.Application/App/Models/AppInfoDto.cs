@@ -1,11 +1,10 @@
-using NorsaTia.Configuration.AIApp;
 using System.Text.Json;
 using NorsaTia.Entities;
 using NorsaTia.Templates;
 
 namespace NorsaTia.Application.App.Models;
 
-using EzGrid.Mapster;
+using Mapster;
 
 public class AppInfoDto : Resource
 {

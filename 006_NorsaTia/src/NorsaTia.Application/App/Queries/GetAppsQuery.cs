@@ -2,6 +2,7 @@ using NorsaTia.Entities;
 using NorsaTia.Data;
 using MediatR;
 using Dapper.Smoothie;
+using static Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions;
 using NorsaTia.Infrastructure.Extensions;
 using NorsaTia.Services;
 

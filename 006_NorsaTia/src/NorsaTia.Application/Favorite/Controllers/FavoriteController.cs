@@ -19,7 +19,7 @@ public class FavoriteController : ApiController
         var query = from app in dbContext.Apps
             join fav in dbContext.FavoriteApps on app.Id equals fav.AppId
             where fav.UserId == CurrentUserId && fav.WorkspaceId == CurrentWorkspaceId &&
-                  app.Status == AppStatus.Normal
+                  app.Status == AppStatus.Published
             orderby fav.IsPined descending, fav.PinedAt descending, fav.Id descending
             select FavoriteAppDto.FromDomain(app, fav.IsPined, CurrentUserId, CurrentWorkspaceId);
 

@@ -1,13 +1,13 @@
 using NorsaTia.Application.Identity.Commands;
 using NorsaTia.Application.Identity.Models;
 using NorsaTia.Application.Identity.Requests;
+using NorsaTia.Application.Workspaces;
 using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Identity;
 using NorsaTia.Infrastructure.Identity.Requests;
 using NorsaTia.Infrastructure.Security;
-using NorsaTia.Infrastructure.Webapi.Controllers;
 using NorsaTia.Models;
 using NorsaTia.Services;
 using Microsoft.AspNetCore.Authorization;

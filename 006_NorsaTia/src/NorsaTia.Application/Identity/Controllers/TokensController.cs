@@ -45,7 +45,7 @@ public class TokensController : ApiController
         [FromServices] IDateTime time,
         [FromBody] LoginRequest request)
     {
-        var user = await userManager.FindByNameAsync(request.UserName);
+        var user = await userManager.FindByNameAsync(request.Account);
         if (user == null)
             return Unauthorized();
 

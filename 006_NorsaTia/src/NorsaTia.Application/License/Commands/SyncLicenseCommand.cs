@@ -1,10 +1,7 @@
 using System.Text.Json;
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Entities.Enums;
 using NorsaTia.Infrastructure.Attributes;
-using NorsaTia.Infrastructure.Constants;
-using NorsaTia.Services.Notification;
 using EzGrid.License;
 using MediatR;
 using Microsoft.AspNetCore.Http;

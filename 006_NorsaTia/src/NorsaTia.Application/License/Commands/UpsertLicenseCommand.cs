@@ -1,7 +1,6 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Attributes;
-using NorsaTia.Infrastructure.Constants;
 using EzGrid.License;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,5 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Ext.Plugins.Bots;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Models;
 using NorsaTia.ServerSentEvents;

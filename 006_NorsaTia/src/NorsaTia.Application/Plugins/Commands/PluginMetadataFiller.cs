@@ -1,5 +1,4 @@
 using NorsaTia.Entities;
-using NorsaTia.Ext.Plugins.Bots;
 using NorsaTia.Infrastructure.Extensions;
 using Microsoft.SemanticKernel.Plugins.OpenApi;
 using NorsaTia.SemanticKernel;

@@ -1,13 +1,11 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Ext.Plugins.Bots;
-using NorsaTia.Ext.Plugins.JavaScript;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Models;
 using NorsaTia.ServerSentEvents;
 using NorsaTia.SemanticKernel;
 using NorsaTia.Services;
-using EzGrid.Mapster;
+using Mapster;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;

@@ -1,4 +1,3 @@
-using NorsaTia.Api.Controllers;
 using NorsaTia.Application.Admin.Llm.Queries;
 using NorsaTia.Data;
 using NorsaTia.Entities;

@@ -1,6 +1,5 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Infrastructure.Webapi.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

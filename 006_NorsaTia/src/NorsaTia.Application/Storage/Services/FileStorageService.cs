@@ -1,9 +1,7 @@
 using NorsaTia.Application.Storage;
 using NorsaTia.Application.Workspaces;
 using NorsaTia.Data;
-using NorsaTia.Data.ServiceCollection;
 using NorsaTia.Entities;
-using NorsaTia.Exceptions;
 using NorsaTia.Extensions;
 using NorsaTia.Infrastructure.Services;
 using NorsaTia.Models;
@@ -19,5 +17,7 @@ public enum FileStorageBizType
     AppIcon = 3,
     ChatFile = 4,
     KbDocument = 5,
-    KbContentImage = 6
+    KbContentImage = 6,
+    ExtensionIconSvg = 7,
+    ChatIconSvg = 8
 }

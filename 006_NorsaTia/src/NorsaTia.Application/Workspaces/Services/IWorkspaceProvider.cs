@@ -1,7 +1,6 @@
 using NorsaTia.Application.Identity;
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Exceptions;
 using NorsaTia.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
 

@@ -10,8 +10,6 @@ using NorsaTia.Services;
 using MediatR;
 using Microsoft.SemanticKernel.Plugins.OpenApi;
 using Microsoft.AspNetCore.Http;
-using NorsaTia.Plugins;
-using NorsaTia.Plugins.Tool.Text;
 using NorsaTia.Templates.Chat.Entities;
 using NorsaTia.Templates.Chat.Models;
 using NorsaTia.Extensions;

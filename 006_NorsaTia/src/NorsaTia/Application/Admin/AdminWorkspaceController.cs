@@ -1,15 +1,9 @@
 using NorsaTia.Application.Workspaces.Commands;
 using NorsaTia.Application.Workspaces.Queries;
-using NorsaTia.Constants;
-using NorsaTia.Dtos;
-using NorsaTia.Dtos.Attributes;
 using NorsaTia.Entities;
 using NorsaTia.Models;
-using NorsaTia.Services.Http.Controllers;
 using NorsaTia.Data;
 using NorsaTia.Infrastructure.Identity;
-using NorsaTia.Mapper;
-using NorsaTia.Dtos.Workspaces;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 

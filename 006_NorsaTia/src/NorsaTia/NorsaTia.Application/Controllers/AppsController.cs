@@ -7,7 +7,7 @@ using NorsaTia.Infrastructure;
 using NorsaTia.Templates;
 using FluentValidation;
 using NorsaTia.Application.Storage;
-using EzGrid.Mapster;
+using Mapster;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Mvc;
 using NorsaTia.Repositories;

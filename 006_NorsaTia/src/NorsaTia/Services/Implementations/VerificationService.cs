@@ -1,5 +1,6 @@
 #region
 
+using IResult = NorsaTia.Infrastructure.Wrapper.IResult;
 using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure;

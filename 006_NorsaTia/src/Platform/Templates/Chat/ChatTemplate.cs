@@ -11,7 +11,7 @@ using NorsaTia.Templates.Chat.Commands;
 using NorsaTia.Templates.Chat.Entities;
 using NorsaTia.Templates.Chat.Models;
 using Dapper;
-using EzGrid.Mapster;
+using Mapster;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

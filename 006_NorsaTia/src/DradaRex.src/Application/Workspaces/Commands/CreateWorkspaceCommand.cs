@@ -1,7 +1,7 @@
 using NorsaTia.Application.License.Validators;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure;
-using EzGrid.Mapster;
+using Mapster;
 using FluentValidation;
 using MediatR;
 

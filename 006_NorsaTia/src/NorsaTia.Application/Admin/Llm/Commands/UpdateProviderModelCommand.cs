@@ -1,7 +1,5 @@
 using NorsaTia.Application.Admin.Llm;
 using NorsaTia.Application.Admin.Llm.Commands.Validators;
-using NorsaTia.Application.Admin.Llm.Getters;
-using NorsaTia.Application.Admin.Llm.Validator;
 using NorsaTia.Services;
 using FluentValidation;
 using Microsoft.Extensions.Configuration;

@@ -4,7 +4,6 @@ using NorsaTia.Infrastructure.Wrapper;
 using NorsaTia.Infrastructure.Identity.Requests;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Application.License.Commands;
-using NorvoRix.License;
 
 namespace NorsaTia.Application.Identity.Commands.Handlers;
 

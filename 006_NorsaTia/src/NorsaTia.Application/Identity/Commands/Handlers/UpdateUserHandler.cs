@@ -5,8 +5,6 @@ using NorsaTia.Infrastructure;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Identity;
 using NorsaTia.Infrastructure.Identity.Requests;
-using NorsaTia.Infrastructure.Identity.Services;
-using NorsaTia.Infrastructure.Permission;
 using MediatR;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;

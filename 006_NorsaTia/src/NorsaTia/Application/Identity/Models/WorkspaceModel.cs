@@ -1,5 +1,5 @@
 using NorsaTia.Entities;
-using EzGrid.Mapster;
+using Mapster;
 
 namespace NorsaTia.Application.Identity.Models;
 

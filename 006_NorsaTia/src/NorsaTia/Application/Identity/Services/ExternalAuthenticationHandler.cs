@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using NorsaTia.Data;
-using NorsaTia.Entities.GlobalEnums;
 using NorsaTia.Extensions;
 using NorsaTia.Infrastructure;
 using NorsaTia.Infrastructure.Extensions;

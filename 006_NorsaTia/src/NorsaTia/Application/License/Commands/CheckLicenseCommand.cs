@@ -8,16 +8,6 @@ using Microsoft.Extensions.Logging;
 
 namespace NorsaTia.Application.License.Commands.Handlers;
 
-public class CheckLicenseCommand : IRequest<EzGrid.License.LicenseCheckResult>
-{
-    public string? Key { get; set; }
-    public string Content { get; set; }
-
-    public int? AddAppCount { get; set; }
-    public int? AddUserCount { get; set; }
-    public int? AddWorkspaceCount { get; set; }
-}
-
 public class CheckLicenseCommandHandler : IRequestHandler<CheckLicenseCommand, EzGrid.License.LicenseCheckResult>
 {
     private readonly ApplicationDbContext _db;

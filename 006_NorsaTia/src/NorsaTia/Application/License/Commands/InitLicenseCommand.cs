@@ -4,10 +4,6 @@ using Microsoft.Extensions.Logging;
 
 namespace NorsaTia.Application.License.Commands.Handlers;
 
-public class InitLicenseCommand : IRequest
-{
-}
-
 public class InitLicenseCommandHandler : IRequestHandler<InitLicenseCommand>
 {
     private readonly ApplicationDbContext _db;

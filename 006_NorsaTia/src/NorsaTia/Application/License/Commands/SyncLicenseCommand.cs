@@ -12,11 +12,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace NorsaTia.Application.License.Commands.Handlers;
 
-public class SyncLicenseCommand : IRequest
-{
-}
-
-public class SyncLicenseCommandHandler : IRequestHandler<SyncLicenseCommand>
+public class SyncLicenseCommandHandler : IRequestHandler<SyncLicenseCommand>, IJob
 {
     private readonly ApplicationDbContext _db;
     private readonly IDateTime _time;
@@ -33,6 +29,8 @@ public class SyncLicenseCommandHandler : IRequestHandler<SyncLicenseCommand>
     {
         return ExecuteAsync();
     }
+
+    public void Execute() => ExecuteAsync().GetAwaiter().GetResult();
 
     public async Task ExecuteAsync()
     {

@@ -13,12 +13,6 @@ using Microsoft.Extensions.Localization;
 
 namespace NorsaTia.Application.License.Commands.Handlers;
 
-public class UpsertLicenseCommand : IRequest
-{
-    public string Key { get; set; }
-    public string Content { get; set; }
-}
-
 public class UpsertLicenseCommandHandler : IRequestHandler<UpsertLicenseCommand>
 {
     private readonly ApplicationDbContext _db;

@@ -3,7 +3,7 @@ using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Services;
-using EzGrid.Mapster;
+using Mapster;
 using FluentValidation;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

@@ -6,7 +6,7 @@ using NorsaTia.Entities;
 using NorsaTia.Infrastructure;
 using NorsaTia.Infrastructure.Extensions;
 using NorsaTia.Memory;
-using EzGrid.Mapster;
+using Mapster;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,14 +1,11 @@
-using NorsaTia.Common;
+using IResult = NorsaTia.Infrastructure.Wrapper.IResult;
 using NorsaTia.Entities;
-using NorsaTia.Infrastructure.Authorization;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Identity;
-using NorsaTia.Infrastructure.Identity.Options;
 using NorsaTia.Infrastructure.Identity.Requests;
 using NorsaTia.Infrastructure.Services;
 using NorsaTia.Infrastructure.Wrapper;
 using NorsaTia.Services;
-using NorsaTia.Services.Contracts;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaTia.ServerSentEvents;

@@ -1,8 +1,6 @@
 using Dapper.Smoothie;
 using NorsaTia.Entities;
-using NorsaTia.Infrastructure.Entities;
 using NorsaTia.Models;
-using ValidationExtensions = NorsaTia.Infrastructure.Extensions.ValidationExtensions;
 
 namespace NorsaTia.Templates.Chat.Entities;
 

@@ -1,6 +1,5 @@
-using NorsaTia.Infrastructure.Entities;
 using NorsaTia.Templates.Chat.Entities;
-using EzGrid.Mapster;
+using Mapster;
 using Microsoft.AspNetCore.Http;
 
 namespace NorsaTia.Templates.Chat.Models;

@@ -1,4 +1,7 @@
 using Dapper.Smoothie;
+using NorsaTia.Data;
+using NorsaTia.Entities;
+using NorsaTia.Models;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;

@@ -2,6 +2,7 @@ using NorsaTia.Cache;
 using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
+using NorsaTia.Infrastructure.Identity;
 using NorsaTia.Services;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

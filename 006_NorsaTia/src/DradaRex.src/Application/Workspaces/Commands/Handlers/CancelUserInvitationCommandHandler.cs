@@ -1,6 +1,5 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Entities.Infrastructure;
 using NorsaTia.Infrastructure.Exceptions;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,3 @@
-using NorsaTia.Application.Localization;
 using NorsaTia.Application.Workspaces.Events;
 using NorsaTia.Data;
 using NorsaTia.Entities;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Entities.Infrastructure;
 using NorsaTia.Infrastructure.Email;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Settings;
@@ -69,7 +68,7 @@ public class InviteUserToWorkspaceCommandHandler : IRequestHandler<InviteUserToW
             To = request.Email,
             Subject = "You have been invited to join a workspace",
             Body = mailBody
-        }, cancellationToken);
+        });
     }
 
     private static string GenerateInviteCode()

@@ -1,5 +1,4 @@
 using NorsaTia.Application.License.Validators;
-using EzGrid.License.Enums;
 using FluentValidation;
 using MediatR;
 using Microsoft.Extensions.Localization;

@@ -1,9 +1,6 @@
-using NorsaTia.Constants;
 using NorsaTia.Application.Admin.Llm.Queries;
 using NorsaTia.Application.Workspaces.Queries;
-using NorsaTia.Dtos;
 using NorsaTia.Entities;
-using NorsaTia.UseCases.Llm.Queries;
 using MediatR;
 
 namespace NorsaTia.Application.Admin.Llm.Queries;

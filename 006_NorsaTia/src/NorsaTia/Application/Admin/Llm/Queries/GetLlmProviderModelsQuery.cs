@@ -1,8 +1,5 @@
-using NorsaTia.Constants;
 using NorsaTia.Application.Admin.Llm.Queries;
 using NorsaTia.Application.Workspaces.Queries;
-using NorsaTia.UseCases.Llm.Queries;
-using NorsaTia.Dtos.Attributes;
 using NorsaTia.Entities;
 using NorsaTia.Services;
 using MediatR;

@@ -3,11 +3,9 @@ using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Models;
 using NorsaTia.Events;
-using NorsaTia.Identity.Permissions;
 using NorsaTia.Infrastructure.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using NorsaTia.Services;
-using NorsaTia.DataSource.Membership;
 using NorsaTia.Infrastructure.Extensions;
 
 namespace NorsaTia.Application.Workspaces.Commands.Handlers;

@@ -1,6 +1,5 @@
 using NorsaTia.Data;
 using NorsaTia.Entities;
-using NorsaTia.Identity.Permissions;
 using NorsaTia.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;

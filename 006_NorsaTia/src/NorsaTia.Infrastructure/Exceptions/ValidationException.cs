@@ -1,0 +1,8 @@
+namespace NorsaTia.Infrastructure.Exceptions;
+
+public class ValidationException : Exception
+{
+    public ValidationException(string message) : base(message)
+    {
+    }
+}

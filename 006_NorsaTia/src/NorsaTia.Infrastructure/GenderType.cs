@@ -1,0 +1,8 @@
+namespace NorsaTia.Infrastructure;
+
+public enum GenderType
+{
+    Unknown,
+    Male,
+    Female
+}
