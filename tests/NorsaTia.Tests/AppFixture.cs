@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
@@ -24,8 +27,17 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     public string ConnectionString => $"{PostgresServer};Database={_database}";
 
+    private Process? _llmServer;
+
+    /// <summary>
+    /// The LLM stand-in (stubs/LlmServer), started on a free loopback port.
+    /// </summary>
+    public string LlmEndpoint { get; private set; } = string.Empty;
+
     public async Task InitializeAsync()
     {
+        await StartLlmServerAsync();
+
         await using var conn = new NpgsqlConnection(PostgresServer + ";Database=postgres");
         await conn.OpenAsync();
         await new NpgsqlCommand($"CREATE DATABASE {_database}", conn).ExecuteNonQueryAsync();
@@ -36,6 +48,43 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         builder.UseSetting("ConnectionStrings:Default", ConnectionString);
         builder.UseSetting("MailSettings:PickupDirectory", Path.Combine(DataFolder, "mail"));
         builder.UseSetting("VirtualDisks:0:Path", Path.Combine(DataFolder, "upload"));
+        builder.UseSetting("LlmProviderSettings:Endpoint", LlmEndpoint + "/v1");
+    }
+
+    private async Task StartLlmServerAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        LlmEndpoint = $"http://127.0.0.1:{port}";
+
+        // tests/NorsaTia.Tests/bin/<configuration>/net10.0 -> stubs/LlmServer/bin/<configuration>/net10.0
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var dll = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "stubs", "LlmServer", "bin",
+            output.Parent.Name, output.Name, "LlmServer.dll");
+        _llmServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {LlmEndpoint}")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        _llmServer.BeginOutputReadLine();
+        _llmServer.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try
+            {
+                (await http.GetAsync(LlmEndpoint + "/v1/models")).EnsureSuccessStatusCode();
+                return;
+            }
+            catch (HttpRequestException)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        throw new InvalidOperationException("The LLM stand-in did not start: " + dll);
     }
 
     public async Task<HttpClient> LoginAsync(string account = AdminAccount, string password = AdminPassword)
@@ -56,6 +105,7 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
         await conn.OpenAsync();
         await new NpgsqlCommand($"DROP DATABASE IF EXISTS {_database} WITH (FORCE)", conn).ExecuteNonQueryAsync();
         if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
+        _llmServer?.Kill(true);
     }
 }
 
