@@ -39,7 +39,7 @@ public class UpdateUserHandler : IRequestHandler<UpdateUserCommand>, IRequestHan
         var workspaceIds = await dbContext.WorkspaceUsers.AsNoTracking().Where(w => w.UserId == request.UserId)
             .Select(w => w.WorkspaceId).ToArrayAsync();
 
-        foreach (var workspaceId in workspaceIds)
+        foreach (var workspaceId in workspaceIds.Append(string.Empty))
         {
             var cacheKey = $"AuthenticatedUserModel:{request.UserId}:{workspaceId}";
             cache.Remove(cacheKey);
@@ -60,7 +60,7 @@ public class UpdateUserHandler : IRequestHandler<UpdateUserCommand>, IRequestHan
         var workspaceIds = await dbContext.WorkspaceUsers.AsNoTracking().Where(w => w.UserId == request.UserId)
             .Select(w => w.WorkspaceId).ToArrayAsync();
 
-        foreach (var workspaceId in workspaceIds)
+        foreach (var workspaceId in workspaceIds.Append(string.Empty))
         {
             var cacheKey = $"AuthenticatedUserModel:{request.UserId}:{workspaceId}";
             cache.Remove(cacheKey);
