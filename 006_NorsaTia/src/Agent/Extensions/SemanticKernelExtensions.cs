@@ -11,8 +11,8 @@ public static class SemanticKernelExtensions
         switch (aiModelProvider)
         {
             case "azure_openai":
-                kernelBuilder.AddAzureOpenAIChatCompletion(modelOptions.Model!, modelOptions.Model!,
-                    modelOptions.Endpoint ?? throw new InvalidOperationException(), modelOptions.Key);
+                kernelBuilder.AddAzureOpenAIChatCompletion(modelOptions.Model!,
+                    modelOptions.Endpoint ?? throw new InvalidOperationException(), modelOptions.Key, modelId: modelOptions.Model!);
                 break;
             case "openai" or "dathor":
             {

@@ -42,6 +42,7 @@ public static class ServicesExtensions
         services.AddHttpContextAccessor();
         services.AddSingleton<IStringLocalizer, JsonStringLocalizer>();
         services.AddSingleton<IdGenerator>();
+        services.Configure<NorsaTia.Application.Admin.Llm.Commands.LlmSettings>(config.GetSection("LlmProviderSettings"));
         services.AddDbContext<ApplicationDbContext>(options => options
             .UseNpgsql(config.GetConnectionString("Default"), x => x.MigrationsHistoryTable("__ef_migrations_history"))
             .UseSnakeCaseNamingConvention());
@@ -53,6 +54,7 @@ public static class ServicesExtensions
                 options.JsonSerializerOptions.Encoder = SnakeCaseJsonOptions.Instance.Encoder;
                 options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
             });
+        services.Configure<Microsoft.AspNetCore.Mvc.MvcOptions>(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
         services.AddFluentValidationAutoValidation(c =>
             c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
         services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());

@@ -1,3 +1,4 @@
+using NorsaTia.Application.Admin.Llm.Commands;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Templates.Chat;
@@ -119,7 +120,7 @@ namespace NorsaTia.Templates.McpServer {
                 throw new PreconditionException("Plugin not found.");
             }
 
-            var llmSetting = context.RequestServices.GetRequiredService<IOptions<LlmProviderSettings>>();
+            var llmSetting = context.RequestServices.GetRequiredService<IOptions<LlmSettings>>();
 
             var modelOption = new AIModelOptions {
                 Model = app.appData.Settings.Model,

@@ -1,6 +1,7 @@
 using NorsaTia.Application.Admin.Llm.Queries;
 using NorsaTia.Entities;
 using NorsaTia.Extensions;
+using NorsaTia.SemanticKernel;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;

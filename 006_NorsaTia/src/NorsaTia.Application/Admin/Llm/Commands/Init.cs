@@ -103,7 +103,7 @@ public class InitLlmModelSettingsHandler : IRequestHandler<InitLlmModelSettingsC
 
     private async Task<List<LlmProviderModelInfo>> InitLlmModels(LlmSettings settings, LlmProviderInfo provider, CancellationToken cancellationToken)
     {
-        if (_context.LlmProviderModels.Any())
+        if (_context.LlmProviderModels.Any(x => x.IsDeleted == false))
             return _context.LlmProviderModels.Where(x => x.IsDeleted == false).ToList();
 
         var models = settings.Models?.Select(x => new LlmProviderModelInfo

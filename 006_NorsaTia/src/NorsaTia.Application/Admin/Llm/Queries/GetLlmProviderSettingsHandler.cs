@@ -75,7 +75,7 @@ public class GetLlmProviderSettingsHandler :
                 {
                     Model = model,
                     Key = provider.Key!,
-                    Provider = provider.Id,
+                    Provider = provider.Type,
                     Endpoint = provider.Endpoint,
                     OrgId = provider.OrgId,
                     MaxInputTokens = await GetMaxInputTokensAsync(model, provider.Id, request.Type == LlmConfigType.Llm_DefaultEmbeddingModel)
@@ -92,7 +92,7 @@ public class GetLlmProviderSettingsHandler :
         {
             Model = mo.ModelId,
             Key = providerInfo.Key!,
-            Provider = providerInfo.Id,
+            Provider = providerInfo.Type,
             Endpoint = providerInfo.Endpoint,
             OrgId = providerInfo.OrgId,
             MaxInputTokens = await GetMaxInputTokensAsync(mo.ModelId, providerInfo.Id, request.Type == LlmConfigType.Llm_DefaultEmbeddingModel)
@@ -173,7 +173,7 @@ public class GetLlmProviderSettingsHandler :
             {
                 Model = app.Settings?.Model ?? "gpt-4o-mini",
                 Key = provider.Key!,
-                Provider = provider.Id,
+                Provider = provider.Type,
                 Endpoint = provider.Endpoint,
                 OrgId = provider.OrgId,
                 MaxInputTokens = await GetMaxInputTokensAsync(model, provider.Id)
@@ -186,7 +186,7 @@ public class GetLlmProviderSettingsHandler :
             {
                 Model = app.Settings?.Model ?? "gpt-4o-mini",
                 Key = providerInfo.Key!,
-                Provider = providerInfo.Id,
+                Provider = providerInfo.Type,
                 Endpoint = providerInfo.Endpoint,
                 OrgId = providerInfo.OrgId,
                 MaxInputTokens = await GetMaxInputTokensAsync(app.Settings?.Model ?? "gpt-4o-mini", providerInfo.Id)

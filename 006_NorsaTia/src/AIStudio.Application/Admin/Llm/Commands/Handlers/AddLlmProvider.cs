@@ -26,6 +26,7 @@ public class AddLlmProviderHandler : IRequestHandler<AddLlmProviderCommand, stri
             Key = request.Key,
             Endpoint = request.Endpoint,
             OrgId = request.OrgId,
+            Description = request.Description,
             Type = request.Type,
             CreatedOn = DateTime.UtcNow,
             CreatedBy = request.CurrentUserId,

@@ -17,7 +17,7 @@ public class GetLlmProvidersQueryHandler
 {
     public async Task<IEnumerable<LlmProviderInfoModel>> Handle(GetLlmProvidersQuery request, CancellationToken cancellationToken)
     {
-        using var conn = context.Database.GetDbConnection();
+        var conn = context.Database.GetDbConnection();
         var result = await conn.DbSet<LlmProviderInfo>()
             .Query(request)
             .OrderBy(x => x.CreatedOn)
@@ -49,7 +49,7 @@ public class GetLlmProvidersQueryHandler
 
     public async Task<int> Handle(GetLlmProvidersCountQuery request, CancellationToken cancellationToken)
     {
-        using var conn = context.Database.GetDbConnection();
+        var conn = context.Database.GetDbConnection();
         return await conn.DbSet<LlmProviderInfo>().Query(request).CountAsync();
     }
 }

@@ -15,7 +15,7 @@ public class GetLlmProviderModelsQueryHandler
 {
     public async Task<IEnumerable<LlmProviderModelInfo>> Handle(GetLlmProviderModelsQuery request, CancellationToken cancellationToken)
     {
-        using var conn = context.Database.GetDbConnection();
+        var conn = context.Database.GetDbConnection();
         var result = await conn.DbSet<LlmProviderModelInfo>()
             .Query(request)
             .OrderBy(x => x.CreatedOn)
@@ -63,7 +63,7 @@ public class GetLlmProviderModelsQueryHandler
 
     public async Task<int> Handle(GetLlmProviderModelsCountQuery request, CancellationToken cancellationToken)
     {
-        using var conn = context.Database.GetDbConnection();
+        var conn = context.Database.GetDbConnection();
         return await conn.DbSet<LlmProviderModelInfo>().Query(request).CountAsync();
     }
 }
