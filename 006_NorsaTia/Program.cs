@@ -7,6 +7,7 @@ using NorsaTia.Security;
 using NorsaTia.Templates;
 using Serilog;
 using Serilog.Events;
+using Microsoft.Extensions.FileProviders;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -38,6 +39,7 @@ app.UseSerilogRequestLogging(options =>
     options.GetLevel = LogExtensions.GetLevel(LogEventLevel.Verbose, "/api/sse");
 });
 app.UseResponseCompression();
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(Directory.CreateDirectory("wwwroot").FullName) });
 app.UseSwagger();
 app.UseAuthentication();
 app.UseAuthorization();
