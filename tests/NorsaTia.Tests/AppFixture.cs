@@ -53,30 +53,38 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
 
     private async Task StartLlmServerAsync()
     {
+        (_llmServer, LlmEndpoint) = await StartStandInAsync("LlmServer", "/v1/models");
+    }
+
+    /// <summary>
+    /// Starts a stand-in program of stubs/ on a free loopback port; it is up once <paramref name="probe"/> answers.
+    /// </summary>
+    public static async Task<(Process, string)> StartStandInAsync(string name, string probe, string args = "")
+    {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        LlmEndpoint = $"http://127.0.0.1:{port}";
+        var endpoint = $"http://127.0.0.1:{port}";
 
-        // tests/NorsaTia.Tests/bin/<configuration>/net10.0 -> stubs/LlmServer/bin/<configuration>/net10.0
+        // tests/NorsaTia.Tests/bin/<configuration>/net10.0 -> stubs/<name>/bin/<configuration>/net10.0
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var dll = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "stubs", "LlmServer", "bin",
-            output.Parent.Name, output.Name, "LlmServer.dll");
-        _llmServer = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {LlmEndpoint}")
+        var dll = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "stubs", name, "bin",
+            output.Parent.Name, output.Name, name + ".dll");
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {endpoint} {args}")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true
         })!;
-        _llmServer.BeginOutputReadLine();
-        _llmServer.BeginErrorReadLine();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
             try
             {
-                (await http.GetAsync(LlmEndpoint + "/v1/models")).EnsureSuccessStatusCode();
-                return;
+                await http.GetAsync(endpoint + probe);
+                return (process, endpoint);
             }
             catch (HttpRequestException)
             {
@@ -84,7 +92,7 @@ public sealed class AppFixture : WebApplicationFactory<Program>, IAsyncLifetime
             }
         }
 
-        throw new InvalidOperationException("The LLM stand-in did not start: " + dll);
+        throw new InvalidOperationException($"The {name} stand-in did not start: " + dll);
     }
 
     public async Task<HttpClient> LoginAsync(string account = AdminAccount, string password = AdminPassword)
