@@ -64,7 +64,6 @@ public static class ServicesExtensions
                 options.JsonSerializerOptions.Encoder = SnakeCaseJsonOptions.Instance.Encoder;
                 options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
             });
-        services.Configure<Microsoft.AspNetCore.Mvc.MvcOptions>(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
         services.AddFluentValidationAutoValidation(c =>
             c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
         services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());
