@@ -21,10 +21,10 @@ public abstract class RequestCurrentUser
     public string CurrentWorkspaceId { get; set; } = string.Empty;
 
     [JsonIgnore, BindNever, SwaggerExclude]
-    public string CurrentExternalUserId => User.GetExternalUserId() ?? string.Empty;
+    public string? CurrentExternalUserId => User.GetExternalUserId();
 
     [JsonIgnore, BindNever, SwaggerExclude]
-    public string CurrentThirdPartyAppName => User.GetThirdPartyAppName() ?? string.Empty;
+    public string? CurrentThirdPartyAppName => User.GetThirdPartyAppName();
 
     public void SetCurrentUser(ClaimsPrincipal? user)
     {

@@ -98,7 +98,7 @@ public partial class AIChat
             var pluginIds = pluginSettings.Plugins.Where(w => w.IsEnabled).Select(x => x.Id).ToArray();
             var db = this.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var loggerFactory = this.ServiceProvider.GetService<ILoggerFactory>();
-            var plugins = db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id) && x.Status == AgentPluginStatus.Enabled).ToArray();
+            var plugins = db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id) && x.Status == AgentPluginStatus.Published).ToArray();
 
             foreach (var p in plugins)
             {

@@ -137,7 +137,7 @@ namespace NorsaTia.Templates.McpServer {
                 .ToDictionary(group => group.Key, group => group.Last().Value)
                 .AsReadOnly();
 
-            var chat = new AIChat(app.appData.Settings.Provider, modelOption, context.RequestServices,
+            var chat = new AIChat(llmSetting.Value.Provider, modelOption, context.RequestServices,
                 plugins: null, skills: null, variables: allSecrets);
             var loggerFactory = context.RequestServices.GetRequiredService<ILoggerFactory>();
 

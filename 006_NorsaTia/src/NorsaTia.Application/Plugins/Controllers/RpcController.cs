@@ -120,7 +120,7 @@ namespace NorsaTia.Application.Plugins.Controllers
                 .ToDictionary(group => group.Key, group => group.Last().Value).AsReadOnly();
             var envData = app.PluginSettings?.Plugins?.FirstOrDefault(w => w.Id == p.Id)?.EnvData ?? new Dictionary<string, object>();
             AIChat.FillEnvDataDefaultValues(p, envData);
-            var chat = new AIChat(app.Settings.Provider, llmProvider, serviceProvider, credentials: credentials);
+            var chat = new AIChat(llmProvider.Provider, llmProvider, serviceProvider, credentials: credentials);
 
             var logger = serviceProvider.GetService<ILoggerFactory>();
             var plugin = p.Body.Parse(chat.Kernel, logger, envData, options =>

@@ -138,8 +138,8 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId,
             [FromRoute(Name = "message_id")] string messageId,
-            [FromQuery(Name = "voice")] string voice,
-            [FromQuery(Name = "format")] string format,
+            [FromQuery(Name = "voice")] string? voice,
+            [FromQuery(Name = "format")] string? format,
             [FromQuery(Name = "speed")] float? speed
             )
         {
@@ -294,7 +294,7 @@ namespace NorsaTia.Templates.Chat;
                 {
                     chunkCount++;
                     // 统计token数量 (只统计实际的内容生成，不统计完成信号等)
-                    if (chunk.Type == StreamMessageType.Content && chunk.Content != null)
+                    if (chunk.Type == StreamMessageType.Message && chunk.Content != null)
                     {
                         // 简单估计token数，实际应用中可使用更准确的分词器
                         tokenCount += chunk.Content.GetTokenCount("gpt-3.5-turbo");

@@ -61,7 +61,7 @@ public class CreateConversationCommandHandler : IRequestHandler<CreateConversati
             if (app is null)
                 throw new PreconditionException(_t["app not found"]);
 
-            if (request.Scene == ConversationScene.Normal)
+            if (request.Scene == ConversationScene.Chat)
                 conversation.EnableUploadImage = app.EnableUploadImage;
 
             // init

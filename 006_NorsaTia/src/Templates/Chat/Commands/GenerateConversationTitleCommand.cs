@@ -92,7 +92,7 @@ public class GenerateConversationTitleCommandHandler : IRequestHandler<GenerateC
                 PresencePenalty = 0.6,
             };
         }
-        var aiChat = new AIChat(app.Settings.Provider, options,_serviceProvider);
+        var aiChat = new AIChat(options.Provider, options,_serviceProvider);
         var title = await aiChat.GetResultAsync(history,openAIPromptExecutionSettings,cancellationToken);
         title = title?.Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\"", string.Empty).Trim();
         if (title.IsNotNullAndWhiteSpace())

@@ -10,11 +10,8 @@ using NorsaTia.Entities;
 using NorsaTia.Repositories;
 using NorsaTia.Services;
 using NorsaTia.Models;
-using NorsaTia.Infrastructure.Models;
 using NorsaTia.Infrastructure;
 using NorsaTia.Data;
-using NorsaTia.Memory.Abstractions;
-using NorsaTia.Memory;
 using NorsaTia.Templates.Chat.Entities;
 using NorsaTia.Templates.Chat.Models;
 

@@ -57,7 +57,7 @@ public class GenerateMessagePipeline(IServiceProvider serviceProvider)
             };
         }
 
-        var aiChat = new AIChat(settings.Provider, modelOptions, sp, context.Command.RequestId, channel, context.Secrets);
+        var aiChat = new AIChat(modelOptions.Provider, modelOptions, sp, context.Command.RequestId, channel, context.Secrets);
 
         await channel.Writer.WriteAsync(new StreamMessageModel(StreamMessageType.Action, "正在思考 ..."));
 

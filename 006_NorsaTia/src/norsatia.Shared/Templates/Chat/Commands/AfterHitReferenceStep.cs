@@ -4,7 +4,6 @@ using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Extensions;
 using NorsaTia.Infrastructure.Pipelines;
 using NorsaTia.Infrastructure.Services;
-using NorsaTia.Pipelines;
 using NorsaTia.Templates.Chat.Models;
 
 namespace NorsaTia.Templates.Chat.Commands;
@@ -33,7 +32,7 @@ public class AfterHitReferenceStep : IPipelineStep<GenerateStreamMessageContext>
                         "stop"));
 
                     break;
-                case ActionAfterHitReference.Chat:
+                case ActionAfterHitReference.SummarizeWithReference:
                     var promptTemplate = contextSettings.UserPromptTemplate;
 
                     if (promptTemplate.IsNullOrWhiteSpace())

@@ -4,7 +4,6 @@ using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Extensions;
 using NorsaTia.Infrastructure.Pipelines;
 using NorsaTia.Infrastructure.Services;
-using NorsaTia.Pipelines;
 using NorsaTia.Templates.Chat.Models;
 
 namespace NorsaTia.Templates.Chat.Commands;
@@ -28,7 +27,7 @@ public class AfterMissReferenceStep(IStringLocalizer localizer) : IPipelineStep<
                         noReferenceMessage!,
                         "stop"));
                     break;
-                case ActionAfterMissReference.Chat:
+                case ActionAfterMissReference.AskAI:
                     context.Prompt = context.Command.Content;
                     await next();
                     break;

@@ -5,7 +5,6 @@ using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Extensions;
 using NorsaTia.Infrastructure.Services;
 using NorsaTia.Models;
-using NorsaTia.Pipelines;
 using NorsaTia.Services;
 using NorsaTia.Templates.Chat.Entities;
 using DefaultIdType = System.String;
