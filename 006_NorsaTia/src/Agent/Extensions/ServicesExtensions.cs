@@ -28,6 +28,8 @@ using MediatR;
 using MediatR.Pipeline;
 using FluentScheduler;
 using Proto;
+using Proto.DependencyInjection;
+using NorsaTia.Application.Memory.Services;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol.Server;
 
@@ -57,6 +59,12 @@ public static class ServicesExtensions
             c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
         services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());
         services.AddMediatorServices();
+
+        services.AddScoped<IMemoryService, DefaultMemoryService>();
+        services.AddSingleton(sp => new ActorSystem().WithServiceProvider(sp));
+        services.AddTransient<DefaultActor>();
+        services.AddSingleton(sp => sp.GetRequiredService<ActorSystem>().Root.Spawn(
+            sp.GetRequiredService<ActorSystem>().DI().PropsFor<DefaultActor>()));
 
         services.AddEndpointsApiExplorer();
         services.AddSwaggerGen(c => c.SchemaFilter<SwaggerExcludeSchemaFilter>());

@@ -35,8 +35,9 @@ public class DefaultActor : IActor
 
     private async Task UpsertMemoryContentAsync(ProcessMemoryContentMessage msg, CancellationToken cancellationToken = default)
     {
-        var db = _serviceProvider.GetRequiredService<ApplicationDbContext>();
-        var memoryService = _serviceProvider.GetRequiredService<IMemoryService>();
+        using var scope = _serviceProvider.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var memoryService = scope.ServiceProvider.GetRequiredService<IMemoryService>();
         var sse = _serviceProvider.GetRequiredService<ISSEService>();
         var logger = _serviceProvider.GetRequiredService<ILogger<DefaultActor>>();
 

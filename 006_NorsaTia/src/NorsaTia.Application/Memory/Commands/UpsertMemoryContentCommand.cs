@@ -14,7 +14,7 @@ namespace NorsaTia.Application.Memory.Commands;
 
 public class UpsertMemoryContentCommandDto : RequestCurrentUser
 {
-    public string Id { get; set; }
+    public string? Id { get; set; }
     public string Content { get; set; }
     public MemoryContentType ContentType { get; set; }
     public string Title { get; set; }

@@ -53,7 +53,7 @@ namespace NorsaTia.Application.Memory.Services
             }
             else if (llmProviderChatSettings.Provider == "azure_openai")
             {
-                kernelBuilder.AddAzureOpenAIChatCompletion(llmProviderChatSettings.OrgId ?? string.Empty, llmProviderChatSettings.Endpoint ?? string.Empty, llmProviderChatSettings.Key, deploymentName: llmProviderChatSettings.Model);
+                kernelBuilder.AddAzureOpenAIChatCompletion(llmProviderChatSettings.Model, llmProviderChatSettings.Endpoint ?? string.Empty, llmProviderChatSettings.Key);
             }
             else if (llmProviderChatSettings.Provider == "ollama")
             {
@@ -79,7 +79,7 @@ namespace NorsaTia.Application.Memory.Services
             }
             else if (llmProviderEmbeddingSettings.Provider == "azure_openai")
             {
-                kernelBuilder.AddAzureOpenAIEmbeddingGenerator(llmProviderEmbeddingSettings.OrgId ?? string.Empty, llmProviderEmbeddingSettings.Endpoint ?? string.Empty, llmProviderEmbeddingSettings.Key, deploymentName: llmProviderEmbeddingSettings.Model);
+                kernelBuilder.AddAzureOpenAIEmbeddingGenerator(llmProviderEmbeddingSettings.Model, llmProviderEmbeddingSettings.Endpoint ?? string.Empty, llmProviderEmbeddingSettings.Key);
             }
             else if (llmProviderEmbeddingSettings.Provider == "ollama")
             {
