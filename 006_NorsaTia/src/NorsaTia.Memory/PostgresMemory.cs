@@ -30,9 +30,9 @@ internal class PostgresMemory(string connectionString)
             """, cancellationToken);
         await ExecuteAsync(conn, $"DELETE FROM {Table(index)} WHERE tags @> @tags", cancellationToken,
             new NpgsqlParameter("tags", new[] { DocumentTag(documentId) }));
+        var payload = JsonSerializer.Serialize(new { file = sourceName });
         foreach (var (partition, embedding) in records)
         {
-            var payload = JsonSerializer.Serialize(new { file = sourceName, last_update = DateTimeOffset.UtcNow });
             await ExecuteAsync(conn, $"""
                 INSERT INTO {Table(index)} (id, embedding, tags, content, payload)
                 VALUES (@id, @embedding, @tags, @content, @payload::jsonb)
