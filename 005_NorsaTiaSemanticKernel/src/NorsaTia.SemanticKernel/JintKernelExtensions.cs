@@ -11,8 +11,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using NorsaTia.SemanticKernel.DocParser;
 using NorsaTia.SemanticKernel.JintHelper;
-using Esprima;
-using Esprima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Object;
@@ -60,7 +58,14 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
         return $"const env = {envDataStr}\n\n\n" + jscode + " \n\n\n" + exportCode + "\n\n";
     }
 
-    public static KernelFunction[] Parse(string jscode, Kernel kernel = null,
+    public static KernelFunction[] Parse(this string jscode, Kernel kernel, ILoggerFactory loggerFactory,
+        Dictionary<string, object> envData, Action<Options> jintOptions = null, Action<Engine> engineSetup = null,
+        IReadOnlyDictionary<string, string> secrets = null, Action<Engine> customizeEngine = null,
+        IReadOnlyDictionary<string, string> credentials = null, IReadOnlyDictionary<string, string> variables = null) =>
+        Parse(jscode, kernel, loggerFactory, envData, jintOptions, engineSetup + customizeEngine,
+            secretsData: secrets ?? credentials ?? variables);
+
+    public static KernelFunction[] Parse(this string jscode, Kernel kernel = null,
         ILoggerFactory loggerFactory = null, Dictionary<string, object> envData = null,
         Action<Options> jintInitOptionsAction = null, Action<Engine> jintInitLogicAction = null,
         HttpClient httpClient = null, Dictionary<string, string> httpOption = null,

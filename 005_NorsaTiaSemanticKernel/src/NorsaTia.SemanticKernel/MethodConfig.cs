@@ -14,9 +14,9 @@ internal record MethodConfig
     public HttpClient HttpClient { get; set; }
     public Dictionary<string, string> HttpOption { get; set; }
     public bool IsModuleFileBased { get; set; }
-    public HashSet<(string Key, string Module)> ModuleListTextBased { get; set; }
+    public HashSet<(string Name, string Code)> ModuleListTextBased { get; set; }
     public bool IsIncludeImportDeclaration { get; set; }
-    public HashSet<(string Key, string Module)> ImportModuleList { get; set; }
+    public HashSet<(string ModuleName, string ModulePath)> ImportModuleList { get; set; }
     public required Dictionary<string, object> EnvData { get; set; }
     public MethodConfig()
     {

@@ -4,6 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using NorsaTia.Actors;
 using NorsaTia.Data;
+using NorsaTia.Entities;
+using NorsaTia.Models;
 using NorsaTia.Infrastructure.Attributes;
 using NorsaTia.Jobs;
 using NorsaTia.Services;
@@ -38,6 +40,11 @@ public static class ServicesExtensions
     public static IServiceCollection AddServices(this IServiceCollection services, IConfiguration config)
     {
         DefaultTypeMap.MatchNamesWithUnderscores = true;
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AiAppSettings>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AppContextSettings>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AppPluginSettings>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<JsonDocument>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AgentPluginFunctionModel>());
 
         services.AddHttpContextAccessor();
         services.AddSingleton<IStringLocalizer, JsonStringLocalizer>();

@@ -2,7 +2,7 @@ using Yaml2JsonNode;
 using YamlDotNet.RepresentationModel;
 using System.Text.Json.Nodes;
 using Json.Schema;
-using NorsaTia.Infrastructure;
+using NorsaTia.Infrastructure.Extensions;
 
 #pragma warning disable CS0618 // 类型或成员已过时
 

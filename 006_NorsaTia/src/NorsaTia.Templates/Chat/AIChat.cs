@@ -83,6 +83,11 @@ public partial class AIChat
         this.Kernel.AllowFunctionTermination();
     }
 
+    public AIChat(string aiModelProvider, AIModelOptions modelOptions, IServiceProvider serviceProvider, IReadOnlyDictionary<string, string>? credentials)
+        : this(aiModelProvider, modelOptions, serviceProvider, secrets: credentials)
+    {
+    }
+
 
     public async Task<string?> GetResultAsync(ChatHistory history, PromptExecutionSettings settings, CancellationToken cancellationToken = default)
     {
@@ -98,7 +103,7 @@ public partial class AIChat
             var pluginIds = pluginSettings.Plugins.Where(w => w.IsEnabled).Select(x => x.Id).ToArray();
             var db = this.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var loggerFactory = this.ServiceProvider.GetService<ILoggerFactory>();
-            var plugins = db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id) && x.Status == AgentPluginStatus.Enabled).ToArray();
+            var plugins = db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id) && x.Status == AgentPluginStatus.Published).ToArray();
 
             foreach (var p in plugins)
             {

@@ -15,6 +15,7 @@ using System.Net.Http;
 using Jint.Native.Object;
 using Microsoft.Extensions.Http;
 using System.Collections;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace NorsaTia.SemanticKernel.JintHelper
 {

@@ -47,7 +47,6 @@ public class CreatePluginCommandHandler : IRequestHandler<CreatePluginCommand, G
                     }
                     break;
                 case AgentPluginType.Native:
-                case AgentPluginType.Builtin:
                 default:
                     throw new ArgumentOutOfRangeException();
             }

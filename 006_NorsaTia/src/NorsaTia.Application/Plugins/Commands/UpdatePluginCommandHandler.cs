@@ -48,7 +48,6 @@ public class UpdatePluginCommandHandler : IRequestHandler<UpdatePluginCommand>
                     }
                     break;
                 case AgentPluginType.Native:
-                case AgentPluginType.Builtin:
                 default:
                     throw new ArgumentOutOfRangeException();
             }

@@ -13,12 +13,12 @@ public class PluginsController : ApiController
     [HttpGet("/api/plugins")]
     [ProducesResponseType(typeof(List<PluginModel>), 200)]
     public async Task<IActionResult> GetPlugins([FromQuery] AgentPluginLevel? level,
-        [FromQuery] AgentPluginStatus? status, [FromQuery] AgentPluginType? type, [FromQuery] string keyword,
+        [FromQuery] AgentPluginStatus? status, [FromQuery] AgentPluginType? type, [FromQuery] string? keyword,
         [FromServices] ApplicationDbContext db)
     {
         var query = db.AgentPlugins
             .AsNoTracking()
-            .Where(w => w.WorkspaceId == CurrentWorkspaceId || w.Level == AgentPluginLevel.Universal);
+            .Where(w => w.WorkspaceId == CurrentWorkspaceId || w.Level == AgentPluginLevel.Global);
 
         if (level.HasValue)
         {
@@ -50,7 +50,7 @@ public class PluginsController : ApiController
     public async Task<IActionResult> GetPlugin(Guid id, [FromServices] ApplicationDbContext db)
     {
         var plugin = await db.AgentPlugins.FindAsync(id);
-        if (plugin is null || (plugin.WorkspaceId != CurrentWorkspaceId && plugin.Level != AgentPluginLevel.Universal))
+        if (plugin is null || (plugin.WorkspaceId != CurrentWorkspaceId && plugin.Level != AgentPluginLevel.Global))
         {
             return NotFound();
         }
@@ -63,7 +63,7 @@ public class PluginsController : ApiController
     public async Task<IActionResult> GetPluginDetail(Guid id, [FromServices] ApplicationDbContext db)
     {
         var plugin = await db.AgentPlugins.FindAsync(id);
-        if (plugin is null || (plugin.WorkspaceId != CurrentWorkspaceId && plugin.Level != AgentPluginLevel.Universal))
+        if (plugin is null || (plugin.WorkspaceId != CurrentWorkspaceId && plugin.Level != AgentPluginLevel.Global))
         {
             return NotFound();
         }

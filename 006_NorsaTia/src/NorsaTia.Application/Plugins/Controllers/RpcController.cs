@@ -5,6 +5,7 @@ using NorsaTia.Models;
 using NorsaTia.SemanticKernel;
 using NorsaTia.Templates.Chat;
 using Dapper;
+using Jint;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -29,7 +30,7 @@ namespace NorsaTia.Application.Plugins.Controllers
                 type = AgentPluginType.JavaScript
             });
 
-            var apps = await db.Apps.Where(a => a.WorkspaceId == CurrentWorkspaceId && a.Status == NorsaTiaApplicationStatus.Published && a.IsDeleted == false && a.IsDisabled == false).ToListAsync();
+            var apps = await db.Apps.Where(a => a.WorkspaceId == CurrentWorkspaceId && a.Status == AppStatus.Published && a.IsDeleted == false && a.IsDisabled == false).ToListAsync();
             var result = new List<PluginFunctionApiModel>();
             foreach (var app in apps)
             {
