@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
@@ -70,7 +69,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task A_javascript_plugin_is_created_listed_read_and_deleted()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var codeName = NewCodeName();
 
         var id = await CreatePluginAsync(client, codeName, 1, MathPlugin);
@@ -87,7 +86,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task The_detail_shows_the_functions_read_from_the_jsdoc()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var id = await CreatePluginAsync(client, NewCodeName(), 1, MathPlugin);
 
         var functions = (await client.GetFromJsonAsync<JsonElement>($"/api/plugins/{id}/detail"))
@@ -114,7 +113,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Publishing_checks_the_code_and_sends_a_syntax_error_to_the_debug_session()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var codeName = NewCodeName();
         var id = await CreatePluginAsync(client, codeName, 1, MathPlugin);
 
@@ -149,7 +148,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Publishing_refuses_code_without_a_commented_function_and_a_taken_code_name()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var codeName = NewCodeName();
         await CreatePluginAsync(client, codeName, 1, MathPlugin);
 
@@ -169,7 +168,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task An_openapi_plugin_gets_one_function_per_operation()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var id = await CreatePluginAsync(client, NewCodeName(), 4, WeatherDocument.Replace("{SERVER}", "http://127.0.0.1:1"));
 
         var function = (await client.GetFromJsonAsync<JsonElement>($"/api/plugins/{id}/detail"))
@@ -186,7 +185,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task An_openapi_function_called_through_the_kernel_makes_its_http_request()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         using var server = new LoopbackServer(r => $"{{\"path\":\"{r.Url!.AbsolutePath}\",\"query\":\"{r.Url.Query}\",\"key\":\"{r.Headers["x-key"]}\"}}");
         var id = await CreatePluginAsync(client, NewCodeName(), 4, WeatherDocument.Replace("{SERVER}", server.Url));
         var body = (await client.GetFromJsonAsync<JsonElement>($"/api/plugins/{id}/detail")).GetProperty("body").GetString()!;
@@ -205,7 +204,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task The_prompt_yaml_schema_is_served()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
 
         var schema = await client.GetFromJsonAsync<JsonElement>("/api/plugins-schemas/prompt-yaml");
 
@@ -217,7 +216,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Rpc_lists_the_api_functions_of_an_app_and_refuses_an_unknown_one()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var codeName = NewCodeName();
         var appId = await CreateAppAsync(client, await CreatePluginAsync(client, codeName, 1, MathPlugin));
 
@@ -237,7 +236,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Rpc_runs_the_function_on_the_json_body()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var codeName = NewCodeName();
         var appId = await CreateAppAsync(client, await CreatePluginAsync(client, codeName, 1, MathPlugin));
 
@@ -249,7 +248,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Rpc_functions_can_call_fetch_handlebars_and_the_kernel()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         using var server = new LoopbackServer(r => $"{{\"msg\":\"hello {r.Headers["x-who"]}\"}}");
         var codeName = NewCodeName();
         var appId = await CreateAppAsync(client, await CreatePluginAsync(client, codeName, 1, """
@@ -303,7 +302,7 @@ public class PluginTests(AppFixture app)
     [Fact]
     public async Task Rpc_functions_can_use_their_import_declarations()
     {
-        var client = await WorkspaceClientAsync();
+        var client = await app.LoginToWorkspaceAsync();
         var module = $"lib{Guid.NewGuid():N}";
         var file = Path.Combine(AppContext.BaseDirectory, "js", module + ".js");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
@@ -333,16 +332,6 @@ public class PluginTests(AppFixture app)
     }
 
     private static string NewCodeName() => "p" + Guid.NewGuid().ToString("N")[..12];
-
-    private async Task<HttpClient> WorkspaceClientAsync()
-    {
-        var client = await app.LoginAsync();
-        var workspaces = await client.GetFromJsonAsync<JsonElement>("/api/identity/profile/workspaces");
-        var workspaceId = workspaces.EnumerateArray().First(w => w.GetProperty("name").GetString() == "Default workspace").GetProperty("id").GetString();
-        var token = await client.GetFromJsonAsync<JsonElement>($"/api/tokens/workspaces/{workspaceId}");
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.GetProperty("token").GetString());
-        return client;
-    }
 
     private static async Task<string> CreatePluginAsync(HttpClient client, string codeName, int type, string body)
     {
