@@ -46,6 +46,7 @@ public static class ServicesExtensions
         SqlMapper.AddTypeHandler(new JsonTypeHandler<AppContextSettings>());
         SqlMapper.AddTypeHandler(new JsonTypeHandler<AppPluginSettings>());
         SqlMapper.AddTypeHandler(new JsonTypeHandler<JsonDocument>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AgentPluginFunctionModel>());
 
         services.AddHttpContextAccessor();
         services.AddSingleton<IStringLocalizer, JsonStringLocalizer>();
