@@ -54,7 +54,10 @@ public static class ServicesExtensions
                 options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
             });
         services.AddFluentValidationAutoValidation(c =>
-            c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
+        {
+            c.DisableBuiltInModelValidation = true;
+            c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>();
+        });
         services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());
         services.AddMediatorServices();
 

@@ -6,6 +6,7 @@ using NorsaTia.Data;
 using NorsaTia.Infrastructure.Identity;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Attributes;
 
 namespace NorsaTia.Application.Admin;
 
@@ -69,7 +70,7 @@ public class AdminWorkspaceController : AdminController
 
 	[HttpPut("workspaces/{id}")]
 	[ProducesResponseType(typeof(Workspace), StatusCodes.Status200OK)]
-	public async Task<IActionResult> UpdateWorkspace([FromRoute] string id, [FromBody] UpdateWorkspaceCommand command)
+	public async Task<IActionResult> UpdateWorkspace([FromRoute] string id, [FromBody, AutoValidateNever] UpdateWorkspaceCommand command)
 	{
 		command.Id = id;
 		await Sender.Send(command);

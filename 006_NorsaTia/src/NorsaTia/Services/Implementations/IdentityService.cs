@@ -103,7 +103,7 @@ public class IdentityService : IIdentityService, ITransientService
                 if (workspaceUserInfo.Roles.Length > 0)
                 {
                     var roles = _db.WorkspaceRoles
-                        .Where(w => workspaceUserInfo.Roles.Contains(w.Key))
+                        .Where(w => w.WorkspaceId == workspaceId && workspaceUserInfo.Roles.Contains(w.Key))
                         .ToArray();
                     var rolePerms = roles.SelectMany(r => r.Permissions).Distinct().ToArray();
 

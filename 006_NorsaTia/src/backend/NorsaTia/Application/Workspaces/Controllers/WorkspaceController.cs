@@ -7,6 +7,7 @@ using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Identity;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Attributes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using NorsaTia.Services;
@@ -78,7 +79,7 @@ public class WorkspaceController : ApiController
 
     [HttpPut("/api/workspaces/{workspace_id}")]
     [ApiPermission("norsatia.workspaces.{workspace}.admin.*")]
-    public async Task<IActionResult> UpdateWorkspace([FromRoute(Name = "workspace_id")] string workspaceId, [FromServices] ApplicationDbContext db, [FromBody] UpdateWorkspaceCommand cmd)
+    public async Task<IActionResult> UpdateWorkspace([FromRoute(Name = "workspace_id")] string workspaceId, [FromServices] ApplicationDbContext db, [FromBody, AutoValidateNever] UpdateWorkspaceCommand cmd)
     {
         var workspace = await db.Workspaces.FindAsync(workspaceId);
         if (workspace == null || workspace.IsDeleted || workspace.IsDisabled)
@@ -141,7 +142,7 @@ public class WorkspaceController : ApiController
     [HttpPost("/api/workspaces/{workspace_id}/roles")]
     [ProducesResponseType(typeof(WorkspaceRole), 201)]
     [ApiPermission("norsatia.workspaces.{workspace}.admin.users.*")]
-    public async Task<IActionResult> CreateWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromBody] CreateWorkspaceRoleCommand cmd, [FromServices] ApplicationDbContext db)
+    public async Task<IActionResult> CreateWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromBody, AutoValidateNever] CreateWorkspaceRoleCommand cmd, [FromServices] ApplicationDbContext db)
     {
         var workspace = await db.Workspaces.FindAsync(workspaceId);
         if (workspace == null || workspace.IsDeleted || workspace.IsDisabled)
@@ -183,7 +184,7 @@ public class WorkspaceController : ApiController
     [HttpPut("/api/workspaces/{workspace_id}/roles/{role_key}")]
     [ProducesResponseType(typeof(WorkspaceRole), 200)]
     [ApiPermission("norsatia.workspaces.{workspace}.admin.users.*")]
-    public async Task<IActionResult> UpdateWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromRoute(Name = "role_key")] string roleKey, [FromBody] UpdateWorkspaceRoleCommand cmd, [FromServices] ApplicationDbContext db)
+    public async Task<IActionResult> UpdateWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromRoute(Name = "role_key")] string roleKey, [FromBody, AutoValidateNever] UpdateWorkspaceRoleCommand cmd, [FromServices] ApplicationDbContext db)
     {
         var workspace = await db.Workspaces.FindAsync(workspaceId);
 
@@ -250,7 +251,7 @@ public class WorkspaceController : ApiController
     public async Task<IActionResult> AddWorkspaceRoleMember(
         [FromRoute(Name = "workspace_id")] string workspaceId,
         [FromRoute(Name = "role_key")] string roleKey,
-        [FromBody] AddWorkspaceRoleMemberCommand cmd,
+        [FromBody, AutoValidateNever] AddWorkspaceRoleMemberCommand cmd,
         [FromServices] ApplicationDbContext db
     )
     {
