@@ -7,6 +7,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using StackExchange.Redis;
 using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace NorsaTia;
 
@@ -44,7 +46,14 @@ public static partial class DependencyInjection
         if (!string.IsNullOrWhiteSpace(rabbitConnStr))
         {
             services.AddSingleton<IEventBus, RabbitMQEventBus>();
-            services.AddEasyNetQ(rabbitConnStr);
+            // EventConsumeErrorEvent carries the Exception: System.Text.Json can't write its TargetSite (a MethodBase), so it is left out.
+            services.AddEasyNetQ(rabbitConnStr).UseSystemTextJsonV2(new JsonSerializerOptions
+            {
+                TypeInfoResolver = new DefaultJsonTypeInfoResolver
+                {
+                    Modifiers = { info => info.Properties.Where(p => p.PropertyType == typeof(MethodBase)).ToList().ForEach(p => info.Properties.Remove(p)) }
+                }
+            });
             services.AddHostedService<RabbitWorkerService>();
         }
         else if (!string.IsNullOrWhiteSpace(redisConnStr))

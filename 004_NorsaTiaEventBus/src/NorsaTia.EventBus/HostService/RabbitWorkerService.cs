@@ -23,12 +23,10 @@ public class RabbitWorkerService : IHostedService
 
     public Task StartAsync(CancellationToken cancellationToken = default)
     {
-        RegisterEventConsumers(cancellationToken);
-
-        return Task.CompletedTask;
+        return RegisterEventConsumers(cancellationToken);
     }
 
-    private void RegisterEventConsumers(CancellationToken cancellationToken)
+    private Task RegisterEventConsumers(CancellationToken cancellationToken)
     {
         var subscriber = new AutoSubscriber(_bus, _provider, AppDomain.CurrentDomain.FriendlyName)
         {
@@ -41,7 +39,7 @@ public class RabbitWorkerService : IHostedService
         subscriber.AutoSubscriberMessageDispatcher = new RabbitMessageDispatcher(_provider);
         _logger.LogInformation("rabbit register: {app}", AppDomain.CurrentDomain.FriendlyName);
 
-        subscriber.SubscribeAsync(_assemblies.Assemblies, cancellationToken);
+        return subscriber.SubscribeAsync(_assemblies.Assemblies, cancellationToken);
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
