@@ -77,26 +77,17 @@ internal sealed class ServerSentEventsMiddleware<TServerSentEventsService>
         _options.OnPrepareAccept?.Invoke(response);
         context.Features.Get<IHttpResponseBodyFeature>()?.DisableBuffering();
 
-        try
-        {
-            if (serviceOptions.ReconnectInterval is uint reconnectInterval)
-            {
-                await response.Body.WriteAsync(Encoding.UTF8.GetBytes($"retry: {reconnectInterval}\n\n"), connection.Token);
-            }
-
-            // Sends the headers now, so the browser sees the stream open before the first event.
-            await response.Body.FlushAsync(connection.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            return;
-        }
-
         var client = new ServerSentEventsClient(context.User, response, connection.Token);
         service.AddClient(client);
         try
         {
             serviceOptions.OnClientConnected?.Invoke(service, new ServerSentEventsClientConnectedArgs(context.Request, client));
+
+            // Sends the headers (and the retry interval) now, so the browser sees the stream open before the first event;
+            // the client is already registered and in its groups, so what is sent from then on reaches it.
+            await client.SendAsync(serviceOptions.ReconnectInterval is uint reconnectInterval
+                ? Encoding.UTF8.GetBytes($"retry: {reconnectInterval}\n\n")
+                : []);
 
             try
             {
