@@ -30,6 +30,8 @@ using MediatR;
 using MediatR.Pipeline;
 using FluentScheduler;
 using Proto;
+using Proto.DependencyInjection;
+using NorsaTia.Application.Memory.Services;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol.Server;
 
@@ -44,6 +46,7 @@ public static class ServicesExtensions
         SqlMapper.AddTypeHandler(new JsonTypeHandler<AppContextSettings>());
         SqlMapper.AddTypeHandler(new JsonTypeHandler<AppPluginSettings>());
         SqlMapper.AddTypeHandler(new JsonTypeHandler<JsonDocument>());
+        SqlMapper.AddTypeHandler(new JsonTypeHandler<AgentPluginFunctionModel>());
 
         services.AddHttpContextAccessor();
         services.AddSingleton<IStringLocalizer, JsonStringLocalizer>();
@@ -65,9 +68,18 @@ public static class ServicesExtensions
                 options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
             });
         services.AddFluentValidationAutoValidation(c =>
-            c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>());
+        {
+            c.DisableBuiltInModelValidation = true;
+            c.OverrideDefaultResultFactoryWith<FluentValidationAutoValidationResultFactory>();
+        });
         services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly());
         services.AddMediatorServices();
+
+        services.AddScoped<IMemoryService, DefaultMemoryService>();
+        services.AddSingleton(sp => new ActorSystem().WithServiceProvider(sp));
+        services.AddTransient<DefaultActor>();
+        services.AddSingleton(sp => sp.GetRequiredService<ActorSystem>().Root.Spawn(
+            sp.GetRequiredService<ActorSystem>().DI().PropsFor<DefaultActor>()));
 
         services.AddEndpointsApiExplorer();
         services.AddSwaggerGen(c => c.SchemaFilter<SwaggerExcludeSchemaFilter>());

@@ -83,6 +83,11 @@ public partial class AIChat
         this.Kernel.AllowFunctionTermination();
     }
 
+    public AIChat(string aiModelProvider, AIModelOptions modelOptions, IServiceProvider serviceProvider, IReadOnlyDictionary<string, string>? credentials)
+        : this(aiModelProvider, modelOptions, serviceProvider, secrets: credentials)
+    {
+    }
+
 
     public async Task<string?> GetResultAsync(ChatHistory history, PromptExecutionSettings settings, CancellationToken cancellationToken = default)
     {
