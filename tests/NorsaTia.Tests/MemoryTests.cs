@@ -237,7 +237,7 @@ public class MemoryTests(AppFixture app)
         return client;
     }
 
-    private static async Task<string> CreateCollectionAsync(HttpClient client)
+    internal static async Task<string> CreateCollectionAsync(HttpClient client)
     {
         var key = "kb_" + Guid.NewGuid().ToString("N")[..12];
         (await client.PostAsJsonAsync("/api/memories", new { key, name = "Garden notes" })).EnsureSuccessStatusCode();
@@ -259,7 +259,7 @@ public class MemoryTests(AppFixture app)
     /// <summary>
     /// Posts the content and waits until the actor has processed it.
     /// </summary>
-    private static async Task<string> ImportAsync(HttpClient client, string key, int contentType, string content,
+    internal static async Task<string> ImportAsync(HttpClient client, string key, int contentType, string content,
         string title = "note", int expectedStatus = Completed)
     {
         var posted = await client.PostAsJsonAsync($"/api/memories/{key}/contents",
