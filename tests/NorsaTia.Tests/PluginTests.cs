@@ -14,7 +14,7 @@ namespace NorsaTia.Tests;
 [Collection(AppCollection.Name)]
 public class PluginTests(AppFixture app)
 {
-    private const string MathPlugin = """
+    internal const string MathPlugin = """
         /**
          * Adds two numbers
          * @param {number} a first number
@@ -33,7 +33,7 @@ public class PluginTests(AppFixture app)
         function greet(name) { return 'hello ' + name; }
         """;
 
-    private const string WeatherDocument = """
+    internal const string WeatherDocument = """
         openapi: 3.0.1
         info:
           title: Weather
@@ -331,9 +331,9 @@ public class PluginTests(AppFixture app)
         }
     }
 
-    private static string NewCodeName() => "p" + Guid.NewGuid().ToString("N")[..12];
+    internal static string NewCodeName() => "p" + Guid.NewGuid().ToString("N")[..12];
 
-    private static async Task<string> CreatePluginAsync(HttpClient client, string codeName, int type, string body)
+    internal static async Task<string> CreatePluginAsync(HttpClient client, string codeName, int type, string body)
     {
         var response = await client.PostAsJsonAsync("/api/plugins", new { code_name = codeName, name = codeName, status = 1, type, level = 1, body });
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
@@ -365,7 +365,7 @@ public class PluginTests(AppFixture app)
     /// <summary>
     /// A tiny HTTP server on a free loopback port that answers every request with the given JSON.
     /// </summary>
-    private sealed class LoopbackServer : IDisposable
+    internal sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener _listener = new();
 

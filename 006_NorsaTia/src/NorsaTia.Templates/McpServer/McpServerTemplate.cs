@@ -1,4 +1,5 @@
 using NorsaTia.Application.Admin.Llm.Commands;
+using NorsaTia.Application.Workspaces;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Templates.Chat;
@@ -16,6 +17,7 @@ using NorsaTia.Infrastructure.Settings;
 using NorsaTia.SemanticKernel;
 using Jint;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Options;
 using Microsoft.SemanticKernel;
 using Microsoft.SemanticKernel.Plugins.OpenApi;
@@ -31,66 +33,28 @@ namespace NorsaTia.Templates.McpServer {
         public string[] ModelAbilities => ["chat"];
 
         public void AddRoutes(IEndpointRouteBuilder app) {
-            app.MapGet("/", GetStream).WithName(nameof(GetStream))
-                .WithSummary("MCP Streamable HTTP Endpoint to initialize the mcp server")
-                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(200, null, ["text/event-stream"]));
-
-            app.MapPost("/", CreateStream).WithName(nameof(CreateStream))
-                .WithSummary("Communicate with the mcp server for client")
-                .WithMetadata(new Microsoft.AspNetCore.Http.Metadata.AcceptsMetadata(["application/json"]))
-                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(200, null, ["text/event-stream"]))
-                .WithMetadata(new Microsoft.AspNetCore.Http.ProducesResponseTypeMetadata(202, null, null));
-
-            app.MapDelete("/", DeleteStream).WithName(nameof(DeleteStream))
-                .WithSummary("Disconnect from the mcp server for client");
-        }
-
-        private async Task GetStream(
-            HttpContext context,
-            [FromServices] ISender sender,
-            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
-
-            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
-
-            await handler.HandleGetRequestAsync(context);
-        }
-
-        private async Task CreateStream(
-            HttpContext context,
-            [FromServices] ISender sender,
-            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
-
-            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
-
-            await handler.HandlePostRequestAsync(context);
-        }
-
-        private async Task DeleteStream(HttpContext context,
-            [FromServices] ISender sender,
-            [FromServices] ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions, [FromRoute(Name = "app_id")] string appId) {
-
-            var handler = (await McpHandlerAsync(context, appId, streamableSessions)).GetRequiredService<StreamableHttpHandler>();
-
-            await handler.HandleDeleteRequestAsync(context);
+            app.MapMcp("");
         }
 
         public Dictionary<string, ResourceLink> ResourceLinks => new();
 
         public static IServiceCollection ConfigureServices(IServiceCollection services, IConfiguration config) {
-            var streamableSessions = new ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>>(StringComparer.Ordinal);
-
-            services.AddSingleton(streamableSessions);
+            services.AddMcpServer().WithHttpTransport(o => {
+                o.Stateless = false;
+                o.ConfigureSessionOptions = async (context, options, cancellationToken) =>
+                    options.ToolCollection = await McpHandlerAsync(context, context.GetRouteValue("app_id")?.ToString());
+            });
 
             return services;
         }
 
-        private static async Task<IServiceProvider> McpHandlerAsync(HttpContext context, string appId, ConcurrentDictionary<string, HttpMcpSession<StreamableHttpServerTransport>> streamableSessions = null) {
+        private static async Task<McpServerPrimitiveCollection<McpServerTool>> McpHandlerAsync(HttpContext context, string appId) {
 
             var db = context.RequestServices.GetRequiredService<ApplicationDbContext>();
             var currentUserId = context.User.GetUserId();
 
             var app = new {
-                appData = await db.Apps.FirstOrDefaultAsync(a => a.Id == appId && a.Status == (int)ItemStatus.Published && a.IsDeleted == false && a.IsDisabled == false),
+                appData = await db.Apps.FirstOrDefaultAsync(a => a.Id == appId && a.Status == AppStatus.Published && a.IsDeleted == false && a.IsDisabled == false),
             };
 
             if (app?.appData?.Settings == null)
@@ -101,7 +65,7 @@ namespace NorsaTia.Templates.McpServer {
             if (workspace == null)
                 throw new PreconditionException("Workspace not found.");
 
-            var mbr = await db.WorkspaceUsers.FirstOrDefaultAsync(u => u.WorkspaceId == workspace.Id && u.UserId == currentUserId && u.Status == (int)MemberStatus.Approved);
+            var mbr = await db.WorkspaceUsers.FirstOrDefaultAsync(u => u.WorkspaceId == workspace.Id && u.UserId == currentUserId && u.Status == WorkspaceUserStatus.Joined);
 
             if (mbr == null)
                 throw new PreconditionException("User not in workspace.");
@@ -114,7 +78,7 @@ namespace NorsaTia.Templates.McpServer {
             var pluginIds = appPlugs.Plugins.Where(w => w.IsEnabled).Select(x => x.Id).ToArray();
 
             var plugins = await db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id)
-                && x.Status == (int)ItemStatus.Published).ToArrayAsync();
+                && x.Status == AgentPluginStatus.Published).ToArrayAsync();
 
             if (plugins.Length == 0) {
                 throw new PreconditionException("Plugin not found.");
@@ -137,21 +101,11 @@ namespace NorsaTia.Templates.McpServer {
                 .ToDictionary(group => group.Key, group => group.Last().Value)
                 .AsReadOnly();
 
-            var chat = new AIChat(app.appData.Settings.Provider, modelOption, context.RequestServices,
-                plugins: null, skills: null, variables: allSecrets);
+            var chat = new AIChat(llmSetting.Value.Provider, modelOption, context.RequestServices,
+                secrets: allSecrets);
             var loggerFactory = context.RequestServices.GetRequiredService<ILoggerFactory>();
 
-            var tools = new ServiceCollection();
-
-            tools.AddMcpServer().WithHttpTransport();
-
-            var hostLifetime = context.RequestServices.GetRequiredService<IHostApplicationLifetime>();
-            tools.AddSingleton(hostLifetime);
-            tools.AddSingleton(loggerFactory);
-
-            if (streamableSessions is not null) {
-                tools.AddSingleton(streamableSessions);
-            }
+            var tools = new McpServerPrimitiveCollection<McpServerTool>();
 
             foreach (var plugin in plugins) {
                 if (string.IsNullOrEmpty(plugin.Body)) {
@@ -225,7 +179,7 @@ namespace NorsaTia.Templates.McpServer {
                                     Title = fn.Name,
                                 });
 
-                            tools.AddSingleton(tool);
+                            tools.Add(tool);
                         }
 
                         break;
@@ -277,11 +231,11 @@ namespace NorsaTia.Templates.McpServer {
                             Title = fn.Name,
                         });
 
-                    tools.AddSingleton(tool);
+                    tools.Add(tool);
                 }
             }
 
-            return tools.BuildServiceProvider();
+            return tools;
         }
     }
 }
