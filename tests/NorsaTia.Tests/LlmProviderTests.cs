@@ -44,7 +44,7 @@ public class LlmProviderTests(AppFixture app)
         Assert.Equal(1, await client.GetFromJsonAsync<int>($"/api/admin/llm/providers-count?Q={name}"));
 
         (await client.PutAsJsonAsync($"/api/admin/llm/providers/{id}",
-            new { id, name = name + "-renamed", key = "", endpoint = app.LlmEndpoint, type = "ollama" })).EnsureSuccessStatusCode();
+            new { name = name + "-renamed", key = "", endpoint = app.LlmEndpoint, type = "ollama" })).EnsureSuccessStatusCode();
         Assert.Equal(name + "-renamed", Assert.Single(await ListAsync(client, $"/api/admin/llm/providers?Q={name}")).GetProperty("name").GetString());
 
         (await client.PutAsync($"/api/admin/llm/providers/{id}/disable", null)).EnsureSuccessStatusCode();
@@ -131,7 +131,7 @@ public class LlmProviderTests(AppFixture app)
 
         (await client.PutAsJsonAsync($"/api/admin/llm/models/{id}", new
         {
-            id, provider = "openai", model_name = "Renamed", description = "updated", abilities = new[] { "chat", "embedding" }, max_input_token = 4000
+            provider = "openai", model_name = "Renamed", description = "updated", abilities = new[] { "chat", "embedding" }, max_input_token = 4000
         })).EnsureSuccessStatusCode();
         var updated = Assert.Single(await ListAsync(client, $"/api/admin/llm/models?Q={modelId}&Abilities=embedding"));
         Assert.Equal("Renamed", updated.GetProperty("model_name").GetString());

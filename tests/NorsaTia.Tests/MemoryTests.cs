@@ -32,7 +32,7 @@ public class MemoryTests(AppFixture app)
         Assert.Equal("Garden notes", Assert.Single(listed.EnumerateArray()).GetProperty("name").GetString());
 
         var updated = await client.PutAsJsonAsync($"/api/memories/{key}",
-            new { key, name = "Orchard notes", description = "trees" });
+            new { name = "Orchard notes", description = "trees" });
         updated.EnsureSuccessStatusCode();
         var read = await client.GetFromJsonAsync<JsonElement>($"/api/memories/{key}");
         Assert.Equal("Orchard notes", read.GetProperty("name").GetString());

@@ -123,7 +123,7 @@ public class PluginTests(AppFixture app)
 
         var broken = await client.PutAsJsonAsync($"/api/plugins/{id}", new
         {
-            id, code_name = codeName, name = "Broken", status = 1, type = 1, level = 1, debug_session_id = "debug-42",
+            code_name = codeName, name = "Broken", status = 1, type = 1, level = 1, debug_session_id = "debug-42",
             body = "/**\n * Broken\n */\nfunction broken( { return 1; }"
         });
         Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
@@ -137,7 +137,7 @@ public class PluginTests(AppFixture app)
 
         var fixedCode = await client.PutAsJsonAsync($"/api/plugins/{id}", new
         {
-            id, code_name = codeName, name = "Fixed", status = 1, type = 1, level = 1,
+            code_name = codeName, name = "Fixed", status = 1, type = 1, level = 1,
             body = "/**\n * Triples\n * @param {integer} x value\n * @returns {integer} triple\n */\nfunction triple(x) { return x * 3; }"
         });
         Assert.Equal(HttpStatusCode.NoContent, fixedCode.StatusCode);

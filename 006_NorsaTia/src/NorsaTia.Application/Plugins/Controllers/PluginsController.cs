@@ -1,3 +1,4 @@
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Attributes;
 using NorsaTia.Application.Plugins.Commands;
 using NorsaTia.Application.Plugins.Models;
 using NorsaTia.Data;
@@ -87,7 +88,7 @@ public class PluginsController : ApiController
 
     [HttpPut("/api/plugins/{id}")]
     [ProducesResponseType(204)]
-    public async Task<IActionResult> UpdatePlugin(Guid id, [FromBody] UpdatePluginCommand command)
+    public async Task<IActionResult> UpdatePlugin(Guid id, [FromBody, AutoValidateNever] UpdatePluginCommand command)
     {
         if (command.CurrentWorkspaceId.IsNullOrWhiteSpace())
         {

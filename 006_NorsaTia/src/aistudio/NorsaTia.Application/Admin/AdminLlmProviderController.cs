@@ -1,3 +1,4 @@
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Attributes;
 using NorsaTia.Application.Admin.Llm.Commands;
 using NorsaTia.Application.Admin.Llm.Queries;
 using NorsaTia.Entities;
@@ -39,7 +40,7 @@ namespace NorsaTia.Application.Admin
 
         [HttpPut("models/{id}")]
         [ProducesResponseType(200, Type = typeof(IActionResult))]
-        public async Task<IActionResult> UpdateModelAsync([FromRoute] string id, [FromBody] UpdateLlmProviderModelCommand command)
+        public async Task<IActionResult> UpdateModelAsync([FromRoute] string id, [FromBody, AutoValidateNever] UpdateLlmProviderModelCommand command)
         {
             command.Id = id;
             var modelId = await Sender.Send(command);
@@ -160,7 +161,7 @@ namespace NorsaTia.Application.Admin
 
         [HttpPut("providers/{id}")]
         [ProducesResponseType(200, Type = typeof(IActionResult))]
-        public async Task<IActionResult> UpdateProviderAsync([FromRoute] string id, [FromBody] UpdateLlmProviderCommand command)
+        public async Task<IActionResult> UpdateProviderAsync([FromRoute] string id, [FromBody, AutoValidateNever] UpdateLlmProviderCommand command)
         {
             command.Id = id;
             var providerId = await Sender.Send(command);

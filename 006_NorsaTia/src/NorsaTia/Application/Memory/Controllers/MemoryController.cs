@@ -1,3 +1,4 @@
+using SharpGrip.FluentValidation.AutoValidation.Mvc.Attributes;
 using NorsaTia.Application.Memory.Commands;
 using NorsaTia.Application.Memory.Models;
 using NorsaTia.Application.Memory.Services;
@@ -53,7 +54,7 @@ public class MemoryController : ApiController
 
 
     [HttpPut("/api/memories/{memory_key}")]
-    public async Task<IActionResult> UpdateMemory([FromRoute(Name = "memory_key")] string memoryKey, [FromBody] UpdateMemoryCollectionCommand cmd)
+    public async Task<IActionResult> UpdateMemory([FromRoute(Name = "memory_key")] string memoryKey, [FromBody, AutoValidateNever] UpdateMemoryCollectionCommand cmd)
     {
         cmd.Key = memoryKey;
         var memory = await Sender.Send(cmd);
