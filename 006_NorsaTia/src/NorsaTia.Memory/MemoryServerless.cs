@@ -105,7 +105,7 @@ public class MemoryServerless : IKernelMemory
         // the most relevant facts that fit in the model's window beside the prompt and the answer
         var prompt = _searchConfig.AnswerPrompt.Replace("{{$input}}", question.Trim())
             .Replace("{{$notFound}}", _searchConfig.EmptyAnswer);
-        var tokensLeft = _textGeneratorConfig.MaxTokenTotal - DefaultGptTokenizer.CountTokens(prompt) - _searchConfig.AnswerTokens;
+        var tokensLeft = _textGeneratorConfig.MaxTokenTotal - AppTokenizer.Count(prompt) - _searchConfig.AnswerTokens;
         var facts = new StringBuilder();
         foreach (var (citation, partition) in found.Results
                      .SelectMany(c => c.Partitions.Select(p => (c, p)))
@@ -113,7 +113,7 @@ public class MemoryServerless : IKernelMemory
         {
             var fact = string.Format(_searchConfig.FactTemplate, citation.SourceName, partition.Relevance,
                 partition.Text);
-            var size = DefaultGptTokenizer.CountTokens(fact);
+            var size = AppTokenizer.Count(fact);
             if (size > tokensLeft) break;
             tokensLeft -= size;
             facts.Append(fact);

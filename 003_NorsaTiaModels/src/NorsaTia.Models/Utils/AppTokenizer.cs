@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using SharpToken;
 
 namespace NorsaTia;
 
 public static class AppTokenizer
 {
+    private static readonly ConcurrentDictionary<string, GptEncoding> Encodings = new();
+
     public static int Count(string text, string model = "gpt-3.5-turbo")
     {
         // 空字符串直接返回0
@@ -31,7 +34,7 @@ public static class AppTokenizer
             // 如果获取失败，使用默认编码
         }
 
-        var encoding = SharpToken.GptEncoding.GetEncoding(encodingName);
+        var encoding = Encodings.GetOrAdd(encodingName, SharpToken.GptEncoding.GetEncoding);
         var tokenIds = encoding.Encode(text);
         return tokenIds.Count;
     }

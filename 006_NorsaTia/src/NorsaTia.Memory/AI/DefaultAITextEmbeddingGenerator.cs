@@ -13,7 +13,7 @@ public class DefaultAITextEmbeddingGenerator(
 {
     public int MaxTokens => maxTokens;
 
-    public int CountTokens(string text) => tokenizer?.CountTokens(text) ?? DefaultGptTokenizer.CountTokens(text);
+    public int CountTokens(string text) => tokenizer?.CountTokens(text) ?? AppTokenizer.Count(text);
 
     public async Task<float[][]> GenerateEmbeddingBatchAsync(IList<string> textList,
         CancellationToken cancellationToken = default)
