@@ -37,15 +37,19 @@ public class ChatTests(AppFixture app)
         var client = await app.LoginToWorkspaceAsync();
         var conversation = await CreateConversationAsync(client, await CreateAppAsync(client, prompt: "You guide {{name}}."), new { name = "Ann" });
 
-        var (first, lines) = await StreamAsync(client, conversation, "Where is Paris?");
+        var (first, lines) = await StreamAsync(client, conversation, "Where is Paris?", ["http://127.0.0.1/paris.png"]);
         Assert.Equal("Echo: Where is Paris? [system: You guide Ann.]", first.Text);
         Assert.Equal("data: [DONE]", lines[^1]);
         Assert.Contains(lines, l => l.StartsWith("data: {\"type\":0,\"content\":null,\"finish_reason\":\"stop\"}"));
         await StreamAsync(client, conversation, "And Rome?");
 
-        var messages = (await client.GetFromJsonAsync<JsonElement>($"{conversation}/messages")).EnumerateArray()
-            .Select(m => (m.GetProperty("chatRole").GetString(), m.GetProperty("content").GetString())).ToArray();
+        var blank = await (await client.PostAsJsonAsync($"{conversation}/messages-stream", new { content = "   " })).Content.ReadAsStringAsync();
+        Assert.StartsWith("data: {\"code\":0,\"message\":500,\"content\":\"Validation failed: \\n -- Content:", blank);
+
+        var list = await client.GetFromJsonAsync<JsonElement>($"{conversation}/messages");
+        var messages = list.EnumerateArray().Select(m => (m.GetProperty("chat_role").GetString(), m.GetProperty("content").GetString())).ToArray();
         Assert.Equal([("user", "Where is Paris?"), ("assistant", first.Text), ("user", "And Rome?"), ("assistant", "Echo: And Rome? [system: You guide Ann.]")], messages);
+        Assert.Equal("http://127.0.0.1/paris.png", list[0].GetProperty("image_urls")[0].GetString());
 
         var usage = await QueryAsync($"SELECT token_usage FROM chat_messages WHERE conversation_id = '{conversation.Split('/')[^1]}' ORDER BY created_on");
         int Tokens(int i, string kind) => JsonDocument.Parse(usage[i]).RootElement.GetProperty(kind).GetInt32();
@@ -86,7 +90,7 @@ public class ChatTests(AppFixture app)
         var logs = await client.GetFromJsonAsync<JsonElement>($"{conversation}/message-action-logs");
         Assert.Equal(["user_intention", "kb_reference"], logs.EnumerateArray().Select(l => l.GetProperty("action").GetString()));
         Assert.Equal("Pear trees bloom in April in the orchard.", logs[1].GetProperty("data").GetProperty("references")[0].GetString());
-        var messageId = logs[0].GetProperty("messageId").GetString();
+        var messageId = logs[0].GetProperty("message_id").GetString();
         var messageLogs = await (await client.PostAsync($"{conversation}/messages/{messageId}/message-action-logs", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(logs.ToString(), messageLogs.ToString());
 
@@ -155,9 +159,9 @@ public class ChatTests(AppFixture app)
     /// <summary>
     /// Sends a message to the stream route; gives the answer's text, its actions and the lines of the stream.
     /// </summary>
-    private static async Task<((string Text, List<string> Actions) Answer, string[] Lines)> StreamAsync(HttpClient client, string conversation, string content)
+    private static async Task<((string Text, List<string> Actions) Answer, string[] Lines)> StreamAsync(HttpClient client, string conversation, string content, string[]? imageUrls = null)
     {
-        var response = await client.PostAsJsonAsync($"{conversation}/messages-stream", new { content });
+        var response = await client.PostAsJsonAsync($"{conversation}/messages-stream", new { content, image_urls = imageUrls });
         Assert.Equal("text/event-stream", response.Content.Headers.ContentType!.MediaType);
         var lines = (await response.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
         var events = lines.Where(l => l != "data: [DONE]").Select(l => JsonDocument.Parse(l["data: ".Length..]).RootElement).ToArray();

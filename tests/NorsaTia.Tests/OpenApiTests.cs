@@ -18,5 +18,8 @@ public class OpenApiTests(AppFixture app)
         Assert.True(workspace.TryGetProperty("name", out _));
         Assert.False(workspace.TryGetProperty("current_user_id", out _));
         Assert.False(workspace.TryGetProperty("user", out _));
+
+        var admin = await app.CreateClient().GetFromJsonAsync<JsonElement>("/swagger/admin/swagger.json");
+        Assert.True(admin.GetProperty("paths").TryGetProperty("/api/admin/users", out _));
     }
 }

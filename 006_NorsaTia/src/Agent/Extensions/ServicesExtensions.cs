@@ -61,12 +61,8 @@ public static class ServicesExtensions
                 options.Filters.Add<RequestCurrentUserResolver>();
                 options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
             })
-            .AddJsonOptions(options =>
-            {
-                options.JsonSerializerOptions.PropertyNamingPolicy = SnakeCaseJsonOptions.Instance.PropertyNamingPolicy;
-                options.JsonSerializerOptions.Encoder = SnakeCaseJsonOptions.Instance.Encoder;
-                options.JsonSerializerOptions.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
-            });
+            .AddJsonOptions(options => UseSnakeCase(options.JsonSerializerOptions));
+        services.ConfigureHttpJsonOptions(options => UseSnakeCase(options.SerializerOptions));
         services.AddFluentValidationAutoValidation(c =>
         {
             c.DisableBuiltInModelValidation = true;
@@ -82,9 +78,22 @@ public static class ServicesExtensions
             sp.GetRequiredService<ActorSystem>().DI().PropsFor<DefaultActor>()));
 
         services.AddEndpointsApiExplorer();
-        services.AddSwaggerGen(c => c.SchemaFilter<SwaggerExcludeSchemaFilter>());
+        services.AddSwaggerGen(c =>
+        {
+            c.SwaggerDoc("v1", new() { Title = "NorsaTia", Version = "1.0" });
+            c.SwaggerDoc("admin", new() { Title = "NorsaTia admin", Version = "1.0" });
+            c.DocInclusionPredicate((document, api) => document == (api.GroupName ?? "v1"));
+            c.SchemaFilter<SwaggerExcludeSchemaFilter>();
+        });
 
         return services;
+    }
+
+    private static void UseSnakeCase(JsonSerializerOptions options)
+    {
+        options.PropertyNamingPolicy = SnakeCaseJsonOptions.Instance.PropertyNamingPolicy;
+        options.Encoder = SnakeCaseJsonOptions.Instance.Encoder;
+        options.ReferenceHandler = SnakeCaseJsonOptions.Instance.ReferenceHandler;
     }
 
     private static IServiceCollection AddMediatorServices(
