@@ -84,21 +84,26 @@ namespace Dapper.Smoothie
                 transaction = _dbConnection.BeginTransaction();
             }
 
-            Then(() => {
-                returnVal = _sqlAdapter.Insert(_dbConnection, transaction, commandTimeout, SqlTableName, sbColumnList.ToString(), sbParameterList.ToString(), keyProperties, entity);
-                return returnVal;
-            });
+            try {
+                Then((_, _) => {
+                    returnVal = _sqlAdapter.Insert(_dbConnection, transaction, commandTimeout, SqlTableName, sbColumnList.ToString(), sbParameterList.ToString(), keyProperties, entity);
+                    return returnVal;
+                }, transaction);
 
-            if (isNewTransaction) {
-                try {
+                if (isNewTransaction)
                     transaction.Commit();
-                }
-                catch {
+            }
+            catch {
+                if (isNewTransaction)
                     transaction.Rollback();
-                }
-                transaction.Dispose();
-                if (wasClosed) {
-                    _dbConnection.Close();
+                throw;
+            }
+            finally {
+                if (isNewTransaction) {
+                    transaction.Dispose();
+                    if (wasClosed) {
+                        _dbConnection.Close();
+                    }
                 }
             }
 
@@ -152,21 +157,26 @@ namespace Dapper.Smoothie
                 transaction = _dbConnection.BeginTransaction();
             }
 
-            await ThenAsync(async () => {
-                returnVal = await _sqlAdapter.InsertAsync(_dbConnection, transaction, commandTimeout, SqlTableName, sbColumnList.ToString(), sbParameterList.ToString(), keyProperties, entity).ConfigureAwait(false);
-                return returnVal;
-            }).ConfigureAwait(false);
+            try {
+                await ThenAsync(async (_, _) => {
+                    returnVal = await _sqlAdapter.InsertAsync(_dbConnection, transaction, commandTimeout, SqlTableName, sbColumnList.ToString(), sbParameterList.ToString(), keyProperties, entity).ConfigureAwait(false);
+                    return returnVal;
+                }, transaction).ConfigureAwait(false);
 
-            if (isNewTransaction) {
-                try {
+                if (isNewTransaction)
                     transaction.Commit();
-                }
-                catch {
+            }
+            catch {
+                if (isNewTransaction)
                     transaction.Rollback();
-                }
-                transaction.Dispose();
-                if (wasClosed) {
-                    _dbConnection.Close();
+                throw;
+            }
+            finally {
+                if (isNewTransaction) {
+                    transaction.Dispose();
+                    if (wasClosed) {
+                        _dbConnection.Close();
+                    }
                 }
             }
 
@@ -437,19 +447,19 @@ namespace Dapper.Smoothie
         }
 
         public void Then(Action<IDbTransaction, int?> action, IDbTransaction transaction = null, int? commandTimeout = null) {
-            if (_dbConnection.ExecuteScalar<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams)) {
+            if (_dbConnection.ExecuteScalar<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams, transaction)) {
                 action(transaction, commandTimeout);
             }
         }
 
         public async Task ThenAsync(Func<IDbTransaction, int?, Task> actionAsync, IDbTransaction transaction = null, int? commandTimeout = null) {
-            if (await _dbConnection.ExecuteScalarAsync<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams).ConfigureAwait(false)) {
+            if (await _dbConnection.ExecuteScalarAsync<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams, transaction).ConfigureAwait(false)) {
                 await actionAsync(transaction, commandTimeout).ConfigureAwait(false);
             }
         }
 
         public TResult Then<TResult>(Func<IDbTransaction, int?, TResult> func, IDbTransaction transaction = null, int? commandTimeout = null) {
-            if (_dbConnection.ExecuteScalar<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams)) {
+            if (_dbConnection.ExecuteScalar<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams, transaction)) {
                 return func(transaction, commandTimeout);
             }
 
@@ -457,7 +467,7 @@ namespace Dapper.Smoothie
         }
 
         public async Task<TResult> ThenAsync<TResult>(Func<IDbTransaction, int?, Task<TResult>> funcAsync, IDbTransaction transaction = null, int? commandTimeout = null) {
-            if (await _dbConnection.ExecuteScalarAsync<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams).ConfigureAwait(false)) {
+            if (await _dbConnection.ExecuteScalarAsync<bool>("SELECT 1 WHERE " + _sqlWhereExists, SqlParams, transaction).ConfigureAwait(false)) {
                 return await funcAsync(transaction, commandTimeout).ConfigureAwait(false);
             }
 
@@ -478,6 +488,7 @@ namespace Dapper.Smoothie
         public DbSet<T> OrderBy(string orderByString, object param = null) {
 
             _orderbyTransfer.OrderBy(orderByString, param);
+            SqlParams.AddDynamicParams(param);
             return this;
         }
 

@@ -33,7 +33,8 @@ public static class Helper
         string changeExpressType = null;
         if (node.NodeType != ExpressionType.AndAlso && node.NodeType != ExpressionType.OrElse)
         {
-            bool rightArgumentIsNull = node.Right.ExpressionValue() == null;
+            var right = node.Right is UnaryExpression unary ? unary.Operand : node.Right;
+            bool rightArgumentIsNull = right is not MemberExpression { Expression: ParameterExpression } && node.Right.ExpressionValue() == null;
             if (rightArgumentIsNull)
             {
                 switch (node.NodeType)

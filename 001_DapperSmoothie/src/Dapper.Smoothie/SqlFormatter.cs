@@ -86,6 +86,7 @@ public static class SqlFormatter
 
     private static string CheckOutsideParenthes(string target)
     {
+        if (target.Length < 2) return target;
         bool parentheseTogether = Regex.IsMatch(target, @"^\(.*\)$", RegexOptions.IgnoreCase);
         var subString = target.Substring(1, target.Length - 2);
         bool parentheseMatchCount = SubPatten.Matches(target).Count == SubPatten.Matches(subString).Count;

@@ -74,6 +74,8 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
             if (_sqlWhere.Length == 0) return;
             var hashCode = HashCodeFunc == null ? value.GetHashCode() : HashCodeFunc(value);
             var poststr = hashCode < 0 ? hashCode.ToString().Replace("-", "_") : hashCode.ToString();
+            while (Params.ParameterNames.Contains(_fieldName + "_" + poststr) && !Equals(Params.Get<object>(_fieldName + "_" + poststr), value))
+                poststr += "_";
             _sqlWhere.Append(ParamName).Append('_').Append(poststr);
             if (!Params.ParameterNames.Contains(_fieldName + "_" + poststr))
                 Params.Add(_fieldName + "_" + poststr, value);
@@ -111,13 +113,28 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
 
     protected override Expression VisitBinary(BinaryExpression node)
     {
-        _sqlWhere.Append("(");
-        Visit(node.Left);
+        _sqlWhere.Append(callNot ? "NOT (" : "(");
+        callNot = false;
+        VisitOperand(node, node.Left);
         _sqlWhere.Append(node.TransferExpressionType(callNot));
         callNot = false;
-        Visit(node.Right);
+        VisitOperand(node, node.Right);
         _sqlWhere.Append(")");
         return node;
+    }
+
+    /// <summary>
+    /// a bool field (or its negation) of AND/OR is compared with true (false): `a.IsX && !a.IsY` => `is_x`=true AND `is_y`=false
+    /// </summary>
+    private void VisitOperand(BinaryExpression node, Expression operand)
+    {
+        Visit(operand);
+        var field = operand is UnaryExpression { NodeType: ExpressionType.Not } not ? not.Operand : operand;
+        if ((node.NodeType == ExpressionType.AndAlso || node.NodeType == ExpressionType.OrElse) && field is MemberExpression { Expression: ParameterExpression } && field.Type == typeof(bool))
+        {
+            _sqlWhere.Append("=");
+            SetParam(field == operand);
+        }
     }
 
     private Type leftType;
@@ -171,8 +188,10 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
             if (node.Method.DeclaringType != typeof(string))
             {
                 if (node.Method.Name == "Contains")
+                {
                     AppendIn(node);
-                return node;
+                    return node;
+                }
             }
         }
 
@@ -298,11 +317,9 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
     public IWhereExpressionTransfer<T> And(string sqlCondition, object param = null)
     {
         var useBrackets = _sqlWhere.Length > 0;
-        if (useBrackets)
-            _sqlWhere.Append(" AND (");
+        _sqlWhere.Append(useBrackets ? " AND (" : "(");
         _sqlWhere.Append(sqlCondition);
-        if (useBrackets)
-            _sqlWhere.Append(')');
+        _sqlWhere.Append(')');
         if (param != null)
             Params.AddDynamicParams(param);
         return this;
@@ -311,11 +328,9 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
     public IWhereExpressionTransfer<T> Or(string sqlCondition, object param = null)
     {
         var useBrackets = _sqlWhere.Length > 0;
-        if (useBrackets)
-            _sqlWhere.Append(" OR (");
+        _sqlWhere.Append(useBrackets ? " OR (" : "(");
         _sqlWhere.Append(sqlCondition);
-        if (useBrackets)
-            _sqlWhere.Append(')');
+        _sqlWhere.Append(')');
         if (param != null)
             Params.AddDynamicParams(param);
         return this;
