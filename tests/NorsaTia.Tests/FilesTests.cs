@@ -24,8 +24,12 @@ public class FilesTests(AppFixture app)
         var url = await UploadAsync(client, bytes, "notes.txt", "text/plain", "ChatFile");
 
         Assert.StartsWith("/api/storage/files/", url);
-        Assert.Equal(bytes, await client.GetByteArrayAsync(url));
+        var read = await client.GetAsync(url);
+        Assert.Equal(bytes, await read.Content.ReadAsByteArrayAsync());
+        Assert.Equal("script-src 'none'", read.Headers.GetValues("Content-Security-Policy").Single());
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync(url)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync(url + "?token=expired")).StatusCode);
+        Assert.Equal(bytes, await app.CreateClient().GetByteArrayAsync(url + "?token=" + client.DefaultRequestHeaders.Authorization!.Parameter));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/storage/files/no-such-file")).StatusCode);
     }
 
@@ -43,6 +47,8 @@ public class FilesTests(AppFixture app)
         var users = await admin.GetFromJsonAsync<JsonElement>(
             "/api/admin/users?q=" + me.GetProperty("user_info").GetProperty("account").GetString());
         Assert.Equal(url, users[0].GetProperty("avatar_url").GetString());
+        var page = new MultipartFormDataContent { { new StringContent("<p>Logo</p>"), "file", "logo.html" }, { new StringContent("WorkspaceLogo"), "biz" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await member.PostAsync("/api/storage/upload", page)).StatusCode);
     }
 
     [Fact]
@@ -84,6 +90,9 @@ public class FilesTests(AppFixture app)
     [InlineData("http://10.1.2.3/file.txt")]
     [InlineData("http://172.20.0.1/file.txt")]
     [InlineData("http://192.168.0.1/file.txt")]
+    [InlineData("http://169.254.169.254/file.txt")]
+    [InlineData("http://[::ffff:127.0.0.1]/file.txt")]
+    [InlineData("http://[fe80::1]/file.txt")]
     public async Task A_download_from_a_private_or_loopback_address_is_refused(string url)
     {
         var client = await app.LoginAsync();

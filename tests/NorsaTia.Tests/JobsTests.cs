@@ -10,7 +10,7 @@ namespace NorsaTia.Tests;
 public class JobsTests(AppFixture app)
 {
     [Fact]
-    public void The_licence_sync_job_is_made_by_the_program_and_runs()
+    public void The_licence_sync_job_is_made_by_the_program_runs_and_releases_its_scope()
     {
         var factory = app.Services.GetRequiredService<IJobFactory>();
         Assert.IsType<TimeJobFactory>(factory);
@@ -18,7 +18,7 @@ public class JobsTests(AppFixture app)
 
         var job = factory.GetJobInstance<SyncLicenseCommandHandler>();
 
-        Assert.IsType<SyncLicenseCommandHandler>(job);
         job.Execute();
+        Assert.Throws<ObjectDisposedException>(job.Execute);
     }
 }

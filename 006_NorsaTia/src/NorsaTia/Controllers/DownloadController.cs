@@ -36,7 +36,7 @@ public class DownloadController(IStringLocalizer t) : ApiController
         try
         {
             var addresses = await Dns.GetHostAddressesAsync(host);
-            foreach (var address in addresses)
+            foreach (var address in addresses.Select(a => a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a))
             {
                 switch (address.AddressFamily)
                 {
@@ -44,12 +44,14 @@ public class DownloadController(IStringLocalizer t) : ApiController
                         // Check for private IPv4 ranges
                         if (address.ToString().StartsWith("10.") ||
                             address.ToString().StartsWith("127.") ||
+                            address.ToString().StartsWith("169.254.") ||
+                            address.ToString().StartsWith("0.") ||
                             (address.ToString().StartsWith("172.") && int.TryParse(address.ToString().Split('.')[1], out var second) && second >= 16 && second <= 31) ||
                             address.ToString().StartsWith("192.168."))
                             return true;
                         break;
                     case AddressFamily.InterNetworkV6:
-                        if (address.ToString().StartsWith("fc") || address.ToString().StartsWith("fd") || address.ToString() == "::1")
+                        if (address.ToString().StartsWith("fc") || address.ToString().StartsWith("fd") || address.ToString() == "::1" || address.ToString() == "::" || address.IsIPv6LinkLocal)
                             return true;
                         break;
                     default:

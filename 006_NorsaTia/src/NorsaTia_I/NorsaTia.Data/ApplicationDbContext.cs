@@ -49,10 +49,13 @@ public class ApplicationDbContext(DbContextOptions<ApplicationDbContext> options
         modelBuilder.ApplyConfigurationsFromAssembly(Assembly.GetExecutingAssembly());
     }
     
+    // one logger factory for every context, not a new one (never disposed) for each
+    private static ILoggerFactory? _loggerFactory;
+
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
 
-        var loggerFactory = LoggerFactory.Create(builder =>
+        var loggerFactory = _loggerFactory ??= LoggerFactory.Create(builder =>
         {
         });
 

@@ -70,7 +70,7 @@ public class SaveFileCommandThumbnailProcessor : IRequestPreProcessor<SaveFileCo
             };
         }
 
-        var newImage = image.Clone(x => x.AutoOrient().Resize(resizeOptions));
+        using var newImage = image.Clone(x => x.AutoOrient().Resize(resizeOptions));
 
         File.Delete(request.TempFilePath);
         await newImage.SaveAsync(request.TempFilePath, cancellationToken);

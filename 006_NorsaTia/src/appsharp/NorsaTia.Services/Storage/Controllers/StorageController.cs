@@ -2,10 +2,14 @@ using System.Globalization;
 using NorsaTia.Application.Storage.Commands;
 using NorsaTia.Application.Storage.Models;
 using FluentValidation;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Microsoft.IdentityModel.JsonWebTokens;
 using NorsaTia.Infrastructure.Attributes;
 using NorsaTia.Infrastructure.Extensions;
 
@@ -24,13 +28,20 @@ public class StorageController : ApiController {
             extension = ".jpg";
         }
 
+        // avatars, logos and icons are served from the public web root: only images that run no script go there
+        if (biz is FileStorageBizType.UserAvatar or FileStorageBizType.WorkspaceLogo or FileStorageBizType.AppIcon
+            && !(new FileExtensionContentTypeProvider().TryGetContentType(extension, out var imageType)
+                 && imageType.StartsWith("image/") && imageType != "image/svg+xml")) {
+            return BadRequest("Only images can be uploaded as avatars, logos or icons");
+        }
+
         var tempFileName = $"{Guid.NewGuid()}{extension}";
         var tempFilePath = Path.Combine(Path.GetTempPath(), tempFileName);
 
-        await using var stream = new FileStream(tempFilePath, FileMode.Create);
-
-        await file.CopyToAsync(stream);
-        await stream.FlushAsync();
+        await using (var stream = new FileStream(tempFilePath, FileMode.Create)) {
+            await file.CopyToAsync(stream);
+            await stream.FlushAsync();
+        }
 
         var cmd = new SaveFileCommand {
             FileName = fileName,
@@ -55,6 +66,7 @@ public class StorageController : ApiController {
     public async Task<IActionResult> GetAsync(
         [FromRoute(Name = "file_id")] string fileId,
         [FromServices] ILogger<StorageController> logger,
+        [FromServices] IOptionsMonitor<JwtBearerOptions> jwtOptions,
         [FromQuery] string? token = null) {
         logger.LogInformation( "Get file {fileId} with token {token} by {userAgent} from {ip}",
             fileId,
@@ -66,6 +78,10 @@ public class StorageController : ApiController {
             if (User.Identity?.IsAuthenticated == false) {
                 return Unauthorized();
             }
+        }
+        else if (!(await new JsonWebTokenHandler().ValidateTokenAsync(token,
+                     jwtOptions.Get(JwtBearerDefaults.AuthenticationScheme).TokenValidationParameters)).IsValid) {
+            return Unauthorized();
         }
 
         var cmd = new CheckFileCommand {
@@ -79,6 +95,8 @@ public class StorageController : ApiController {
             return NotFound();
         }
 
+        // uploaded pages and images are shown, but no script of theirs runs
+        Response.Headers.ContentSecurityPolicy = "script-src 'none'";
         return PhysicalFile(checkFileResult.FileSrcFullPath!, checkFileResult.ContentType!);
     }
 }
