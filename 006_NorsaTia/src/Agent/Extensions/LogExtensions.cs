@@ -12,7 +12,8 @@ public static class LogExtensions
 {
     public static void AddSerilog(this IConfiguration configuration, string appName)
     {
-        bool logToFile = configuration["LogToFiles"].IsNotNullAndWhiteSpace();
+        bool logToFile = configuration["LogToFiles"].IsNotNullAndWhiteSpace()
+                         && !string.Equals(configuration["LogToFiles"], "false", StringComparison.OrdinalIgnoreCase);
         const LogEventLevel logEventLevel = LogEventLevel.Information;
 
         var loggerConfiguration = new LoggerConfiguration()

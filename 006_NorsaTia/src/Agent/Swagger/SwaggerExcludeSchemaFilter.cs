@@ -24,8 +24,8 @@ public class SwaggerExcludeSchemaFilter : ISchemaFilter
         // 移除子属性
         foreach (var key in schema.Properties
                      .Where(ap => excludedProperties.Any(
-                                      pi => pi.Name == ap.Key     // 属性名匹配
-                                            || ap.Key.StartsWith(pi.Name + "."))) // 子属性名以被排除属性名开头
+                                      pi => pi.Name.ToSnakeCase() == ap.Key     // 属性名匹配
+                                            || ap.Key.StartsWith(pi.Name.ToSnakeCase() + "."))) // 子属性名以被排除属性名开头
                      .Select(ap => ap.Key)
                      .ToList())
         {

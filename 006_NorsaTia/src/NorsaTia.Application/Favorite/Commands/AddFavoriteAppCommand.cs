@@ -26,6 +26,12 @@ public class AddFavoriteAppCommandHandler : IRequestHandler<AddFavoriteAppComman
 
     public async Task Handle(AddFavoriteAppCommand request, CancellationToken cancellationToken)
     {
+        if (await _dbContext.FavoriteApps.AnyAsync(x => x.AppId == request.AppId && x.UserId == request.CurrentUserId
+                && x.WorkspaceId == request.CurrentWorkspaceId, cancellationToken))
+        {
+            return;
+        }
+
         var favoriteApp = new FavoriteApp
         {
             AppId = request.AppId,

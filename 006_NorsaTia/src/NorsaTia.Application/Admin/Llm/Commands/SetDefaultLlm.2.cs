@@ -57,6 +57,12 @@ public class SetDefaultLlmHandler :
         {
             return (false, _localizer["LLM model is disabled"]);
         }
+
+        var modelProvider = await _context.LlmProviders.FirstOrDefaultAsync(x => x.IsDeleted == false && x.Id == model.Provider, cancellationToken);
+        if (modelProvider == null || modelProvider.IsDisabled)
+        {
+            return (false, _localizer[modelProvider == null ? "LLM provider not found" : "LLM provider is disabled"]);
+        }
         
         return type switch
         {

@@ -30,6 +30,10 @@ public class UpdateLlmProviderHandler :
         {
             throw new PreconditionException(_localizer["llm:model_not_found"]);
         }
+        if (request.IsDisabled && (await _sender.Send(new GetDefaultLlmProviderQuery { CheckDefault = true }, cancellationToken))?.Id == model.Id)
+        {
+            throw new PreconditionException(_localizer["llm:provider_is_default_provider"]);
+        }
         model.Name = request.Name;
         model.Description = request.Description;
         model.IsDisabled = request.IsDisabled;

@@ -25,6 +25,10 @@ public class UpdateLlmProviderModelHandler :
         {
             throw new PreconditionException(_localizer["llm:model_not_found"]);
         }
+        if (request.IsDisabled && await IsDefaultModel(model.Id))
+        {
+            throw new PreconditionException(_localizer["llm:model_is_default_model"]);
+        }
         model.ModelName = request.ModelName;
         model.Description = request.Description;
        
