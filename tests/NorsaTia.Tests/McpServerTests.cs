@@ -56,6 +56,12 @@ public class McpServerTests(AppFixture app)
 
         var text = Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
         Assert.Equal("{\"path\":\"/cities/Oslo/weather?unit=celsius\",\"auth\":\"Bearer secret\"}", JsonSerializer.Deserialize<string>(text));
+
+        // a server url header for another host is not followed
+        using var other = new PluginTests.LoopbackServer(_ => "{}");
+        await using var redirected = await ConnectAsync(admin, appId, ("x-auth-bearer", "secret"), ("x-server-url", other.Url));
+        var again = await redirected.CallToolAsync("getWeather", new Dictionary<string, object?> { ["city"] = "Oslo" });
+        Assert.Equal(text, Assert.IsType<TextContentBlock>(Assert.Single(again.Content)).Text);
     }
 
     [Fact]

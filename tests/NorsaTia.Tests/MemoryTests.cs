@@ -173,6 +173,29 @@ public class MemoryTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Ask_answers_through_a_default_chat_model_of_an_ollama_provider()
+    {
+        var client = await WorkspaceClientAsync();
+        var key = await CreateCollectionAsync(client);
+        var id = await ImportAsync(client, key, TextContent, "Zorblax fruit color is purple.");
+        var provider = await (await client.PostAsJsonAsync("/api/admin/llm/providers",
+            new { name = "local-" + key, key = "", endpoint = app.LlmEndpoint, type = "ollama" })).Content.ReadAsStringAsync();
+        var model = await (await client.PostAsJsonAsync("/api/admin/llm/models",
+            new { provider, model_id = "llama-" + key, model_name = "Llama", description = "", abilities = new[] { "chat" } })).Content.ReadAsStringAsync();
+        var defaultModel = (await client.GetFromJsonAsync<JsonElement>("/api/admin/llm/models?Q=gpt-4o-mini")).EnumerateArray()
+            .Single(m => m.GetProperty("model_id").GetString() == "gpt-4o-mini").GetProperty("id").GetString();
+        (await client.PutAsync($"/api/admin/llm/models/{model}/default-chat", null)).EnsureSuccessStatusCode();
+        try
+        {
+            Assert.Contains("Zorblax fruit color is purple.", (await AskAsync(client, key, id, "Zorblax fruit color?")).GetProperty("answer").GetString());
+        }
+        finally
+        {
+            (await client.PutAsync($"/api/admin/llm/models/{defaultModel}/default-chat", null)).EnsureSuccessStatusCode();
+        }
+    }
+
+    [Fact]
     public async Task Updating_a_content_replaces_its_partitions_and_deleting_it_removes_it_from_search()
     {
         var client = await WorkspaceClientAsync();
@@ -201,6 +224,7 @@ public class MemoryTests(AppFixture app)
         var url = await UploadAsync(client, "pixels.png", [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
 
         await ImportAsync(client, key, DocumentContent, url, expectedStatus: Error);
+        await ImportAsync(client, key, DocumentContent, "/api/storage/files/" + Guid.NewGuid().ToString("N"), expectedStatus: Error);
 
         Assert.Empty(await MeasureAsync(client, key, "pixels"));
     }

@@ -146,6 +146,21 @@ public class PluginTests(AppFixture app)
     }
 
     [Fact]
+    public async Task A_plugin_is_updated_only_from_its_own_workspace()
+    {
+        var client = await app.LoginToWorkspaceAsync();
+        var codeName = NewCodeName();
+        var id = await CreatePluginAsync(client, codeName, 1, MathPlugin);
+        (await client.PostAsJsonAsync("/api/workspaces", new { name = "ws-" + codeName })).EnsureSuccessStatusCode();
+        var other = await app.LoginToWorkspaceAsync(); // the newest workspace is listed first
+
+        var update = await other.PutAsJsonAsync($"/api/plugins/{id}", new { code_name = codeName, name = "Renamed", status = 1, type = 1, level = 1, body = MathPlugin });
+
+        Assert.Equal(HttpStatusCode.NotFound, update.StatusCode);
+        Assert.Equal(codeName, (await client.GetFromJsonAsync<JsonElement>($"/api/plugins/{id}")).GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task Publishing_refuses_code_without_a_commented_function_and_a_taken_code_name()
     {
         var client = await app.LoginToWorkspaceAsync();
@@ -180,6 +195,8 @@ public class PluginTests(AppFixture app)
         Assert.Equal(("unit", "celsius", false), (unit.GetProperty("name").GetString(),
             unit.GetProperty("default_value").GetString(), unit.GetProperty("is_required").GetBoolean()));
         Assert.Equal("The weather", function.GetProperty("return_parameters").GetProperty("description").GetString());
+        // an operation that declares no responses
+        await CreatePluginAsync(client, NewCodeName(), 4, WeatherDocument[..WeatherDocument.IndexOf("      responses:")].Replace("{SERVER}", "http://127.0.0.1:1"));
     }
 
     [Fact]
@@ -231,6 +248,8 @@ public class PluginTests(AppFixture app)
 
         var unknown = await client.PostAsJsonAsync($"/api/rpc/{appId}/{codeName}/subtract", new { a = 1 });
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        var notApi = await client.PostAsJsonAsync($"/api/rpc/{appId}/{codeName}/greet", new { name = "alice" });
+        Assert.Equal(HttpStatusCode.NotFound, notApi.StatusCode);
     }
 
     [Fact]
@@ -243,6 +262,11 @@ public class PluginTests(AppFixture app)
         Assert.Equal(42, await CallAsync<int>(client, $"/api/rpc/{appId}/{codeName}/add", new { a = 40, b = 2 }));
         // a JSON string given for a number is read as JSON
         Assert.Equal(42, await CallAsync<int>(client, $"/api/rpc/{appId}/{codeName}/add", new { a = "40", b = 2 }));
+
+        var listCodeName = NewCodeName();
+        var listAppId = await CreateAppAsync(client, await CreatePluginAsync(client, listCodeName, 1,
+            "/**\n * Joins\n * @param {object} items what\n * @returns {string} the items\n * @api\n */\nfunction join(items) { return items[0] + items[1] + items.length; }"));
+        Assert.Equal("ab2", await CallAsync<string>(client, $"/api/rpc/{listAppId}/{listCodeName}/join", new { items = new[] { "a", "b" } }));
     }
 
     [Fact]

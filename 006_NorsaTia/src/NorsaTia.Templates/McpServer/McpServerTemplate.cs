@@ -132,7 +132,11 @@ namespace NorsaTia.Templates.McpServer {
                                 header => header.Value.ToString()
                             );
 
+                        // the header may only point the plugin at this server's own address
+                        var baseUrl = context.RequestServices.GetRequiredService<IOptions<ServerSettings>>().Value.BaseUrl;
                         var serverUrl = context.Request.Headers.TryGetValue("x-server-url", out var customurl)
+                            && Uri.TryCreate(customurl, UriKind.Absolute, out var customUri) && Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri)
+                            && Uri.Compare(customUri, baseUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
                             ? customurl.ToString()
                             : envData.TryGetValue("server_url", out var serverUrlObj)
                                 ? serverUrlObj.ToString()

@@ -76,8 +76,7 @@ public class DefaultActor : IActor
                     var file = await db.Files.FindAsync(new object[] { fileId }, cancellationToken);
                     if (file == null)
                     {
-                        logger.LogError("File not found: {fileId}", fileId);
-                        return;
+                        throw new FileNotFoundException("File not found: " + fileId);
                     }
                     await memory.ImportDocumentAsync(file.FilePath, memoryContent.Id, null,
                         memoryIndex, Constants.DefaultPipeline, null, cancellationToken);
@@ -107,6 +106,10 @@ public class DefaultActor : IActor
         {
             memoryContent.Status = MemoryContentStatus.Error;
             await db.SaveChangesAsync(cancellationToken);
+            if (msg.CurrentUserId != null)
+            {
+                await sse.SendUserAsync(msg.CurrentUserId, "memory-content-updated", [memoryContent.Id]);
+            }
             logger.LogError(e, nameof(UpsertMemoryContentAsync) + " failed");
             throw;
         }

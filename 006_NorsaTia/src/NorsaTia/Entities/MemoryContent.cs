@@ -60,6 +60,7 @@ public class MemoryContentMetadata
     {
         return new MemoryContentMetadata
         {
+            Title = this.Title,
             ExtensionData = this.ExtensionData is null ? null : new Dictionary<string, object>(this.ExtensionData),
         };
     }
@@ -77,4 +78,15 @@ public class TextMemoryContentMetadata : MemoryContentMetadata
 {
     [JsonPropertyName("character_count")]
     public int CharacterCount { get; set; }
+
+    public override MemoryContentMetadata Clone()
+    {
+        var clone = base.Clone();
+        return new TextMemoryContentMetadata
+        {
+            Title = clone.Title,
+            ExtensionData = clone.ExtensionData,
+            CharacterCount = this.CharacterCount,
+        };
+    }
 }

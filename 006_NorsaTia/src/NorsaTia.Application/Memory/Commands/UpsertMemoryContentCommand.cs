@@ -119,5 +119,6 @@ public class CreateMemoryContentCommandValidator : AbstractValidator<UpsertMemor
     public CreateMemoryContentCommandValidator()
     {
         RuleFor(x => x.CollectionKey).NotEmpty();
+        RuleFor(x => x.Content).NotNull();
     }
 }

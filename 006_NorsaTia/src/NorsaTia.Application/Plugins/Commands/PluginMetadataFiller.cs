@@ -32,8 +32,8 @@ public static class PluginMetadataFiller
                         }).ToArray(),
                         ReturnParameters = new AgentPluginFunctionReturnParameter
                         {
-                            Description = s.Responses.FirstOrDefault().Value.Description,
-                            Schema = s.Responses.FirstOrDefault().Value.Schema
+                            Description = s.Responses.FirstOrDefault().Value?.Description,
+                            Schema = s.Responses.FirstOrDefault().Value?.Schema
                         }
                     }).ToArray();
 

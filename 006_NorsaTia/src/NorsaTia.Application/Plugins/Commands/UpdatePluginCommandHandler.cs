@@ -54,7 +54,7 @@ public class UpdatePluginCommandHandler : IRequestHandler<UpdatePluginCommand>
         }
 
         var plugin = await _db.AgentPlugins
-            .FirstOrDefaultAsync(w => w.Id == request.Id, cancellationToken);
+            .FirstOrDefaultAsync(w => w.Id == request.Id && w.WorkspaceId == request.CurrentWorkspaceId, cancellationToken);
         if (plugin == null)
         {
             throw new NotFoundException(nameof(AgentPlugin), request.Id);

@@ -103,7 +103,7 @@ namespace NorsaTia.Application.Plugins.Controllers
                 return NotFound();
             }
 
-            var f = p.Metadata?.FunctionList?.FirstOrDefault(f => f.Name == functionName);
+            var f = p.Metadata?.FunctionList?.FirstOrDefault(f => f.Name == functionName && f.IsApi);
             if (f == null)
             {
                 return NotFound();
@@ -180,7 +180,9 @@ namespace NorsaTia.Application.Plugins.Controllers
                         var list = new List<object>();
                         foreach (var item in value.EnumerateArray())
                         {
-                            list.Add(ConvertJsonElementToKernelArguments(item));
+                            // an item that is no object is read as the value of a one-property object
+                            list.Add(item.ValueKind == JsonValueKind.Object ? ConvertJsonElementToKernelArguments(item)
+                                : ConvertJsonElementToKernelArguments(JsonSerializer.SerializeToElement(new { value = item }))["value"]);
                         }
                         arguments.Add(key, list);
                         break;

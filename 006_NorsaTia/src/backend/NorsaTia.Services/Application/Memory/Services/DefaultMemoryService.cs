@@ -58,6 +58,7 @@ namespace NorsaTia.Application.Memory.Services
             else if (llmProviderChatSettings.Provider == "ollama")
             {
                 kernelBuilder.AddOllamaChatCompletion(llmProviderChatSettings.Model, new Uri(llmProviderChatSettings.Endpoint ?? string.Empty));
+                kernelBuilder.AddOllamaTextGeneration(llmProviderChatSettings.Model, new Uri(llmProviderChatSettings.Endpoint ?? string.Empty));
             }
         }
 
