@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using HandlebarsDotNet;
 using Npgsql;
 using Xunit;
 
@@ -81,10 +82,11 @@ public class ChatTests(AppFixture app)
         var appId = await CreateAppAsync(client, settings: new { history_message_pair_count = 0 },
             context: new { ids = new[] { key }, match_similarity = 0.5, after_miss_reference = 1, user_no_reference_message = "Nothing known." });
         var conversation = await CreateConversationAsync(client, appId);
+        Handlebars.Configuration.NoEscape = false; // as in a process that has made no conversation yet
 
-        var (hit, _) = await StreamAsync(client, conversation, "Pear trees bloom in April?");
+        var (hit, _) = await StreamAsync(client, conversation, "Pear trees bloom in April & May?");
         Assert.Contains("[CONTEXT]\nPear trees bloom in April in the orchard.\n", hit.Text);
-        Assert.EndsWith("++++\nPear trees bloom in April? [system: You are an AI assistant that helps people find information.]", hit.Text);
+        Assert.EndsWith("++++\nPear trees bloom in April & May? [system: You are an AI assistant that helps people find information.]", hit.Text);
         Assert.Contains("找到 1 条引用", hit.Actions);
 
         var logs = await client.GetFromJsonAsync<JsonElement>($"{conversation}/message-action-logs");
@@ -96,6 +98,15 @@ public class ChatTests(AppFixture app)
 
         var (miss, _) = await StreamAsync(client, conversation, "Copper kettles whistle?");
         Assert.Equal("Nothing known.", miss.Text);
+
+        var other = await app.NewWorkspaceMemberAsync(client);
+        Assert.Equal("null", await other.GetStringAsync(conversation));
+        Assert.Empty((await other.GetFromJsonAsync<JsonElement>($"{conversation}/message-action-logs")).EnumerateArray());
+        Assert.Empty((await (await other.PostAsync($"{conversation}/messages/{messageId}/message-action-logs", null)).Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray());
+        await other.DeleteAsync($"{conversation}/messages");
+        await other.DeleteAsync(conversation);
+        Assert.Equal(4, (await client.GetFromJsonAsync<JsonElement>($"{conversation}/messages")).GetArrayLength());
+        Assert.Single((await client.GetFromJsonAsync<JsonElement>($"/v1/chat/{appId}/conversations")).EnumerateArray());
     }
 
     [Fact]
@@ -106,7 +117,8 @@ public class ChatTests(AppFixture app)
         var plugin = await client.PostAsJsonAsync("/api/plugins", new
         {
             code_name = codeName, name = codeName, status = 1, type = 1, level = 1,
-            body = "/**\n * Adds\n * @param {number} a first\n * @param {number} b second\n * @returns {number} sum\n */\nfunction add(a, b) { ai.SendAction('adding'); return a + b; }"
+            env_ui_data = new { properties = new { offset = new { @default = 0 } } },
+            body = "/**\n * Adds\n * @param {number} a first\n * @param {number} b second\n * @returns {number} sum\n */\nfunction add(a, b) { ai.SendAction('adding'); return a + b + env.offset; }"
         });
         var pluginId = await plugin.Content.ReadFromJsonAsync<string>();
         var appId = await CreateAppAsync(client, plugins: new { plugins = new[] { new { id = pluginId, is_enabled = true } } });

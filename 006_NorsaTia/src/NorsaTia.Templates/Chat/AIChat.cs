@@ -175,7 +175,7 @@ public partial class AIChat
             if (!schema.TryGetProperty("default", out var defaultProp))
                 continue;
             
-            var value = defaultProp.GetString();
+            var value = defaultProp.ValueKind == JsonValueKind.String ? defaultProp.GetString() : defaultProp.Deserialize<object>();
             if (value == null)
                 continue;
 

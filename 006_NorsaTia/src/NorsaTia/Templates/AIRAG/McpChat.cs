@@ -26,6 +26,7 @@ public class McpServer
             builder.AddChatCompletion(aiModelProvider, modelOptions);
 
             _kernel = builder.Build();
+            _isTextGeneration = true;
         }
         else
         {

@@ -4,6 +4,7 @@ using NorsaTia.Entities;
 using NorsaTia.Extensions;
 using NorsaTia.Infrastructure;
 using NorsaTia.Infrastructure.Extensions;
+using NorsaTia.Infrastructure.Exceptions;
 using NorsaTia.Infrastructure.Identity;
 using NorsaTia.Repositories;
 using NorsaTia.Services;
@@ -135,6 +136,7 @@ namespace NorsaTia.Templates.Chat;
         private async Task<IResult> GetMessageSynthesize(
             HttpContext context,
             [FromServices] ISender sender,
+            [FromServices] ApplicationDbContext db,
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId,
             [FromRoute(Name = "message_id")] string messageId,
@@ -143,6 +145,8 @@ namespace NorsaTia.Templates.Chat;
             [FromQuery(Name = "speed")] float? speed
             )
         {
+            if (!await OwnConversations(db, context, appId).AnyAsync(f => f.Id == conversationId))
+                throw new NotFoundException(nameof(ChatMessage), messageId);
             var cmd = new GetMessageSynthesizeCommand(appId, conversationId, messageId);
             if (voice.IsNotNullAndWhiteSpace()) cmd.Voice = voice;
             if (format.IsNotNullAndWhiteSpace()) cmd.Format = format;
@@ -170,7 +174,8 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "message_id")] string messageId
             )
         {
-            return Results.Ok(db.Set<ChatMessageLog>().Where(log=>log.MessageId == messageId).OrderBy(log => log.CreatedAt).AsNoTracking().ToArray());
+            var conversations = OwnConversations(db, context, appId);
+            return Results.Ok(db.Set<ChatMessageLog>().Where(log=>log.MessageId == messageId && conversations.Any(c => c.Id == conversationId) && db.Set<ChatMessage>().Any(m => m.Id == messageId && m.ConversationId == conversationId)).OrderBy(log => log.CreatedAt).AsNoTracking().ToArray());
         }
 
         private IResult GetConversationMessageActionLogs(
@@ -180,12 +185,13 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "conversation_id")] string conversationId
             )
         {
+            var conversations = OwnConversations(db, context, appId);
             return Results.Ok(db.Set<ChatMessageLog>().Join(db.Set<ChatMessage>(), log => log.MessageId, message => message.Id, (log, message) => new
                                 {
                                     log,
                                     message
                                 })
-                               .Where(w => w.message.ConversationId == conversationId)
+                               .Where(w => w.message.ConversationId == conversationId && conversations.Any(c => c.Id == conversationId))
                                .OrderBy(o => o.log.CreatedAt)
                                .Select(s=>s.log)
                                .AsNoTracking().ToArray());
@@ -199,10 +205,13 @@ namespace NorsaTia.Templates.Chat;
         private static async Task<ConversationTitleModel?> GenerateConversationTitle(
             HttpContext context,
             [FromServices] ISender sender,
+            [FromServices] ApplicationDbContext db,
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId
             )
         {
+            if (!await OwnConversations(db, context, appId).AnyAsync(f => f.Id == conversationId))
+                throw new PreconditionException("conversation not found");
             var cmd = new GenerateConversationTitleCommand(appId, conversationId);
             return await sender.Send(cmd);
         }
@@ -210,10 +219,13 @@ namespace NorsaTia.Templates.Chat;
         private static async Task<IResult> UpdateConversation(
             HttpContext context,
             [FromServices] ISender sender,
+            [FromServices] ApplicationDbContext db,
             [FromBody] UpdateConversationCommandDto dto,
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId)
         {
+            if (!await OwnConversations(db, context, appId).AnyAsync(f => f.Id == conversationId))
+                throw new NotFoundException(nameof(ChatConversation), conversationId);
             var cmd = new UpdateConversationCommand(appId, conversationId)
             {
                 Title = dto.Title,
@@ -229,7 +241,7 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId)
         {
-            var conversation = await db.Set<ChatConversation>().FirstOrDefaultAsync(f => f.AppId == appId && f.Id == conversationId);
+            var conversation = await OwnConversations(db, context, appId).FirstOrDefaultAsync(f => f.Id == conversationId);
             if (conversation == null || conversation.IsDeleted)
             {
                 return Results.NoContent();
@@ -260,10 +272,13 @@ namespace NorsaTia.Templates.Chat;
             [FromServices] ISender sender, 
             [FromServices] ILogger<ChatTemplate> logger,
             [FromServices] IDateTime time,
+            [FromServices] ApplicationDbContext db,
             [FromBody] GenerateMessageCommandDto dto,
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId)
         {
+            if (!await OwnConversations(db, context, appId).AnyAsync(f => f.Id == conversationId))
+                throw new NotFoundException(nameof(ChatConversation), conversationId);
             var startTime = time.Now;
             var cmd = dto.Adapt<GenerateStreamMessageCommand>();
             cmd.AppId = appId;
@@ -351,6 +366,10 @@ namespace NorsaTia.Templates.Chat;
             {
                 // 出现异常时记录日志
                 logger.LogError(ex, "Error during message generation, but trying to continue saving messages. RequestId: {RequestId}", cmd.RequestId);
+                if (!clientConnected || context.RequestAborted.IsCancellationRequested)
+                {
+                    return;
+                }
                 
                 // 发送错误消息
                 var errorResponse = new { code = 0, message = 500, content = ex.Message };
@@ -370,7 +389,7 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId)
         {
-            var conversation = await db.Set<ChatConversation>().FirstOrDefaultAsync(f => f.Id == conversationId);
+            var conversation = await OwnConversations(db, request.HttpContext, appId).FirstOrDefaultAsync(f => f.Id == conversationId);
             if (conversation == null)
             {
                 return Array.Empty<ChatMessageHistoryModel>();
@@ -442,6 +461,8 @@ namespace NorsaTia.Templates.Chat;
             [FromRoute(Name = "conversation_id")] string conversationId,
             [FromServices] ApplicationDbContext db)
         {
+            if (!await OwnConversations(db, context, appId).AnyAsync(f => f.Id == conversationId))
+                return Results.NoContent();
             await using var conn = db.Database.GetDbConnection();
 
             await conn.ExecuteAsync(@"UPDATE chat_messages SET is_deleted = true WHERE conversation_id = @conversationId AND is_deleted = false", new { conversationId });
@@ -485,16 +506,27 @@ namespace NorsaTia.Templates.Chat;
 
         private static async Task<ConversationDto?> GetConversation(
             HttpRequest request,
-            [FromServices] IRepository repo,
+            [FromServices] ApplicationDbContext db,
             [FromRoute(Name = "app_id")] string appId,
             [FromRoute(Name = "conversation_id")] string conversationId)
         {
-            var conversation = await repo.GetAsync<ChatConversation>(conversationId);
+            var conversation = await OwnConversations(db, request.HttpContext, appId).AsNoTracking().FirstOrDefaultAsync(f => f.Id == conversationId);
             if (conversation == null)
             {
                 return null;
             }
 
             return ConversationDto.FromDomain(conversation, request.HttpContext);
+        }
+
+        /// <summary>
+        /// The app's conversations that the caller made: the same user, external user and third-party app the conversation list matches.
+        /// </summary>
+        private static IQueryable<ChatConversation> OwnConversations(ApplicationDbContext db, HttpContext context, string appId)
+        {
+            var currentUserId = context.User.GetUserId();
+            var externalUserId = context.User.GetExternalUserId();
+            var thirdPartyAppName = context.User.GetThirdPartyAppName();
+            return db.Set<ChatConversation>().Where(w => w.AppId == appId && w.CreatedBy == currentUserId && w.ExternalUserId == externalUserId && w.ThirdPartyAppName == thirdPartyAppName);
         }
     }

@@ -125,10 +125,12 @@ public class GenerateMessagePipeline(IServiceProvider serviceProvider)
                     {
                         return new ImageContent(File.ReadAllBytes(file.FilePath),file.ContentType!);
                     }
+
+                    return null; // the stored file is gone
                 }
 
                 return new ImageContent(new Uri(x));
-            }).ToArray();
+            }).OfType<ImageContent>().ToArray();
             var contentItems = new ChatMessageContentItemCollection
             {
                     new TextContent(userPrompt)

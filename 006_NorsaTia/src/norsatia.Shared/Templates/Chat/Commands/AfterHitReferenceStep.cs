@@ -55,6 +55,7 @@ public class AfterHitReferenceStep : IPipelineStep<GenerateStreamMessageContext>
                             """;
                     }
 
+                    Handlebars.Configuration.NoEscape = true;
                     var template = Handlebars.Compile(promptTemplate);
                     context.Prompt = template(new
                         { references = context.References, input = context.Command.Content });
