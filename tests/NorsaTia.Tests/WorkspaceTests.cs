@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Npgsql;
 using Xunit;
 
 namespace NorsaTia.Tests;
@@ -54,14 +55,15 @@ public class WorkspaceTests(AppFixture app)
     /// <summary>
     /// Invites the email and returns the code of the link in the mail it was sent.
     /// </summary>
-    private async Task<string> InviteAsync(HttpClient client, string workspaceId, string email)
+    private async Task<string> InviteAsync(HttpClient client, string workspaceId, string email, string name = "Guest")
     {
-        (await client.PostAsJsonAsync($"/api/workspaces/{workspaceId}/invitations", new { name = "Guest", email })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync($"/api/workspaces/{workspaceId}/invitations", new { name, email })).EnsureSuccessStatusCode();
         var mail = Directory.GetFiles(Path.Combine(app.DataFolder, "mail"), "*.eml").Select(File.ReadAllText)
             .Single(m => m.Contains("To: " + email));
         // quoted-printable body: soft line breaks, "=" written as "=3D"
         var body = mail.Replace("=\r\n", "").Replace("=3D", "=");
         Assert.Contains("Subject: You have been invited to join a workspace", mail);
+        Assert.Contains($"<p>Hi {WebUtility.HtmlEncode(name)},</p>", body);
         return Regex.Match(body, @"/join/\?code=([A-Za-z0-9]+)").Groups[1].Value;
     }
 
@@ -150,6 +152,11 @@ public class WorkspaceTests(AppFixture app)
 
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/workspaces/{id}/roles/{key}/members/{user.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await user.Client.GetAsync($"/api/workspaces/{id}/secrets")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.NoContent, await AddRoleMemberAsync(admin, id, key, user.Id));
+        Assert.Equal(HttpStatusCode.OK, (await user.Client.GetAsync($"/api/workspaces/{id}/secrets")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/workspaces/{id}/roles/{key}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.Client.GetAsync($"/api/workspaces/{id}/secrets")).StatusCode);
     }
 
     [Fact]
@@ -214,7 +221,7 @@ public class WorkspaceTests(AppFixture app)
         var id = (await CreateWorkspaceAsync(admin, name)).GetProperty("id").GetString()!;
         var user = await NewUserAsync();
 
-        var code = await InviteAsync(admin, id, user.Email);
+        var code = await InviteAsync(admin, id, user.Email, "Tom & Jerry");
         var listed = (await InvitationsAsync(admin, id)).EnumerateArray().Single();
         Assert.Equal(user.Email, listed.GetProperty("email").GetString());
         Assert.Equal(0, listed.GetProperty("status").GetInt32());
@@ -273,6 +280,23 @@ public class WorkspaceTests(AppFixture app)
         var switched = app.CreateClient();
         switched.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         Assert.Equal(id, (await switched.GetFromJsonAsync<JsonElement>("/api/identity/profile")).GetProperty("current_workspace_id").GetString());
+
+        // a membership that is not joined (status 0) gives no workspace token
+        await using (var conn = new NpgsqlConnection(app.ConnectionString))
+        {
+            await conn.OpenAsync();
+            await new NpgsqlCommand($"UPDATE workspace_users SET status = 0 WHERE workspace_id = '{id}' AND user_id = '{user.Id}'", conn).ExecuteNonQueryAsync();
+        }
+        Assert.Equal(HttpStatusCode.BadRequest, (await user.Client.GetAsync($"/api/tokens/workspaces/{id}")).StatusCode);
+
+        // a removed member refreshes to a token without the workspace, a disabled user to none
+        (await admin.DeleteAsync($"/api/workspaces/{id}/members/{user.Id}")).EnsureSuccessStatusCode();
+        var refreshed = app.CreateClient();
+        refreshed.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            (await (await switched.PostAsync("/api/tokens/refresh", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString());
+        Assert.Equal("", (await refreshed.GetFromJsonAsync<JsonElement>("/api/identity/profile")).GetProperty("current_workspace_id").GetString());
+        (await admin.PostAsync($"/api/admin/users/{user.Id}/disable", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await switched.PostAsync("/api/tokens/refresh", null)).StatusCode);
     }
 
     [Fact]

@@ -21,7 +21,7 @@ namespace NorsaTia.Extensions
             var context = ServicesHelper.CurrentHttpContext;
             if (context == null)
             {
-                return string.Empty;
+                return url;
             }
 
             var targetUrl = $"{context?.Request.Path}{context?.Request.QueryString}";

@@ -1,5 +1,6 @@
 using NorsaTia.Application.Identity.Models;
 using NorsaTia.Application.Identity.Requests;
+using NorsaTia.Application.Workspaces;
 using NorsaTia.Data;
 using NorsaTia.Entities;
 using NorsaTia.Infrastructure.Exceptions;
@@ -83,7 +84,7 @@ public class TokensController : ApiController
         {
             throw new PreconditionException("workspace not found.");
         }
-        var joinWorkspace = await db.WorkspaceUsers.AnyAsync(x => x.WorkspaceId == workspaceId && x.UserId == CurrentUserId);
+        var joinWorkspace = await db.WorkspaceUsers.AnyAsync(x => x.WorkspaceId == workspaceId && x.UserId == CurrentUserId && x.Status == WorkspaceUserStatus.Joined);
         if (!joinWorkspace)
         {
             throw new PreconditionException("You are not a member of this workspace.");
@@ -106,9 +107,14 @@ public class TokensController : ApiController
         [FromServices] ApplicationDbContext db)
     {
         string token;
-        //如果workspace被禁用或删除，则重新生成不带workspaceId的token
+        var user = db.Users.Find(CurrentUserId);
+        if (user is null || user.IsDisabled)
+            return Unauthorized();
+
+        //如果workspace被禁用或删除，或用户已不是其成员，则重新生成不带workspaceId的token
         var workspace = db.Workspaces.Find(CurrentWorkspaceId);
-        if (workspace is null || workspace.IsDeleted || workspace.IsDisabled)
+        if (workspace is null || workspace.IsDeleted || workspace.IsDisabled ||
+            !db.WorkspaceUsers.Any(x => x.WorkspaceId == CurrentWorkspaceId && x.UserId == CurrentUserId && x.Status == WorkspaceUserStatus.Joined))
         {
            token = authService.CreateJwtToken(CurrentUserId, null);
         }

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using NorsaTia.Data;
 using NorsaTia.Extensions;
@@ -85,7 +86,7 @@ public class ExternalUserAuthenticationHandler : AuthenticationHandler<ExternalU
         }
 
         var hash = $"{hashToken}{tokenData.AppId}{tokenData.UserId}{tokenData.ExpiredTime}".ComputeMD5();
-        if (hash != tokenData.Hash)
+        if (!CryptographicOperations.FixedTimeEquals(System.Text.Encoding.UTF8.GetBytes(hash), System.Text.Encoding.UTF8.GetBytes(tokenData.Hash!)))
         {
             _logger.LogError("hash not match");
             return AuthenticateResult.Fail(_t["Invalid third party token."]);

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 using NorsaTia.Data;
 using NorsaTia.Entities;
@@ -59,8 +60,8 @@ public class InviteUserToWorkspaceCommandHandler : IRequestHandler<InviteUserToW
         await _db.SaveChangesAsync(cancellationToken);
 
         var inviteLink = _serverSettings.BaseUrl + "/join/?code=" + newInvite.Code;
-        var mailBody = $"<p>Hi {request.Name},</p>" +
-                       $"<p>You have been invited to join workspace {workspace.Name}.</p>" +
+        var mailBody = $"<p>Hi {WebUtility.HtmlEncode(request.Name)},</p>" +
+                       $"<p>You have been invited to join workspace {WebUtility.HtmlEncode(workspace.Name)}.</p>" +
                        $"<p>Click <a href=\"{inviteLink}\">here</a> to join.</p>";
 
         await _email.SendAsync(new MailRequest

@@ -22,7 +22,7 @@ public class WorkspaceController : ApiController
     public async Task<IActionResult> CreateWorkSpace([FromBody] CreateWorkspaceCommandDto cmd)
     {
         var workspace = await Sender.Send(cmd.ToCommand());
-        return Created(Url.Action("CreateWorkSpace", new { id = workspace.Id }), workspace);
+        return Created(Url.Action("GetWorkspace", new { workspace_id = workspace.Id }), workspace);
     }
 
     [HttpGet("/api/workspaces/{workspace_id}")]
@@ -178,7 +178,7 @@ public class WorkspaceController : ApiController
 
         var result = await db.WorkspaceRoles.SingleOrDefaultAsync(w => w.WorkspaceId == workspaceId && w.Key == roleKey);
 
-        return Ok(result);
+        return result == null ? NotFound() : Ok(result);
     }
 
     [HttpPut("/api/workspaces/{workspace_id}/roles/{role_key}")]
@@ -209,7 +209,7 @@ public class WorkspaceController : ApiController
     [HttpDelete("/api/workspaces/{workspace_id}/roles/{role_key}")]
     [ProducesResponseType(204)]
     [ApiPermission("norsatia.workspaces.{workspace}.admin.users.*")]
-    public async Task<IActionResult> DeleteWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromRoute(Name = "role_key")] string roleKey, [FromServices] ApplicationDbContext db)
+    public async Task<IActionResult> DeleteWorkspaceRole([FromRoute(Name = "workspace_id")] string workspaceId, [FromRoute(Name = "role_key")] string roleKey, [FromServices] ApplicationDbContext db, [FromServices] ICache cache)
     {
         var workspace = await db.Workspaces.FindAsync(workspaceId);
 
@@ -235,12 +235,15 @@ public class WorkspaceController : ApiController
         db.WorkspaceRoles.Remove(role);
 
         // Update workspace user roles
-        db.WorkspaceUsers.Where(w => w.WorkspaceId == workspaceId && w.Roles.Contains(roleKey)).ToList().ForEach(f =>
+        var members = db.WorkspaceUsers.Where(w => w.WorkspaceId == workspaceId && w.Roles.Contains(roleKey)).ToList();
+        members.ForEach(f =>
         {
             f.Roles = f.Roles.Where(w => w != roleKey).ToArray();
         });
 
         await db.SaveChangesAsync();
+
+        members.ForEach(f => cache.Remove($"{nameof(AuthenticatedUserModel)}:{f.UserId}:{workspaceId}"));
 
         return NoContent();
     }
