@@ -105,6 +105,10 @@ public class AccountTests(AppFixture app)
         var wrongCode = await client.PostAsJsonAsync("/api/identity/reset-password",
             new { email = user.Email, password = "reset-123456", verification_code = code == "000000" ? "111111" : "000000" });
         Assert.Equal(HttpStatusCode.BadRequest, wrongCode.StatusCode);
+        // an address without an account is answered as a wrong code is
+        var unknown = await client.PostAsJsonAsync("/api/identity/reset-password",
+            new { email = "nobody-" + user.Email, password = "reset-123456", verification_code = code });
+        Assert.Equal((wrongCode.StatusCode, await wrongCode.Content.ReadAsStringAsync()), (unknown.StatusCode, await unknown.Content.ReadAsStringAsync()));
 
         var reset = await client.PostAsJsonAsync("/api/identity/reset-password",
             new { email = user.Email, password = "reset-123456", verification_code = code });

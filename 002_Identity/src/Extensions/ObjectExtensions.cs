@@ -24,10 +24,10 @@ public static class ObjectExtensions
 
     public static JsonNode? ToJsonNode(this object? obj)
     {
-        return obj == null ? null : JsonNode.Parse(obj.ToJson() ?? string.Empty);
+        return obj == null ? null : JsonSerializer.SerializeToNode(obj, SnakeCaseJsonOptions.Instance);
     }
 
-    public static T? Clone<T>(this T target) => target.ToJson().ConvertTo<T>();
+    public static T? Clone<T>(this T target) => JsonSerializer.Serialize(target, SnakeCaseJsonOptions.Instance).ConvertTo<T>();
 
     public static string GetLocalDateStr(this object date)
     {

@@ -1,6 +1,5 @@
 using FluentValidation;
 using FluentValidation.Validators;
-using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Localization;
 
 namespace NorsaTia.Infrastructure.Identity.Requests;
@@ -12,15 +11,13 @@ public class ForgotPasswordRequest
 
 public class ForgotPasswordRequestValidator : AbstractValidator<ForgotPasswordRequest>
 {
-    public ForgotPasswordRequestValidator(IStringLocalizer localizer, UserManager<ApplicationUser> userManager)
+    public ForgotPasswordRequestValidator(IStringLocalizer localizer)
     {
         RuleLevelCascadeMode = CascadeMode.Stop;
 
         RuleFor(x => x.Email)
             .NotEmpty().WithMessage(localizer["{0} is required", "email"])
             .EmailAddress(EmailValidationMode.AspNetCoreCompatible)
-                .WithMessage(x => localizer["email {0} is invalid", x.Email])
-            .MustAsync(async (email, _) => await userManager.FindByEmailAsync(email!) is not null)
-                .WithMessage(x => localizer["The email {0} has not been registered.", x.Email]);
+                .WithMessage(x => localizer["email {0} is invalid", x.Email]);
     }
 }

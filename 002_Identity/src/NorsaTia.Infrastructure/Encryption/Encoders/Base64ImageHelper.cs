@@ -56,7 +56,7 @@ public abstract class Base64ImageHelper
         }
 
         var timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-        var filename = timestamp + extension;
+        var filename = timestamp + Guid.NewGuid().ToString("N") + extension;
 
         // 解码 Base64 数据并保存文件
         var outputPath = Path.Combine(outputDirectory, filename);
