@@ -63,6 +63,52 @@ public class ConsumeErrorProbe : IEventConsumer<EventConsumeErrorEvent>
     }
 }
 
+/// <summary>
+/// An event only the Redis test publishes, so its first publish is the one that subscribes; counts what arrives.
+/// </summary>
+public class RedisProbeEvent : IntegrationEvent
+{
+    public string Probe { get; set; } = string.Empty;
+}
+
+public class RedisProbeConsumer : IEventConsumer<RedisProbeEvent>
+{
+    public static readonly ConcurrentDictionary<string, int> Received = new();
+
+    public Task ConsumeAsync(RedisProbeEvent message, CancellationToken cancellationToken = default)
+    {
+        Received.AddOrUpdate(message.Probe, 1, (_, n) => n + 1);
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// A scoped dependency of a consumer; tells when its scope ends.
+/// </summary>
+public sealed class ScopedProbeDependency : IDisposable
+{
+    public static readonly ConcurrentDictionary<string, TaskCompletionSource> Disposed = new();
+
+    public string Probe { get; set; } = string.Empty;
+
+    public void Dispose() => Disposed.GetOrAdd(Probe, _ => new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult();
+}
+
+public class ScopedProbeEvent : IntegrationEvent
+{
+    public string Probe { get; set; } = string.Empty;
+}
+
+// The dependency is optional: only the test that publishes this event registers it.
+public class ScopedProbeConsumer(ScopedProbeDependency? dependency = null) : IEventConsumer<ScopedProbeEvent>
+{
+    public Task ConsumeAsync(ScopedProbeEvent message, CancellationToken cancellationToken = default)
+    {
+        dependency!.Probe = message.Probe;
+        return Task.CompletedTask;
+    }
+}
+
 [Collection(AppCollection.Name)]
 public class EventBusTests(AppFixture app)
 {
@@ -84,9 +130,9 @@ public class EventBusTests(AppFixture app)
     /// <summary>
     /// RabbitMQ set (it wins over Redis), with its worker service started as the host starts it.
     /// </summary>
-    private static async Task<ServiceProvider> StartRabbitAsync()
+    private static async Task<ServiceProvider> StartRabbitAsync(Action<IServiceCollection>? register = null)
     {
-        var services = BuildServices((s, c) => s.AddEventConsumers(c),
+        var services = BuildServices((s, c) => { s.AddEventConsumers(c); register?.Invoke(s); },
             ("ConnectionStrings:RabbitMQ", "host=127.0.0.1;username=guest;password=guest"),
             ("ConnectionStrings:Redis", "127.0.0.1:6379"));
         foreach (var worker in services.GetServices<IHostedService>())
@@ -118,6 +164,19 @@ public class EventBusTests(AppFixture app)
         await using var services = BuildServices((s, c) => s.AddEventConsumers(c), ("ConnectionStrings:Redis", "127.0.0.1:6379"));
 
         await AssertDeliveredAsync<RedisEventBus>(services);
+    }
+
+    [Fact]
+    public async Task The_first_events_published_together_on_redis_each_reach_the_consumer_once()
+    {
+        await using var services = BuildServices((s, c) => s.AddEventConsumers(c), ("ConnectionStrings:Redis", "127.0.0.1:6379"));
+        var bus = services.GetRequiredService<IEventBus>();
+        var probes = new[] { Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") };
+
+        await Task.WhenAll(probes.Select(p => bus.PublishAsync(new RedisProbeEvent { Probe = p })));
+        await Task.Delay(1000);
+
+        Assert.All(probes, p => Assert.Equal(1, RedisProbeConsumer.Received.GetValueOrDefault(p)));
     }
 
     [Fact]
@@ -154,5 +213,16 @@ public class EventBusTests(AppFixture app)
 
         var error = await ConsumeErrorProbe.ReceivedAsync(probe);
         Assert.Equal((nameof(FailingProbeConsumer), "rabbitmq"), (error.Consumer, error.Type));
+    }
+
+    [Fact]
+    public async Task A_rabbitmq_consumer_gets_a_scope_of_its_own_that_ends_with_the_message()
+    {
+        await using var services = await StartRabbitAsync(s => s.AddScoped<ScopedProbeDependency>());
+
+        var probe = Guid.NewGuid().ToString("N");
+        await services.GetRequiredService<IEventBus>().PublishAsync(new ScopedProbeEvent { Probe = probe });
+
+        await ScopedProbeDependency.Disposed.GetOrAdd(probe, _ => new(TaskCreationOptions.RunContinuationsAsynchronously)).Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 }

@@ -13,6 +13,7 @@ public class RedisEventBus : IEventBus
     private readonly IServiceProvider _provider;
     private readonly IConnectionMultiplexer _redis;
     private static readonly ConcurrentDictionary<string, bool> subscribedChannels = new();
+    private static readonly SemaphoreSlim subscribeLock = new(1, 1);
 
     public RedisEventBus(ILogger<RedisEventBus> logger, IServiceProvider provider)
     {
@@ -28,8 +29,19 @@ public class RedisEventBus : IEventBus
         var channel = RedisChannel.Literal(key);
         if (!subscribedChannels.ContainsKey(key))
         {
-            await SubscribeEventAsync<T>(subscriber, channel, cancellationToken);
-            subscribedChannels.TryAdd(key, true);
+            await subscribeLock.WaitAsync(cancellationToken);
+            try
+            {
+                if (!subscribedChannels.ContainsKey(key))
+                {
+                    await SubscribeEventAsync<T>(subscriber, channel, cancellationToken);
+                    subscribedChannels.TryAdd(key, true);
+                }
+            }
+            finally
+            {
+                subscribeLock.Release();
+            }
         }
 
         var messageJson = JsonSerializer.Serialize(@event);
@@ -54,7 +66,7 @@ public class RedisEventBus : IEventBus
                 {
                     _logger.LogError("Redis event consumption exception: {@ex}", e);
                 }
-            }, CommandFlags.FireAndForget);
+            });
         }
     }
 }

@@ -23,7 +23,8 @@ public class RabbitMessageDispatcher : IAutoSubscriberMessageDispatcher
 
     void IAutoSubscriberMessageDispatcher.Dispatch<TMessage, TConsumer>(TMessage message, CancellationToken cancellationToken)
     {
-        var consumer = GetService<TConsumer>(_provider);
+        using var scope = _provider.CreateScope();
+        var consumer = GetService<TConsumer>(scope.ServiceProvider);
         if (consumer is null)
         {
             _logger.LogWarning("Event consumer {consumer} is not registered ...", nameof(TConsumer));
@@ -51,7 +52,8 @@ public class RabbitMessageDispatcher : IAutoSubscriberMessageDispatcher
 
     async Task IAutoSubscriberMessageDispatcher.DispatchAsync<TMessage, TConsumer>(TMessage message, CancellationToken cancellationToken)
     {
-        var consumer = GetService<TConsumer>(_provider);
+        await using var scope = _provider.CreateAsyncScope();
+        var consumer = GetService<TConsumer>(scope.ServiceProvider);
         if (consumer is null)
         {
             _logger.LogWarning("Event consumer {consumer} is not registered ...", nameof(TConsumer));
