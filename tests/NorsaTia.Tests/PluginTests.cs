@@ -7,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.SemanticKernel;
 using Microsoft.SemanticKernel.Plugins.OpenApi;
+using NorsaTia.SemanticKernel;
 using Xunit;
 
 namespace NorsaTia.Tests;
@@ -329,6 +330,50 @@ public class PluginTests(AppFixture app)
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public async Task Rpc_returns_the_value_of_a_return_type_outside_the_listed_ones()
+    {
+        var client = await app.LoginToWorkspaceAsync();
+        var codeName = NewCodeName();
+        var appId = await CreateAppAsync(client, await CreatePluginAsync(client, codeName, 1, """
+            /**
+             * Pairs two numbers
+             * @param {number} a first
+             * @param {number} b second
+             * @returns {any} the pair
+             * @api
+             */
+            function pair(a, b) { return { a: a, b: b }; }
+            """));
+
+        var pair = await CallAsync<JsonElement>(client, $"/api/rpc/{appId}/{codeName}/pair", new { a = 40, b = 2 });
+        Assert.Equal((40, 2), (pair.GetProperty("a").GetInt32(), pair.GetProperty("b").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Plugin_code_is_debugged_again_made_a_module_and_fetches_with_the_given_client()
+    {
+        var kernel = new Kernel();
+        foreach (var _ in new[] { 1, 2 })
+            Assert.Equal("42", await JintKernelExtensions.DebugJsWithKernel(MathPlugin, "add", "{\"a\":40,\"b\":2}", kernel));
+
+        var engine = new Jint.Engine();
+        engine.Modules.Add("math", JintKernelExtensions.ConvertPluginToModuleCode(MathPlugin));
+        Assert.Equal(42.0, engine.Invoke(engine.Modules.Import("math").Get("add"), 40, 2).ToObject());
+
+        using var server = new LoopbackServer(r => r.Headers["x-who"] ?? "nobody");
+        using var configured = new HttpClient { DefaultRequestHeaders = { { "x-who", "configured" } } };
+        var read = """
+            /**
+             * Reads a message
+             * @param {string} url where
+             * @returns {string} the message
+             */
+            async function read(url) { return await (await fetch(url)).text(); }
+            """.Parse(httpClient: configured).Single();
+        Assert.Equal("configured", (await read.InvokeAsync(kernel, new() { ["url"] = server.Url })).GetValue<string>());
     }
 
     internal static string NewCodeName() => "p" + Guid.NewGuid().ToString("N")[..12];

@@ -41,6 +41,7 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
 
 }" + "\n\n//Debug Code\n\n\n" + JsCode;
 
+        if (kernel.Plugins.TryGetPlugin("Js", out var previous)) kernel.Plugins.Remove(previous);
         kernel.Plugins.AddFromFunctions("Js", Parse(debugCode, loggerFactory: loggerFactory));
         var arguments = new KernelArguments
         {
@@ -53,7 +54,8 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
     public static string ConvertPluginToModuleCode(string jscode, Dictionary<string, object> envData = null)
     {
         var envDataStr = envData == null ? "{}" : JsonSerializer.Serialize(envData);
-        var exportstr = string.Join(",", ["testEnv"]);
+        var exportstr = string.Join(",", JsParser.GetFunctionsMeta(JsParser.Parse(jscode, JsBasePath, NullLogger.Instance))
+            .Where(f => f.Name != null).Select(f => f.Name));
         var exportCode = " export {env};" + " " + " export  {  " + exportstr + " };";
         return $"const env = {envDataStr}\n\n\n" + jscode + " \n\n\n" + exportCode + "\n\n";
     }
@@ -306,8 +308,9 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
                 return data.ToObject();
             default:
                 logger.LogWarning("JS 尝试强制转换");
-                var returnObj = Convert.ChangeType(data,
-                    Type.GetType(TypeMapper.MapJsTypeToCsTypeName(js_return_type)) ?? typeof(string));
+                var value = data.ToObject();
+                var returnObj = value is IConvertible ? Convert.ChangeType(value,
+                    Type.GetType(TypeMapper.MapJsTypeToCsTypeName(js_return_type)) ?? typeof(string)) : value;
                 logger.LogWarning($"JS 最终返回类型 {js_return_type}   结果  {data}");
                 return returnObj;
         }

@@ -151,7 +151,7 @@ namespace NorsaTia.SemanticKernel.JintHelper
                         {
                             Content = new StringContent(body, Encoding.UTF8, "application/json")
                         };
-                 var httpClient=HttpClientFactory.CreateClient();
+                 var httpClient=defaultHttpClient ?? HttpClientFactory.CreateClient();
                      foreach (var header in headers)
                         {
                            
