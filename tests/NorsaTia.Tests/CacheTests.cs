@@ -28,6 +28,7 @@ public class CacheTests(AppFixture app)
         Assert.Same(value, cache.Get<CachedProbe>(key));
         cache.Remove(key);
         Assert.False(cache.ContainsKey(key));
+        Assert.Equal(0, cache.Get<int>(key));
     }
 
     [Fact]

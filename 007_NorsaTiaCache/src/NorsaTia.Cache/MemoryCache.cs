@@ -14,7 +14,7 @@ namespace NorsaTia.Cache
 
         public T Get<T>(string key)
         {
-            return (T)_cache.Get(key);
+            return _cache.Get<T>(key);
         }
 
         public void Set<T>(string key, T value, int seconds)
