@@ -10,13 +10,14 @@ public sealed class ImageMagickThumbnailGenerator : IImageThumbnailGenerator
 {
     public async Task CreateThumbnailAsync(Stream source, string mimeType, Stream destination, int width = 256)
     {
-        await Image.Load(source)
+        using var image = Image.Load(source);
+        using var thumbnail = image
             .Clone(x => x.AutoOrient().Resize(new ResizeOptions
             {
                 Size = new Size(width, width),
                 Mode = ResizeMode.Crop,
                 Compand = true
-            }))
-            .SaveAsPngAsync(destination);
+            }));
+        await thumbnail.SaveAsPngAsync(destination);
     }
 }

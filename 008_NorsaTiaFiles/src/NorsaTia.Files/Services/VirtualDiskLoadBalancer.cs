@@ -51,7 +51,7 @@ public class VirtualDiskLoadBalancer
         list.Sort(new WeightCompare()); //First, sort it in ascending order
         int weight = _weightList[0].Weight;
         int max = 1;
-        for (int i = 1; i < weight; i++)
+        for (int i = 1; i <= weight; i++)
         {
             var bl = true;
             foreach (var t in list)
