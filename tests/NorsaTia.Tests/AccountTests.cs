@@ -119,11 +119,11 @@ public class AccountTests(AppFixture app)
     }
 
     [Fact]
-    public async Task A_forgotten_password_for_an_unknown_email_is_refused()
+    public async Task A_forgotten_password_for_an_unknown_email_is_answered_as_for_a_known_one()
     {
         var response = await app.CreateClient().PostAsJsonAsync("/api/identity/forgot-password", new { email = "nobody-" + Guid.NewGuid().ToString("N") + "@example.com" });
 
-        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal((HttpStatusCode.OK, "{\"expired_seconds\":300}"), (response.StatusCode, await response.Content.ReadAsStringAsync()));
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class IdentityController(
         var user = await userManager.FindByEmailAsync(request.Email);
         if (user is null || user.IsDisabled || !await userManager.IsEmailConfirmedAsync(user))
         {
-            throw new PreconditionException(localizer["Account with this email does not exist or is disabled"]);
+            return Ok(new EmailVerificationResult(300));
         }
 
 
