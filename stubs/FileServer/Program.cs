@@ -1,4 +1,4 @@
-// Stand-in for the remote file server that RemoteFileService (008_NorsaTiaFiles) calls when FileServerUrl is set.
+// Stand-in for the remote file server that RemoteFileService (src/NorsaTia/Files/Services) calls when FileServerUrl is set.
 // It answers the two routes that service uses, keeping the files in a folder of this machine:
 //  - POST /api/files/upload (multipart: file, category) stores the file and answers
 //    {"id","name","url_path":"/api/files/<category>/<id><ext>","group":"<category>"};
