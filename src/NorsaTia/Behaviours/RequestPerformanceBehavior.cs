@@ -8,10 +8,10 @@ using System.Collections.Concurrent;
 namespace NorsaTia.Behaviours;
 
 [ServiceOrder(-1)]
-public class RequestPerformanceBehavior<TRequest, TResponse>(ICurrentUserService requestCurrentApp, ILogger<TRequest> logger) : IPipelineBehavior<TRequest, TResponse>
+public class RequestPerformanceBehavior<TRequest, TResponse>(ICurrentUserService currentUserService, ILogger<TRequest> logger) : IPipelineBehavior<TRequest, TResponse>
     where TRequest : IRequest<TResponse>
 {
-    private ICurrentUserService _currentUserService = requestCurrentApp;
+    private ICurrentUserService _currentUserService = currentUserService;
     private ILogger<TRequest> _logger = logger;
     private static readonly ConcurrentDictionary<Type, (bool enableLogger, int logThreshold, LogLevel logLevel)> dict = new ();
 

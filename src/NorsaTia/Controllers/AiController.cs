@@ -66,7 +66,7 @@ public class AiController : ApiController
     private async Task<Kernel> BuildKernel(ILoggerFactory LoggerFactory, CancellationToken cancellationToken)
     {
         var options = await Sender.Send(new GetDefaultLlmProviderSettingsQuery(LlmConfigType.Llm_DefaultChatModel), cancellationToken);
-        var params1 = new AIModelOptions
+        var modelOptions = new AIModelOptions
         {
             Model = options.Model,
             Key = options.Key,
@@ -77,7 +77,7 @@ public class AiController : ApiController
         builder.Services.AddSingleton<ILoggerFactory>(_ => LoggerFactory);
         builder.Services.AddLogging(c => c.AddSerilog());
         
-        builder.AddChatCompletion(options.Provider, params1);
+        builder.AddChatCompletion(options.Provider, modelOptions);
 
         return builder.Build();
     }

@@ -33,11 +33,11 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         {
             Task.Run(async () =>
             {
-                var re = GetMessage(message);
-                if (re == null) return;
+                var sseMessage = GetMessage(message);
+                if (sseMessage == null) return;
 
-                await SendEventAsync(re.SSEEvent,
-                    client => client?.User?.GetUserId() == re.Category);
+                await SendEventAsync(sseMessage.SSEEvent,
+                    client => client?.User?.GetUserId() == sseMessage.Category);
             });
         });
         // group
@@ -45,10 +45,10 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         {
             Task.Run(async () =>
             {
-                var re = GetMessage(message);
-                if (re == null) return;
+                var sseMessage = GetMessage(message);
+                if (sseMessage == null) return;
 
-                await SendEventAsync(re.Category, re.SSEEvent.Data[0]);
+                await SendEventAsync(sseMessage.Category, sseMessage.SSEEvent.Data[0]);
             });
         });
         // type
@@ -56,10 +56,10 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         {
             Task.Run(async () =>
             {
-                var re = GetMessage(message);
-                if (re == null) return;
+                var sseMessage = GetMessage(message);
+                if (sseMessage == null) return;
 
-                await SendEventAsync(re.SSEEvent);
+                await SendEventAsync(sseMessage.SSEEvent);
             });
         });
     }
@@ -68,7 +68,7 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
     {
         _logger.LogDebug("Send SSE Message: {type} / {@data}", type, data);
 
-        var re = new RedisSSEMessage(
+        var sseMessage = new RedisSSEMessage(
             new ServerSentEvent
             {
                 Id = DateTime.Now.ToString("yyyyMMddHHmmssfff"),
@@ -78,7 +78,7 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         );
 
         var subscriber = _redis.GetSubscriber();
-        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_TYPE_CHANNEL), re.ToJson());
+        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_TYPE_CHANNEL), sseMessage.ToJson());
     }
 
     public async Task SendGroupAsync(string group, string message)
@@ -86,7 +86,7 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         _logger.LogInformation("Send Group SSE {group}/ {@data}", group, message);
 
         var subscriber = _redis.GetSubscriber();
-        var re = new RedisSSEMessage(
+        var sseMessage = new RedisSSEMessage(
             new ServerSentEvent
             {
                 Id = DateTime.Now.ToString("yyyyMMddHHmmssfff"),
@@ -95,7 +95,7 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
             }, group
         );
 
-        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_GROUP_CHANNEL), re.ToJson());
+        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_GROUP_CHANNEL), sseMessage.ToJson());
     }
 
     public async Task SendUserAsync(string userId, string type, params string[] data)
@@ -103,7 +103,7 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
         _logger.LogInformation("Send User SSE {userId}: {type} / {@data}", userId, type, data);
 
         var subscriber = _redis.GetSubscriber();
-        var re = new RedisSSEMessage(
+        var sseMessage = new RedisSSEMessage(
             new ServerSentEvent
             {
                 Id = DateTime.Now.ToString("yyyyMMddHHmmssfff"),
@@ -112,14 +112,12 @@ public class RedisSSEService : ServerSentEventsService, ISSEService
             }, userId
         );
 
-        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_USER_CHANNEL), re.ToJson());
+        await subscriber.PublishAsync(RedisChannel.Pattern(SSE_USER_CHANNEL), sseMessage.ToJson());
     }
 
     private static RedisSSEMessage? GetMessage(RedisValue value)
     {
-        var op = SnakeCaseJsonOptions.Instance;
-
-        return JsonSerializer.Deserialize<RedisSSEMessage>(value.ToString(), op);
+        return JsonSerializer.Deserialize<RedisSSEMessage>(value.ToString(), SnakeCaseJsonOptions.Instance);
     }
 }
 

@@ -28,8 +28,8 @@ public static class AppTemplateExtensions
         !t.IsAbstract && typeof(IAppTemplate).IsAssignableFrom(t) && t != typeof(IAppTemplate) && t.IsPublic
         )))
         {
-            MethodInfo? appService = appType.GetMethod("ConfigureServices", BindingFlags.Static | BindingFlags.Public);
-            appService?.Invoke(null, [services, config]);
+            MethodInfo? configureServices = appType.GetMethod("ConfigureServices", BindingFlags.Static | BindingFlags.Public);
+            configureServices?.Invoke(null, [services, config]);
             _ = services.AddSingleton(typeof(IAppTemplate), appType);
         }
     }

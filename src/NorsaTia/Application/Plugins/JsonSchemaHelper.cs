@@ -134,14 +134,14 @@ public static class JsonSchemaHelper {
         for (var i = 0; i < yaml.Documents.Count; i++) {
             // 将YAML转换为JsonNode
             var jsonNode = YamlConverter.ToJsonNode(yaml.Documents[i]);
-            var verifyRef = schema.Evaluate(jsonNode, new EvaluationOptions {
+            var evaluationResults = schema.Evaluate(jsonNode, new EvaluationOptions {
                 OutputFormat = OutputFormat.List
             });
-            if (verifyRef.IsValid == false) {
+            if (evaluationResults.IsValid == false) {
                 verifyResult.IsValid = false;
                 var documentNumber = i + 1;
 
-                verifyResult.Details.AddRange(verifyRef.Details
+                verifyResult.Details.AddRange(evaluationResults.Details
                     .Where(w => w is { IsValid: false, HasErrors: true, })
                     .Select(x => new SchemaValidationDetail(x.InstanceLocation, x.Errors, documentNumber)));
             }

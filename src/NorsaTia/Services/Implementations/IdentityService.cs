@@ -240,8 +240,8 @@ public class IdentityService : IIdentityService, ITransientService
             throw new PreconditionException(_localizer["An Error has occurred!"]);
         }
 
-        var identityResult = await _userManager.CheckPasswordAsync(user, currentPassword);
-        if (!identityResult)
+        var isPasswordCorrect = await _userManager.CheckPasswordAsync(user, currentPassword);
+        if (!isPasswordCorrect)
             throw new PreconditionException(_localizer["Current Password is incorrect."]);
 
         var result = await _userManager.ChangePasswordAsync(user, currentPassword, newPassword);
@@ -259,23 +259,23 @@ public class IdentityService : IIdentityService, ITransientService
             return await Result.FailAsync(string.Format(_localizer["Email {0} is already used."], request.Email));
         }
 
-        var userNameId = await _userManager.FindByIdAsync(userId);
-        if (userNameId is null)
+        var userToUpdate = await _userManager.FindByIdAsync(userId);
+        if (userToUpdate is null)
         {
             return await Result.FailAsync(_localizer["User Not Found."]);
         }
         
         if (!string.IsNullOrWhiteSpace(request.AvatarUrl))
         {
-            userNameId.AvatarUrl = request.AvatarUrl;
+            userToUpdate.AvatarUrl = request.AvatarUrl;
         }
 
-        userNameId.DisplayName = request.DisplayName;
-        userNameId.Gender = request.Gender;
+        userToUpdate.DisplayName = request.DisplayName;
+        userToUpdate.Gender = request.Gender;
 
-        userNameId.Email = request.Email;
+        userToUpdate.Email = request.Email;
 
-        var result = await _userManager.UpdateAsync(userNameId);
+        var result = await _userManager.UpdateAsync(userToUpdate);
         var errors = result.Errors.Select(e => _localizer[e.Description].ToString()).ToList();
         return result.Succeeded ? await Result.SuccessAsync() : await Result.FailAsync(errors);
     }

@@ -92,8 +92,8 @@ public partial class AIChat
     public async Task<string?> GetResultAsync(ChatHistory history, PromptExecutionSettings settings, CancellationToken cancellationToken = default)
     {
         var chatCompletionService = Kernel.GetRequiredService<IChatCompletionService>();
-        var r  = await chatCompletionService.GetChatMessageContentsAsync(history, settings, Kernel, cancellationToken);
-        return r.FirstOrDefault()?.Content;
+        var messages  = await chatCompletionService.GetChatMessageContentsAsync(history, settings, Kernel, cancellationToken);
+        return messages.FirstOrDefault()?.Content;
     }
 
     public async IAsyncEnumerable<StreamMessageModel> GetResultStreamAsync(ChatHistory history, PromptExecutionSettings settings, AppPluginSettings? pluginSettings, [EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -105,16 +105,16 @@ public partial class AIChat
             var loggerFactory = this.ServiceProvider.GetService<ILoggerFactory>();
             var plugins = db.AgentPlugins.AsNoTracking().Where(x => pluginIds.Contains(x.Id) && x.Status == AgentPluginStatus.Published).ToArray();
 
-            foreach (var p in plugins)
+            foreach (var plugin in plugins)
             {
-                var envData = pluginSettings.Plugins.FirstOrDefault(w => w.Id == p.Id)?.EnvData ?? new ();
-                FillEnvDataDefaultValues(p, envData);
-                switch (p.Type)
+                var envData = pluginSettings.Plugins.FirstOrDefault(w => w.Id == plugin.Id)?.EnvData ?? new ();
+                FillEnvDataDefaultValues(plugin, envData);
+                switch (plugin.Type)
                 {
                     case AgentPluginType.JavaScript:
-                        if (p.Body == null || p.Status == AgentPluginStatus.Deleted)
+                        if (plugin.Body == null || plugin.Status == AgentPluginStatus.Deleted)
                             throw new ArgumentOutOfRangeException();
-                        var functions = p.Body!.Parse(Kernel, loggerFactory, envData, options =>
+                        var functions = plugin.Body!.Parse(Kernel, loggerFactory, envData, options =>
                         {
                             options.LimitMemory(10 * 1048576);
                             options.TimeoutInterval(TimeSpan.FromSeconds(120));
@@ -132,7 +132,7 @@ public partial class AIChat
                                 })
                             });
                         }, secrets: Secrets);
-                        Kernel.Plugins.AddFromFunctions(p.CodeName!, functions);
+                        Kernel.Plugins.AddFromFunctions(plugin.CodeName!, functions);
                         break;
                     case AgentPluginType.Native:
                         break;
@@ -143,17 +143,17 @@ public partial class AIChat
         }
         
         
-        var r = Kernel.GetRequiredService<IChatCompletionService>().GetStreamingChatMessageContentsAsync(history, settings, Kernel, cancellationToken);
-        await foreach (var chunk in r)
+        var chunks = Kernel.GetRequiredService<IChatCompletionService>().GetStreamingChatMessageContentsAsync(history, settings, Kernel, cancellationToken);
+        await foreach (var chunk in chunks)
         {
             if (chunk is OpenAIStreamingChatMessageContent openai && openai.ToolCallUpdates is { } toolCallUpdates)
             {
-                foreach (var t in toolCallUpdates)
+                foreach (var toolCallUpdate in toolCallUpdates)
                 {
-                    var f = t.FunctionName;
-                    if(f.IsNullOrWhiteSpace())
+                    var functionName = toolCallUpdate.FunctionName;
+                    if(functionName.IsNullOrWhiteSpace())
                         continue;
-                    yield return new StreamMessageModel(StreamMessageType.Action, $"正在调用 {f}");
+                    yield return new StreamMessageModel(StreamMessageType.Action, $"正在调用 {functionName}");
                 }
             }
 
@@ -162,9 +162,9 @@ public partial class AIChat
     }
 
 
-    internal static void FillEnvDataDefaultValues(AgentPlugin p, Dictionary<string, object> envData)
+    internal static void FillEnvDataDefaultValues(AgentPlugin plugin, Dictionary<string, object> envData)
     {
-        if (p.EnvUiData == null || !p.EnvUiData.RootElement.TryGetProperty("properties", out var properties))
+        if (plugin.EnvUiData == null || !plugin.EnvUiData.RootElement.TryGetProperty("properties", out var properties))
             return;
         
         foreach (var param in properties.EnumerateObject())

@@ -53,24 +53,22 @@ namespace NorsaTia.Templates.McpServer {
             var db = context.RequestServices.GetRequiredService<ApplicationDbContext>();
             var currentUserId = context.User.GetUserId();
 
-            var app = new {
-                appData = await db.Apps.FirstOrDefaultAsync(a => a.Id == appId && a.Status == AppStatus.Published && a.IsDeleted == false && a.IsDisabled == false),
-            };
+            var app = await db.Apps.FirstOrDefaultAsync(a => a.Id == appId && a.Status == AppStatus.Published && a.IsDeleted == false && a.IsDisabled == false);
 
-            if (app?.appData?.Settings == null)
+            if (app?.Settings == null)
                 throw new PreconditionException("App not found.");
 
-            var workspace = await db.Workspaces.FirstOrDefaultAsync(w => w.Id == app.appData.WorkspaceId && w.IsDeleted == false && w.IsDisabled == false);
+            var workspace = await db.Workspaces.FirstOrDefaultAsync(w => w.Id == app.WorkspaceId && w.IsDeleted == false && w.IsDisabled == false);
 
             if (workspace == null)
                 throw new PreconditionException("Workspace not found.");
 
-            var mbr = await db.WorkspaceUsers.FirstOrDefaultAsync(u => u.WorkspaceId == workspace.Id && u.UserId == currentUserId && u.Status == WorkspaceUserStatus.Joined);
+            var member = await db.WorkspaceUsers.FirstOrDefaultAsync(u => u.WorkspaceId == workspace.Id && u.UserId == currentUserId && u.Status == WorkspaceUserStatus.Joined);
 
-            if (mbr == null)
+            if (member == null)
                 throw new PreconditionException("User not in workspace.");
 
-            var appPlugs = app.appData.PluginSettings;
+            var appPlugs = app.PluginSettings;
             if (appPlugs == null || appPlugs.Plugins == null || appPlugs.Plugins.Length == 0 || !appPlugs.Plugins.Any(w => w.IsEnabled)) {
                 throw new PreconditionException("Plugin not found.");
             }
@@ -87,13 +85,13 @@ namespace NorsaTia.Templates.McpServer {
             var llmSetting = context.RequestServices.GetRequiredService<IOptions<LlmSettings>>();
 
             var modelOption = new AIModelOptions {
-                Model = app.appData.Settings.Model,
+                Model = app.Settings.Model,
                 Key = llmSetting.Value.Key,
                 Endpoint = llmSetting.Value.Endpoint
             };
 
             var workspaceSecrets = workspace.Secrets ?? [];
-            var memberSecrets = mbr.Secrets ?? [];
+            var memberSecrets = member.Secrets ?? [];
 
             var allSecrets = new[] { workspaceSecrets, memberSecrets }
                 .SelectMany(dict => dict)
@@ -112,7 +110,7 @@ namespace NorsaTia.Templates.McpServer {
                     continue;
                 }
 
-                var envData = app.appData.PluginSettings
+                var envData = app.PluginSettings
                     ?.Plugins?.FirstOrDefault(w => w.Id == plugin.Id)
                     ?.EnvData ?? [];
                 AIChat.FillEnvDataDefaultValues(plugin, envData);
@@ -229,7 +227,7 @@ namespace NorsaTia.Templates.McpServer {
                     }
 
                     var tool = McpServerTool.Create(
-                        fn.Clone() as AIFunction, new() {
+                        fn.Clone(), new() {
                             Name = $"{plugin.Name}-{fn.Name}",
                             Description = fn.Description,
                             Title = fn.Name,

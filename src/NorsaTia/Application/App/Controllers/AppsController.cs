@@ -151,7 +151,7 @@ public class AppsController: ApiController
 
     [HttpGet("{app_id}/history_avatars")]
     [ProducesResponseType(typeof(IEnumerable<string>), 200)]
-    public async Task<IActionResult> GetAppDetails(
+    public async Task<IActionResult> GetAppHistoryAvatars(
         [FromRoute(Name = "app_id")] string appId,
         [FromServices] IRepository repo,
         [FromServices] ApplicationDbContext db)
@@ -159,12 +159,12 @@ public class AppsController: ApiController
         var appInfo = await repo.GetAsync<AppInfo>(appId);
         if (appInfo == null) return NotFound();
 
-        var array = db.Files
+        var avatarUrls = db.Files
             .Where(w => w.Biz == FileStorageBizType.AppIcon
                         && w.Data == appId)
             .OrderByDescending(w => w.CreatedOn)
             .Select(s => s.Url).ToArray();
         
-        return Ok(array);
+        return Ok(avatarUrls);
     }
 }

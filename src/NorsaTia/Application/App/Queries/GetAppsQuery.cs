@@ -62,8 +62,7 @@ public static class AppQueryExtensions
 
         if (request.Labels is { Length: > 0 })
         {
-            var labels = request.Labels;
-            dbset = dbset.And("labels && @Labels", new { Labels = labels });
+            dbset = dbset.And("labels && @Labels", new { Labels = request.Labels });
         }
 
         return dbset;

@@ -142,7 +142,7 @@ public class IdentityController(
     [HttpGet("workspace-invitations/{code}")]
     [AllowAnonymous]
     [ProducesResponseType<WorkspaceInvitationModel>(200)]
-    public async Task<IActionResult> GetWorkspacesAsync([FromRoute] string code, [FromServices] ApplicationDbContext db)
+    public async Task<IActionResult> GetWorkspaceInvitationAsync([FromRoute] string code, [FromServices] ApplicationDbContext db)
     {
         var invitation = await db.WorkspaceInvitations.Where(w => w.Code == code && w.Status == WorkspaceUserInvitationStatus.Pending)
            .OrderByDescending(o => o.Id).FirstOrDefaultAsync();
@@ -171,7 +171,7 @@ public class IdentityController(
     /// 回复邀请加入工作空间
     /// </summary>
     [HttpPost("workspace-invitations")]
-    public async Task<IActionResult> GetWorkspacesAsync([FromBody] ResponseWorkspaceInvitationCommand cmd, [FromServices] ApplicationDbContext db)
+    public async Task<IActionResult> ResponseWorkspaceInvitationAsync([FromBody] ResponseWorkspaceInvitationCommand cmd, [FromServices] ApplicationDbContext db)
     {
         var invitation = await db.WorkspaceInvitations.Where(w => w.Code == cmd.Code && w.Status == WorkspaceUserInvitationStatus.Pending)
           .OrderByDescending(o => o.Id).FirstOrDefaultAsync();

@@ -82,8 +82,8 @@ public class PluginsController : ApiController
             return Forbid();
         }
 
-        var plugin = await Sender.Send(command);
-        return Created($"/api/plugins/{plugin}", plugin);
+        var pluginId = await Sender.Send(command);
+        return Created($"/api/plugins/{pluginId}", pluginId);
     }
 
     [HttpPut("/api/plugins/{id}")]

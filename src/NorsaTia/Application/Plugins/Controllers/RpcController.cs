@@ -96,15 +96,15 @@ namespace NorsaTia.Application.Plugins.Controllers
                 return NotFound();
             }
 
-            var p = await db.AgentPlugins.Where(p => p.WorkspaceId == CurrentWorkspaceId && p.CodeName == pluginCodeName
-            && (int)p.Status == (int)AgentPluginStatus.Published && (int)p.Type == (int)AgentPluginType.JavaScript).FirstOrDefaultAsync();
-            if (p == null || p.Body == null)
+            var agentPlugin = await db.AgentPlugins.Where(p => p.WorkspaceId == CurrentWorkspaceId && p.CodeName == pluginCodeName
+            && p.Status == AgentPluginStatus.Published && p.Type == AgentPluginType.JavaScript).FirstOrDefaultAsync();
+            if (agentPlugin == null || agentPlugin.Body == null)
             {
                 return NotFound();
             }
 
-            var f = p.Metadata?.FunctionList?.FirstOrDefault(f => f.Name == functionName && f.IsApi);
-            if (f == null)
+            var functionModel = agentPlugin.Metadata?.FunctionList?.FirstOrDefault(f => f.Name == functionName && f.IsApi);
+            if (functionModel == null)
             {
                 return NotFound();
             }
@@ -119,12 +119,12 @@ namespace NorsaTia.Application.Plugins.Controllers
             var credentials = new[] { workspaceSecrets, workspaceUserSecrets }.SelectMany(dict => dict)
                 .GroupBy(pair => pair.Key)
                 .ToDictionary(group => group.Key, group => group.Last().Value).AsReadOnly();
-            var envData = app.PluginSettings?.Plugins?.FirstOrDefault(w => w.Id == p.Id)?.EnvData ?? new Dictionary<string, object>();
-            AIChat.FillEnvDataDefaultValues(p, envData);
+            var envData = app.PluginSettings?.Plugins?.FirstOrDefault(w => w.Id == agentPlugin.Id)?.EnvData ?? new Dictionary<string, object>();
+            AIChat.FillEnvDataDefaultValues(agentPlugin, envData);
             var chat = new AIChat(llmProvider.Provider, llmProvider, serviceProvider, credentials: credentials);
 
-            var logger = serviceProvider.GetService<ILoggerFactory>();
-            var plugin = p.Body.Parse(chat.Kernel, logger, envData, options =>
+            var loggerFactory = serviceProvider.GetService<ILoggerFactory>();
+            var functions = agentPlugin.Body.Parse(chat.Kernel, loggerFactory, envData, options =>
             {
                 options.LimitMemory(10 * 1024 * 1024); // 10MB memory
                 options.TimeoutInterval(TimeSpan.FromSeconds(120)); // 2 minutes
@@ -137,7 +137,7 @@ namespace NorsaTia.Application.Plugins.Controllers
                 });
             }, credentials: credentials);
 
-            var function = plugin.First(p => p.Name == functionName);
+            var function = functions.First(p => p.Name == functionName);
             var kernelArguments = ConvertJsonElementToKernelArguments(parameters);
             var result = await function.InvokeAsync(chat.Kernel, kernelArguments);
 

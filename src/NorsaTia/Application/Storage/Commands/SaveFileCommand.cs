@@ -32,14 +32,12 @@ public class SaveFileCommandHandler : IRequestHandler<SaveFileCommand, string> {
     }
 
     public Task<string> Handle(SaveFileCommand request, CancellationToken cancellationToken) {
-        var taskFunc = request.Biz switch {
+        var storageTask = request.Biz switch {
             FileStorageBizType.UserAvatar => SavePublicFileAsync(request, "user-avatars", cancellationToken),
             FileStorageBizType.WorkspaceLogo => SavePublicFileAsync(request, "workspace-logos", cancellationToken),
             FileStorageBizType.AppIcon => SavePublicFileAsync(request, "app-icons", cancellationToken),
             _ => SavePrivateFileAsync(request, cancellationToken)
         };
-
-        var storageTask = taskFunc;
 
         File.Delete(request.TempFilePath);
 

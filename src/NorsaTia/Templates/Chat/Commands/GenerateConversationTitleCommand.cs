@@ -78,8 +78,8 @@ public class GenerateConversationTitleCommandHandler : IRequestHandler<GenerateC
             {
                 Temperature = settings.Temperature,
                 TopP = settings.TopP,
-                FrequencyPenalty = (double)settings.FrequencyPenalty,
-                PresencePenalty = (double)settings.PresencePenalty,
+                FrequencyPenalty = settings.FrequencyPenalty,
+                PresencePenalty = settings.PresencePenalty,
             };
         }
         else

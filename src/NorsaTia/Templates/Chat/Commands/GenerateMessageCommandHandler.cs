@@ -28,7 +28,7 @@ namespace NorsaTia.Templates.Chat.Commands
         private IDateTime _time;
         private ILogger<GenerateMessageCommandHandler> _logger;
         private ISender _sender;
-        private GenerateMessagePipeline _pineline;
+        private GenerateMessagePipeline _pipeline;
         public GenerateMessageCommandHandler(ApplicationDbContext db
             , IDateTime time
             , ILogger<GenerateMessageCommandHandler> logger
@@ -39,7 +39,7 @@ namespace NorsaTia.Templates.Chat.Commands
             _time = time;
             _logger = logger;
             _sender = sender;
-            _pineline = pipeline;
+            _pipeline = pipeline;
         }
         public Task<string> Handle(GenerateMessageCommand request, CancellationToken cancellationToken)
         {
@@ -67,7 +67,7 @@ namespace NorsaTia.Templates.Chat.Commands
 
             var secrets = await GetSecrets(request);
 
-            var tempContext = new GenerateStreamMessageContext(request, app, channel, secrets)
+            var context = new GenerateStreamMessageContext(request, app, channel, secrets)
             {
                 AIModelOptions = llmSettings,
                 Conversation = await _db.Set<ChatConversation>().AsNoTracking().FirstOrDefaultAsync(w => w.Id == request.ConversationId, cancellationToken),
@@ -80,18 +80,18 @@ namespace NorsaTia.Templates.Chat.Commands
                 .Take(app.Settings.HistoryMessagePairCount)
                 .ToListAsync(cancellationToken);
 
-            tempContext.HistoryMessages = historyMessages.OrderBy(x => x.CreatedOn).ToList();
+            context.HistoryMessages = historyMessages.OrderBy(x => x.CreatedOn).ToList();
 
             _ = Task.Run(async () =>
             {
                 await channel.Writer.WriteAsync(new StreamMessageModel(StreamMessageType.Action, "开始处理 ...", null), cancellationToken);
 
-                _pineline.AddStep<GetIntentionStep>()
+                _pipeline.AddStep<GetIntentionStep>()
                     .AddStep<GetReferenceStep>()
                     .AddStep<AfterHitReferenceStep>()
                     .AddStep<AfterMissReferenceStep>();
 
-                await _pineline.ExecuteAsync(tempContext);
+                await _pipeline.ExecuteAsync(context);
                 channel.Writer.Complete();
             }, cancellationToken).ContinueWith(async task =>
             {
@@ -125,9 +125,9 @@ namespace NorsaTia.Templates.Chat.Commands
 
             var completionTokens = content.GetTokenCount("gpt-3.5-turbo");
 
-            tempContext.TokenUsage.Output += completionTokens;
+            context.TokenUsage.Output += completionTokens;
 
-            await SaveConversationMessageAsync(request, tempContext.Conversation, currentUser, content, tempContext.TokenUsage, cancellationToken);
+            await SaveConversationMessageAsync(request, context.Conversation, currentUser, content, context.TokenUsage, cancellationToken);
 
         }
 

@@ -34,10 +34,10 @@ public class GenerateMessagePipeline(IServiceProvider serviceProvider)
         {
             promptExecutionSettings = new OpenAIPromptExecutionSettings
             {
-                Temperature = (double)settings.Temperature,
-                TopP = (double)settings.TopP,
-                FrequencyPenalty = (double)settings.FrequencyPenalty,
-                PresencePenalty = (double)settings.PresencePenalty,
+                Temperature = settings.Temperature,
+                TopP = settings.TopP,
+                FrequencyPenalty = settings.FrequencyPenalty,
+                PresencePenalty = settings.PresencePenalty,
                 FunctionChoiceBehavior = FunctionChoiceBehavior.Auto(autoInvoke: true)
             };
         }

@@ -14,7 +14,6 @@ public sealed class ConversationDto
     
     public static ConversationDto FromDomain(ChatConversation conversation, HttpContext context)
     {
-        var model = conversation.Adapt<ConversationDto>();
-        return model;
+        return conversation.Adapt<ConversationDto>();
     }
 }

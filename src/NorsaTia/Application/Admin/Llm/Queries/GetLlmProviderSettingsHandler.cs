@@ -85,17 +85,17 @@ public class GetLlmProviderSettingsHandler :
             throw new NotFoundException(L["Default model not found"]);
         }
 
-        var mo = await GetModelAsync(def.Value);
-        var providerInfo = await GetProviderAsync(mo.Provider);
+        var modelInfo = await GetModelAsync(def.Value);
+        var providerInfo = await GetProviderAsync(modelInfo.Provider);
 
         return new AIModelOptions
         {
-            Model = mo.ModelId,
+            Model = modelInfo.ModelId,
             Key = providerInfo.Key!,
             Provider = providerInfo.Type,
             Endpoint = providerInfo.Endpoint,
             OrgId = providerInfo.OrgId,
-            MaxInputTokens = await GetMaxInputTokensAsync(mo.ModelId, providerInfo.Id, request.Type == LlmConfigType.Llm_DefaultEmbeddingModel)
+            MaxInputTokens = await GetMaxInputTokensAsync(modelInfo.ModelId, providerInfo.Id, request.Type == LlmConfigType.Llm_DefaultEmbeddingModel)
         };
     }
 
@@ -164,8 +164,8 @@ public class GetLlmProviderSettingsHandler :
         if (app is null)
             throw new NotFoundException(L["App not found"]);
 
-        var mo = app.Settings?.Provider;
-        if (string.IsNullOrWhiteSpace(mo))
+        var providerId = app.Settings?.Provider;
+        if (string.IsNullOrWhiteSpace(providerId))
         {
             var provider = await GetDefaultProviderAsync();
             var model = app.Settings?.Model ?? "gpt-4o-mini"; ;
@@ -181,7 +181,7 @@ public class GetLlmProviderSettingsHandler :
         }
         else
         {
-            var providerInfo = await GetProviderAsync(mo);
+            var providerInfo = await GetProviderAsync(providerId);
             return new AIModelOptions
             {
                 Model = app.Settings?.Model ?? "gpt-4o-mini",
