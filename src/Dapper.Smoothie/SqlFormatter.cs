@@ -18,11 +18,9 @@ public static class SqlFormatter
     /// <returns></returns>
     public static string Format(string sql)
     {
-        string returnSql = sql;
-        if (!Regex.IsMatch(returnSql, @"\(.*\)"))
+        if (!Regex.IsMatch(sql, @"\(.*\)"))
             return sql;
-        returnSql = ParseParethes(returnSql);
-        return returnSql;
+        return ParseParethes(sql);
     }
 
     /// <summary>
@@ -43,11 +41,11 @@ public static class SqlFormatter
             var match = matches[i];
             string matchValue = match.Value;
 
-            int previousStrFrom = i == 0 ? 0 : LastIndexOf(matches[i - 1].Value, source);
+            int previousStrFrom = i == 0 ? 0 : EndIndexOf(matches[i - 1].Value, source);
             string previousStr = source.Substring(previousStrFrom, source.IndexOf(matchValue) - previousStrFrom);
 
-            int nextStrIndex = LastIndexOf(matchValue, source);
-            string nextStr = i == matches.Count - 1 ? source.Substring(nextStrIndex) : source.Substring(nextStrIndex, LastIndexOf(matches[i + 1].Value, source) - nextStrIndex);
+            int nextStrIndex = EndIndexOf(matchValue, source);
+            string nextStr = i == matches.Count - 1 ? source.Substring(nextStrIndex) : source.Substring(nextStrIndex, EndIndexOf(matches[i + 1].Value, source) - nextStrIndex);
 
             bool differentOperator = HasDifferentOperator(matchValue, previousStr, nextStr);
             bool inSideOfParenthes = InsideOfParenthes(matchValue, source);
@@ -69,9 +67,9 @@ public static class SqlFormatter
         string nextString = nextStr.Split(' ').FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
         bool and = HasOperator(source, " and ") && HasOperator(nextString, "or");
         bool or = HasOperator(source, " or ") && HasOperator(nextString, "and");
-        bool and1 = HasOperator(prevString, "and") && HasOperator(source, " or ");
-        bool or1 = HasOperator(prevString, "or") && HasOperator(source, " and ");
-        return and || or || and1 || or1;
+        bool andBefore = HasOperator(prevString, "and") && HasOperator(source, " or ");
+        bool orBefore = HasOperator(prevString, "or") && HasOperator(source, " and ");
+        return and || or || andBefore || orBefore;
     }
 
     private static bool InsideOfParenthes(string target, string source)
@@ -79,7 +77,7 @@ public static class SqlFormatter
         return source.IndexOf("(" + target + ")") != -1;
     }
 
-    private static int LastIndexOf(string target, string source)
+    private static int EndIndexOf(string target, string source)
     {
         return source.IndexOf(target) + target.Length;
     }

@@ -316,8 +316,8 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
     //手动指定Sql
     public IWhereExpressionTransfer<T> And(string sqlCondition, object param = null)
     {
-        var useBrackets = _sqlWhere.Length > 0;
-        _sqlWhere.Append(useBrackets ? " AND (" : "(");
+        var hasCondition = _sqlWhere.Length > 0;
+        _sqlWhere.Append(hasCondition ? " AND (" : "(");
         _sqlWhere.Append(sqlCondition);
         _sqlWhere.Append(')');
         if (param != null)
@@ -327,8 +327,8 @@ public class WhereExpressionTransfer<T> : ExpressionVisitor, IWhereExpressionTra
 
     public IWhereExpressionTransfer<T> Or(string sqlCondition, object param = null)
     {
-        var useBrackets = _sqlWhere.Length > 0;
-        _sqlWhere.Append(useBrackets ? " OR (" : "(");
+        var hasCondition = _sqlWhere.Length > 0;
+        _sqlWhere.Append(hasCondition ? " OR (" : "(");
         _sqlWhere.Append(sqlCondition);
         _sqlWhere.Append(')');
         if (param != null)
