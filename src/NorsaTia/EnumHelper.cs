@@ -89,10 +89,10 @@ public class EnumHelper
             .GetMember(displayName)
             .FirstOrDefault();
 
-        var displayAttribute = member?.GetCustomAttribute<DescriptionAttribute>();
+        var descriptionAttribute = member?.GetCustomAttribute<DescriptionAttribute>();
 
-        var displayNameKey = displayAttribute?.Description;
-        return displayNameKey != null ? _localizer[displayNameKey] : displayName;
+        var descriptionKey = descriptionAttribute?.Description;
+        return descriptionKey != null ? _localizer[descriptionKey] : displayName;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ public static class ObjectExtensions
         return obj switch
         {
             null => null,
-            string i => i.IsNullOrWhiteSpace() ? string.Empty : i,
+            string text => text.IsNullOrWhiteSpace() ? string.Empty : text,
             _ => JsonSerializer.Serialize(obj, settings)
         };
     }
