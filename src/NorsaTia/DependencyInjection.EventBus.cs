@@ -16,7 +16,7 @@ public static partial class DependencyInjection
 {
     public static IServiceCollection AddEventConsumers(this IServiceCollection services, IConfiguration config)
     {
-        var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(em => em.FullName != null && em.FullName.Contains("NorsaTia")).ToArray();
+        var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(assembly => assembly.FullName != null && assembly.FullName.Contains("NorsaTia")).ToArray();
         services.AddEventConsumers(config, assemblies);
         return services;
     }
@@ -27,7 +27,7 @@ public static partial class DependencyInjection
         var regAssemblies = new List<Assembly>();
         foreach (Assembly assembly in assemblies)
         {
-            if (services.RegisterMediatorEvents(assembly))
+            if (services.RegisterEventConsumers(assembly))
             {
                 regAssemblies.Add(assembly);
             }
@@ -67,7 +67,7 @@ public static partial class DependencyInjection
         }
     }
 
-    private static bool RegisterMediatorEvents(this IServiceCollection services, Assembly assembly)
+    private static bool RegisterEventConsumers(this IServiceCollection services, Assembly assembly)
     {
         var consumeType = typeof(IEventConsumer<>);
         bool result = false;
