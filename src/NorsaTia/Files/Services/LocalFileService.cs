@@ -23,17 +23,16 @@ public class LocalFileService : IFileService
             return Task.FromResult<Stream>(null);
         }
 
-        var phsyicalFilePath = GetPhsyicalFilePath(filePath);
-        if (string.IsNullOrWhiteSpace(phsyicalFilePath) || !File.Exists(phsyicalFilePath))
+        var physicalFilePath = GetPhysicalFilePath(filePath);
+        if (string.IsNullOrWhiteSpace(physicalFilePath) || !File.Exists(physicalFilePath))
         {
             return Task.FromResult<Stream>(null);
         }
 
-        FileStream fileStream = File.OpenRead(phsyicalFilePath);
-        return Task.FromResult<Stream>(fileStream);
+        return Task.FromResult<Stream>(File.OpenRead(physicalFilePath));
     }
 
-    private string GetPhsyicalFilePath(string filePath)
+    private string GetPhysicalFilePath(string filePath)
     {
         var paths = filePath.Replace("/api/files/", string.Empty).Split('/');
         var vdName = paths[0];
@@ -85,10 +84,10 @@ public class LocalFileService : IFileService
             di.Create();
         }
 
-        var fileInfo = File.Create(Path.Combine(dir, id + extension));
-        using (fileInfo)
+        var targetStream = File.Create(Path.Combine(dir, id + extension));
+        using (targetStream)
         {
-            fileStream.CopyTo(fileInfo);
+            fileStream.CopyTo(targetStream);
         }
 
         return Task.FromResult(Path.Combine(virtualDisk.Name, dirPath, id + extension));

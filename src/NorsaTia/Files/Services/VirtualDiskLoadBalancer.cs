@@ -53,17 +53,17 @@ public class VirtualDiskLoadBalancer
         int max = 1;
         for (int i = 1; i <= weight; i++)
         {
-            var bl = true;
+            var isCommonDivisor = true;
             foreach (var t in list)
             {
                 if (t.Weight % i != 0)
                 {
-                    bl = false;
+                    isCommonDivisor = false;
                     break;
                 }
             }
 
-            if (bl) { max = i; }
+            if (isCommonDivisor) { max = i; }
         }
 
         return max;
