@@ -213,7 +213,7 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
 
     private static List<KernelParameterMetadata> CreateKernelParameter(JSDocFunction js_func, ILogger logger)
     {
-        // 3. 将提取的函数转换为KernelFunctionMetadata
+        // 将提取的函数转换为KernelFunctionMetadata
         var parameters = new List<KernelParameterMetadata>();
         foreach (var it in js_func.Parameters)
             if (!string.IsNullOrEmpty(it.Name))
@@ -364,12 +364,12 @@ return JSON.stringify(eval(`${functionName}(...Object.values(${JSON.stringify(js
             }
             else
             {
-                object changeType = Convert.ChangeType(item.Value, parameter.ParameterType ?? typeof(string)) ??
+                object convertedValue = Convert.ChangeType(item.Value, parameter.ParameterType ?? typeof(string)) ??
                                     parameter.DefaultValue;
-                if (changeType != null)
+                if (convertedValue != null)
                 {
-                    logger.LogDebug($"JS 转换成功  {changeType}  ");
-                    inputs.Add(changeType);
+                    logger.LogDebug($"JS 转换成功  {convertedValue}  ");
+                    inputs.Add(convertedValue);
                 }
                 else
                 {

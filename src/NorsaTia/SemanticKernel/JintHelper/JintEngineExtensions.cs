@@ -64,20 +64,20 @@ namespace NorsaTia.SemanticKernel.JintHelper
              
           engine.SetValue("kernel",new { 
                 invokePromptJson=new Func<string , dynamic ,   dynamic, Task<string>>(async (templateString,templateArgs,settings)=>{
-                      string excutionDefaultSettingsJson = "{}";
+                      string executionDefaultSettingsJson = "{}";
                     
 
              
 
                     if (settings is not null  &&  settings is not string ) {
-                         excutionDefaultSettingsJson  = JsonSerializer.Serialize(settings);
+                         executionDefaultSettingsJson  = JsonSerializer.Serialize(settings);
                         
                     }
                     if (settings is not null  &&  settings is  string) {
-                        excutionDefaultSettingsJson=settings;
+                        executionDefaultSettingsJson=settings;
                     }
-                    logger.LogDebug("JS prompt settings : " + excutionDefaultSettingsJson);
-                    var promptExecutionSettings =JsonSerializer.Deserialize<OpenAIPromptExecutionSettings >(excutionDefaultSettingsJson);
+                    logger.LogDebug("JS prompt settings : " + executionDefaultSettingsJson);
+                    var promptExecutionSettings =JsonSerializer.Deserialize<OpenAIPromptExecutionSettings >(executionDefaultSettingsJson);
                     var settingsHashTable = new Dictionary<string,PromptExecutionSettings>();
                     if(promptExecutionSettings is not null)
                     {
@@ -85,16 +85,16 @@ namespace NorsaTia.SemanticKernel.JintHelper
                     }
                    
 
-                    IDictionary<string,object> agrs ;
+                    IDictionary<string,object> args ;
                     if(templateArgs !=null)
                     {
-                        agrs =(IDictionary<string,object>)templateArgs;
+                        args =(IDictionary<string,object>)templateArgs;
                     }else{
-                        agrs=new Dictionary<string, object> ();
+                        args=new Dictionary<string, object> ();
                     }
-                    var argugments =new KernelArguments(agrs, settingsHashTable );
+                    var arguments =new KernelArguments(args, settingsHashTable );
                  
-                  var result=  await kernel.InvokePromptAsync(templateString,argugments);
+                  var result=  await kernel.InvokePromptAsync(templateString,arguments);
                   logger.LogDebug("JS prompt invokePromptAsync : " + JsonSerializer.Serialize(result.Metadata));
                
                     return result.ToString();
@@ -104,18 +104,18 @@ namespace NorsaTia.SemanticKernel.JintHelper
                     async (chatHistoryJson,settings)=>{
                         Microsoft.SemanticKernel.ChatCompletion.ChatHistory chatHistory = JsonSerializer.Deserialize< Microsoft.SemanticKernel.ChatCompletion.ChatHistory>(chatHistoryJson);
                     var chatCompletionService = kernel.GetRequiredService<IChatCompletionService>();
-                    string excutionDefaultSettingsJson = "{}"; 
+                    string executionDefaultSettingsJson = "{}"; 
                     if (settings is not null  &&  settings is not string ) {
-                         excutionDefaultSettingsJson  = JsonSerializer.Serialize(settings);
+                         executionDefaultSettingsJson  = JsonSerializer.Serialize(settings);
                         
                     }
                     if (settings is not null  &&  settings is  string) {
-                        excutionDefaultSettingsJson=settings;
+                        executionDefaultSettingsJson=settings;
                     }
-                    logger.LogDebug("JS chat settings : " + excutionDefaultSettingsJson);
+                    logger.LogDebug("JS chat settings : " + executionDefaultSettingsJson);
                     
                 
-                    var promptExecutionSettings =JsonSerializer.Deserialize<OpenAIPromptExecutionSettings >(excutionDefaultSettingsJson);
+                    var promptExecutionSettings =JsonSerializer.Deserialize<OpenAIPromptExecutionSettings >(executionDefaultSettingsJson);
                     var message = await chatCompletionService.GetChatMessageContentAsync(
                       chatHistory,
                       promptExecutionSettings
